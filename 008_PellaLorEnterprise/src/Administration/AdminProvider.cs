@@ -1,0 +1,23 @@
+using System.Web.Services;
+using PellaLor.Enterprise.Diagnostics;
+using PellaLor.Enterprise.Configuration;
+using Trace = PellaLor.Enterprise.Diagnostics.Trace;
+
+namespace PellaLor.Enterprise.Administration
+{
+	/// <summary>
+	/// Administration web service.
+	/// </summary>
+	[WebService(Namespace   = "http://www.pellalor.example/enterprise/" , 
+				Name        = "PellaLor Enterprise Administration Interface",
+				Description = "Administration interface for PellaLor Enterprise")]
+	public class AdminProvider : WebService
+	{
+		/// <summary>
+		/// constructor
+		/// </summary>
+		public AdminProvider()
+		{
+		}
+	}
+}

@@ -1,0 +1,11 @@
+namespace PellaLor.Enterprise
+{
+	/// <summary>
+	/// Specifies the directional purpose of the filter
+	/// </summary>
+	public enum FilterManagerType: byte{
+		SPAMfilterManager = 0,
+		SMTPfilterManager = 1
+	}
+
+}

@@ -1,0 +1,7 @@
+namespace PellaLor.Enterprise
+{
+	/// <summary>
+	/// Delegate returning a bool result.
+	/// </summary>
+	internal delegate bool CommunicationDelegate();
+}
