@@ -168,7 +168,7 @@ namespace PellaLor.Enterprise.UserDirectory
 				if (filterEnabled && toolbarEnabled)
 				{
 					// Writes 4 + 2 = 6.
-					swKey.SetValue(logonName, (int)(USER_ENABLED_STATE.adUserFilterEnabled + USER_ENABLED_STATE.adUserToolbarEnabled));
+					swKey.SetValue(logonName, (int)(USER_ENABLED_STATE.adUserFilterEnabled | USER_ENABLED_STATE.adUserToolbarEnabled));
 				}
 				else if (filterEnabled)
 				{
@@ -197,7 +197,7 @@ namespace PellaLor.Enterprise.UserDirectory
 				int val = Convert.ToInt32(swKey.GetValue(logonName, -1));
 				if (val == -1)
 				{
-					ret = USER_ENABLED_STATE.adUserFilterEnabled + USER_ENABLED_STATE.adUserToolbarEnabled; 
+					ret = USER_ENABLED_STATE.adUserFilterEnabled | USER_ENABLED_STATE.adUserToolbarEnabled; 
 				}
 				else
 				{

@@ -163,7 +163,7 @@ namespace PellaLor.Enterprise.Filter
 				//Update blocked
 				UpdateBlocked();
 
-				return FILTER_MESSAGE_RESPONSE.FR_DELETE_MESSAGE;
+				return FILTER_MESSAGE_RESPONSE.adBlock;
 			}
 
 			string domain=email.Substring(email.IndexOf("@")+1).ToLower();
@@ -204,12 +204,12 @@ namespace PellaLor.Enterprise.Filter
 			{
 				if(Array.BinarySearch(userWhiteListEmail,email,this._comparer)>-1 || Array.BinarySearch(userWhiteListDomain,domain,this._comparer)>-1)
 					//The message should be delivered
-					return FILTER_MESSAGE_RESPONSE.FR_DELIVER;
+					return FILTER_MESSAGE_RESPONSE.adIgnore;
 
 				//Update blocked
 				this.UpdateBlocked();
 
-				return FILTER_MESSAGE_RESPONSE.FR_DELETE_MESSAGE;
+				return FILTER_MESSAGE_RESPONSE.adBlock;
 			}
 			else if(Array.BinarySearch(this._globalWhiteListEmail,email,this._comparer)>-1 || Array.BinarySearch(this._globalWhiteListDomain,domain,this._comparer)>-1)
 			{
@@ -218,10 +218,10 @@ namespace PellaLor.Enterprise.Filter
 					//Update blocked
 					this.UpdateBlocked();
 
-					return FILTER_MESSAGE_RESPONSE.FR_DELETE_MESSAGE;
+					return FILTER_MESSAGE_RESPONSE.adBlock;
 				}
 
-				return FILTER_MESSAGE_RESPONSE.FR_DELIVER;
+				return FILTER_MESSAGE_RESPONSE.adIgnore;
 			}
 			else //the sender isn't on global white list
 			{
@@ -232,16 +232,16 @@ namespace PellaLor.Enterprise.Filter
 					//Update blocked
 					this.UpdateBlocked();
 
-					return FILTER_MESSAGE_RESPONSE.FR_DELETE_MESSAGE;
+					return FILTER_MESSAGE_RESPONSE.adBlock;
 				}
 				
 				
 				if(Array.BinarySearch(userWhiteListEmail,email,this._comparer)>-1 || Array.BinarySearch(userWhiteListDomain,domain,this._comparer)>-1)
 					//The message should be delivered
-					return FILTER_MESSAGE_RESPONSE.FR_DELIVER;
+					return FILTER_MESSAGE_RESPONSE.adIgnore;
 				else
 					//The sender isn't on your whitelist...
-					return FILTER_MESSAGE_RESPONSE.FR_CONTINUE_PROCESSING;
+					return FILTER_MESSAGE_RESPONSE.adUnspecified;
 			}
 		}
 		#endregion

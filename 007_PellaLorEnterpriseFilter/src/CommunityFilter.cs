@@ -201,17 +201,17 @@ namespace PellaLor.Enterprise.Filter
 				if (msgRating>=_filterThreshold)
 				{
 					UpdateBlocked();
-					return PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.MESSAGE_BLOCKED;
+					return PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.adBlock;
 				}
 			}
 			catch (Exception e)
 			{
 				// Any scoring failure is logged and the message passes as OK, so a broken rating
 				// component never blocks mail.
-				ExceptionManager.Publish(new Exception("Community filter failure", e), ExceptionLogLevel.ErrorMessage);
+				ExceptionManager.Publish(new Exception("Community filter failure", e), ExceptionLogLevel.Important);
 			}
 
-			return PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.MESSAGE_OK;
+			return PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.adUnspecified;
 		}
 		#endregion
 
@@ -255,7 +255,7 @@ namespace PellaLor.Enterprise.Filter
 				}
 				catch (Exception e)
 				{
-					ExceptionManager.Publish(new Exception("Community filter failure", e), ExceptionLogLevel.ProcessingError);
+					ExceptionManager.Publish(new Exception("Community filter failure", e), ExceptionLogLevel.Important);
 				}
 			}
 		}

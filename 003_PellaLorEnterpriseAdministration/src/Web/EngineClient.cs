@@ -48,7 +48,7 @@ namespace PellaLor.Enterprise.Administration.Web
 
 				if (_serverHandle == null)
 				{
-					_serverHandle = (IEngine) Activator.GetObject(typeof(IEngine), "tcp://" + System.Environment.MachineName + ":" + PellaLor.Enterprise.Administration.Web.Configuration.EnginePort + "/PellaLor/Engine");
+					_serverHandle = (IEngine) Activator.GetObject(typeof(IEngine), "tcp://" + System.Environment.MachineName + ":" + PellaLor.Enterprise.Configuration.EnginePort + "/PellaLor/Engine");
 					if (_serverHandle == null)
 						throw new ApplicationException("Unable to connect to PellaLor Engine Module");
 				}
