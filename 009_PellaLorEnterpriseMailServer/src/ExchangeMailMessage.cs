@@ -134,7 +134,7 @@ namespace PellaLor.Enterprise.MailServer
 					extraInfo.Add( "Owner", owner.MailboxUsername + "::" + owner.Username );
 				}
 				extraInfo.Add( "LoadFromUri", loadFromUri );
-				PellaLor.Enterprise.MailServer.ExceptionManager.Publish( ex, Interface.ExceptionLogLevel.ERROR, extraInfo );
+				PellaLor.Enterprise.ExceptionManager.Publish( ex, ExceptionLogLevel.Important, extraInfo );
 			}
 			finally
 			{
@@ -296,7 +296,7 @@ namespace PellaLor.Enterprise.MailServer
 							extraInfo.Add( "Owner", this._owner.MailboxUsername + "::" + this._owner.Username );
 						}
 						extraInfo.Add( "LoadFromUri", this._permanentUri );
-						PellaLor.Enterprise.MailServer.ExceptionManager.Publish( ex, Interface.ExceptionLogLevel.ERROR, extraInfo );
+						PellaLor.Enterprise.ExceptionManager.Publish( ex, ExceptionLogLevel.Important, extraInfo );
 					}
 					finally
 					{
@@ -387,7 +387,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				extraInfo.Add( "LoadFromUri", this._permanentUri );
 				// Unlike the other members, this error is published without an explicit log level.
-				PellaLor.Enterprise.MailServer.ExceptionManager.Publish( ex, extraInfo );
+				PellaLor.Enterprise.ExceptionManager.Publish( ex, extraInfo );
 			}
 			finally
 			{
@@ -479,7 +479,7 @@ namespace PellaLor.Enterprise.MailServer
 								extraInfo.Add( "Owner", this.Owner.MailboxUsername + "::" + this.Owner.Username );
 							}
 							extraInfo.Add( "LoadFromUri", this._permanentUri );
-							PellaLor.Enterprise.MailServer.ExceptionManager.Publish( ex, Interface.ExceptionLogLevel.WARNING, extraInfo );
+							PellaLor.Enterprise.ExceptionManager.Publish( ex, ExceptionLogLevel.Medium, extraInfo );
 						}
 					}
 					finally

@@ -15,10 +15,8 @@ using PellaLor.Enterprise.Interface;
 using PellaLor.Enterprise.Common;
 using ADODB;
 using CDO;
-using Exchange;
 using System.DirectoryServices;
 using System.Reflection;
-using PellaLor.Enterprise.Remoting;
 using System.Diagnostics;
 
 namespace PellaLor.Enterprise.MailServer
@@ -114,7 +112,7 @@ namespace PellaLor.Enterprise.MailServer
 						}
 						catch (Exception exCleanUP)
 						{
-							ExceptionManager.Publish(exCleanUP,ExceptionLogLevel.Low,ServerConfiguration.GetExceptionDetails);
+							ExceptionManager.Publish(exCleanUP,ExceptionLogLevel.Verbose,ServerConfiguration.GetExceptionDetails);
 						}
 
 						adoConnection.BeginTrans();
@@ -135,7 +133,7 @@ namespace PellaLor.Enterprise.MailServer
 					} 
 					catch (Exception ex1)
 					{
-						ExceptionManager.Publish(ex1, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+						ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 					}
 
 					finally
@@ -176,7 +174,7 @@ namespace PellaLor.Enterprise.MailServer
 					} 
 					catch (Exception ex1)
 					{
-						ExceptionManager.Publish(ex1, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+						ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 					}
 
 					finally
@@ -188,7 +186,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception exTop)
 			{
-				ExceptionManager.Publish(exTop, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(exTop, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 			}
 			finally
 			{
@@ -277,7 +275,7 @@ namespace PellaLor.Enterprise.MailServer
 		internal SearchResultCollection SelectADObjects(string LDAPQuery)
 		{
 			string LDAPlocation = "LDAP://" + this.DEFAULT_NAMING_CONTEXT;
-			using (DirectorySearcher ds = new DirectorySearcher(LDAPlocation))
+			using (DirectorySearcher ds = new DirectorySearcher(new DirectoryEntry(LDAPlocation)))
 			{
 				ds.Filter = LDAPQuery;
 				ds.CacheResults = true;
@@ -319,7 +317,7 @@ namespace PellaLor.Enterprise.MailServer
 				NameValueCollection nvc = ServerConfiguration.GetExceptionDetails;
 				nvc.Add("MethodName", "CreateDefaultUserConfig");
 				nvc.Add("MessagePath", messagePath);
-				ExceptionManager.Publish(ex, ExceptionLogLevel.High, nvc);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, nvc);
 				adoConnection.RollbackTrans();
 				throw ex;
 			}
@@ -424,14 +422,14 @@ namespace PellaLor.Enterprise.MailServer
 					catch (Exception ex1)
 					{
 						adoConnection.RollbackTrans();
-						ExceptionManager.Publish(ex1,ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+						ExceptionManager.Publish(ex1,ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 					}
 					if (Mail_Record.State != ADODB.ObjectStateEnum.adStateClosed)
 						Mail_Record.Close();
 				}
 				catch (Exception ex1)
 				{
-					ExceptionManager.Publish(ex1, ExceptionLogLevel.Mid, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.GetExceptionDetails);
 				}
 				finally
 				{
@@ -442,7 +440,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 			}
 			finally
 			{
@@ -465,7 +463,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex) 
 				{	
-					ExceptionManager.Publish(ex, ExceptionLogLevel.Mid,ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium,ServerConfiguration.GetExceptionDetails);
 					return;
 				}
 
@@ -498,7 +496,7 @@ namespace PellaLor.Enterprise.MailServer
 					nvc.Add("MethodName", "SetUserMessageProperties");
 					nvc.Add("MailboxUsername", mailboxUsername);
 					nvc.Add("MailboxDomain", mailboxDomainName);
-					ExceptionManager.Publish(ex, ExceptionLogLevel.High, nvc);
+					ExceptionManager.Publish(ex, ExceptionLogLevel.Important, nvc);
 				}
 				finally
 				{
@@ -508,7 +506,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 			}
 			finally
 			{
@@ -532,7 +530,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex) 
 				{
-					ExceptionManager.Publish(ex, ExceptionLogLevel.Mid, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium, ServerConfiguration.GetExceptionDetails);
 					return sd;
 				}
 
@@ -547,7 +545,7 @@ namespace PellaLor.Enterprise.MailServer
 						if (curField.IndexOf("/" + prefix + "/") > -1)
 						{
 							curField = curField.Substring(curField.IndexOf("/" + prefix + "/"));
-							curField = curField.Substring(curField.IndexOf("/") + 1);
+							curField = curField.Substring(curField.IndexOf("/", 1) + 1);
 
 							if (mailRecord.Fields[i].Value == null)
 								sd.Add(curField, "<NULL>");
@@ -559,7 +557,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex)
 				{
-					ExceptionManager.Publish(ex, ExceptionLogLevel.Mid,ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium,ServerConfiguration.GetExceptionDetails);
 				}
 				finally
 				{
@@ -569,7 +567,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 			}
 			finally
 			{
@@ -654,7 +652,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex1)
 				{
-					ExceptionManager.Publish(ex1, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 				}
 				finally
 				{
@@ -664,7 +662,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 			}
 			finally
 			{
@@ -734,7 +732,7 @@ namespace PellaLor.Enterprise.MailServer
 				nvc.Add("MethodName", "ProcessMessage");
 				nvc.Add("messageUri", messageUri);
 				nvc.Add("methodPosition", i.ToString());
-				ExceptionManager.Publish(ex, ExceptionLogLevel.High, nvc);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, nvc);
 			}
 			
 		}
@@ -791,7 +789,7 @@ namespace PellaLor.Enterprise.MailServer
 					}
 					catch (Exception ex)
 					{
-						ExceptionManager.Publish(ex, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+						ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 					}
 
 					if (mailRecord.State != ADODB.ObjectStateEnum.adStateClosed)
@@ -802,7 +800,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex1)
 				{
-					ExceptionManager.Publish(ex1, ExceptionLogLevel.Mid, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.GetExceptionDetails);
 				}
 				finally
 				{
@@ -812,7 +810,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 			}
 			finally
 			{
@@ -835,7 +833,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception exTimer)
 			{
-				ExceptionManager.Publish(exTimer, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(exTimer, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 			}
 		}
 
@@ -855,7 +853,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception exTimerThread)
 			{
-				ExceptionManager.Publish(exTimerThread, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(exTimerThread, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 			}
 			finally
 			{
@@ -913,7 +911,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception exTimer)
 				{
-					ExceptionManager.Publish(exTimer, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(exTimer, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 				}
 				finally
 				{
@@ -923,7 +921,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 			}
 			finally
 			{
@@ -1019,7 +1017,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.High, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
 			}
 			finally
 			{
@@ -1037,7 +1035,7 @@ namespace PellaLor.Enterprise.MailServer
                     }
                     catch (Exception ex1)
                     {
-                        ExceptionManager.Publish(ex1, ExceptionLogLevel.Mid, ServerConfiguration.GetExceptionDetails);
+                        ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.GetExceptionDetails);
                     }
 				}
 			}
