@@ -32,9 +32,9 @@ namespace PellaLor.Enterprise.UserDirectory
 		/// disabled bit (2) is set.
 		/// </summary>
 		internal const string LDAPQUERY_SEARCH_MAILENABLED = 
-					"((&(&(&(mailnickname=*)(msExchHomeServerName=*/cn={0}))" +
+					"(&(&(&(mailnickname=*)(msExchHomeServerName=*/cn={0}))" +
 					"(|(objectCategory=person)(objectClass=user)))" + 
-					"(!userAccountControl:1.2.840.113556.1.4.803:=2)))";
+					"(!(userAccountControl:1.2.840.113556.1.4.803:=2)))";
 		internal const string SW_REGISTRY_ROOT = @"Software\PellaLor\Enterprise\Modules\UM\ActiveDirectory";
 
 		private string _default_naming_contect = "";
@@ -50,7 +50,7 @@ namespace PellaLor.Enterprise.UserDirectory
 		internal System.DirectoryServices.SearchResult SelectSingleADObject(String LDAPQuery)
 		{
 			using(System.DirectoryServices.DirectorySearcher withBlock = 
-					  new System.DirectoryServices.DirectorySearcher("LDAP://" + DEFAULT_NAMING_CONTEXT))
+					  new System.DirectoryServices.DirectorySearcher(new System.DirectoryServices.DirectoryEntry("LDAP://" + DEFAULT_NAMING_CONTEXT)))
 			{
 				withBlock.Filter = LDAPQuery;
 				withBlock.CacheResults = true;
@@ -61,8 +61,10 @@ namespace PellaLor.Enterprise.UserDirectory
 	
 		internal System.DirectoryServices.SearchResultCollection SelectADObjects(String LDAPQuery)
 		{
-			using(System.DirectoryServices.DirectorySearcher withBlock = 
-					  new System.DirectoryServices.DirectorySearcher("LDAP://" + DEFAULT_NAMING_CONTEXT))
+			// Not disposed: under Mono, disposing the searcher closes the connection that the
+			// entries of its results go on using.
+			System.DirectoryServices.DirectorySearcher withBlock = 
+					  new System.DirectoryServices.DirectorySearcher(new System.DirectoryServices.DirectoryEntry("LDAP://" + DEFAULT_NAMING_CONTEXT));
 			{
 				withBlock.Filter = LDAPQuery;
 				withBlock.CacheResults = true;
