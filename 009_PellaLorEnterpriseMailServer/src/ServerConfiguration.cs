@@ -11,17 +11,17 @@ namespace PellaLor.Enterprise.MailServer
 	{
 		/// <summary>
 		/// The Exchange version the store URLs are written for: 60 (Exchange 2000) or 65 (Exchange
-		/// 2003, the ADMIN form), from the module's "Version" setting; 65 when it is not set.
+		/// 2003, the ADMIN form), as Exchange's setup writes it; 65 when it is not written.
 		/// </summary>
 		internal static int Version
 		{
 			get
 			{
-				RegistryKey configurationKey = Registry.LocalMachine.OpenSubKey(@"Software\PellaLor\Enterprise\Modules\MS\Exchange");
-				if (configurationKey == null)
+				RegistryKey setupKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Exchange\Setup");
+				if (setupKey == null)
 					return 65;
-				int version = Convert.ToInt32(configurationKey.GetValue("Version", 65));
-				configurationKey.Close();
+				int version = Convert.ToInt32(setupKey.GetValue("Services Version", 65));
+				setupKey.Close();
 				return version;
 			}
 		}

@@ -24,7 +24,7 @@ namespace ADODB
 	/// </summary>
 	public class Connection
 	{
-		internal List<Record> _pending = null;
+		internal List<Action> _pending = null;
 
 		public string Provider { get; set; }
 
@@ -46,16 +46,16 @@ namespace ADODB
 
 		public int BeginTrans()
 		{
-			_pending = new List<Record>();
+			_pending = new List<Action>();
 			return 1;
 		}
 
 		public void CommitTrans()
 		{
-			List<Record> pending = _pending;
+			List<Action> pending = _pending;
 			_pending = null;
-			foreach (Record r in pending)
-				r.Save();
+			foreach (Action save in pending)
+				save();
 		}
 
 		public void RollbackTrans()
@@ -190,27 +190,32 @@ namespace ADODB
 			return Destination;
 		}
 
-		/// <summary>Saves now, or at CommitTrans when the connection is in a transaction.</summary>
+		/// <summary>
+		/// Saves the fields and text as they are now, at once or at CommitTrans when the
+		/// connection is in a transaction.
+		/// </summary>
 		internal void Commit()
 		{
 			if (_path == null || _readOnly)
 				throw Store.Error(Store.adErrIllegalOperation, "The record is closed or opened for reading");
+			string path = _path;
+			string text = _text;
+			List<Field> fields = _fields._list.ConvertAll(delegate(Field f) { return new Field(null, f.Name, f.Value); });
+			Action save = delegate
+			{
+				Store.SaveFields(path, fields);
+				if (text != null)
+					File.WriteAllText(path, text, Store.Utf8);
+			};
 			if (_connection._pending == null)
-				Save();
-			else if (!_connection._pending.Contains(this))
-				_connection._pending.Add(this);
-		}
-
-		internal void Save()
-		{
-			Store.SaveFields(_path, _fields._list);
-			if (_text != null)
-				File.WriteAllText(_path, _text, Encoding.UTF8);
+				save();
+			else
+				_connection._pending.Add(save);
 		}
 
 		internal string Text
 		{
-			get { return _text ?? (Directory.Exists(_path) ? "" : File.ReadAllText(_path, Encoding.UTF8)); }
+			get { return _text ?? (Directory.Exists(_path) ? "" : File.ReadAllText(_path, Store.Utf8)); }
 			set { _text = value; }
 		}
 	}
@@ -326,7 +331,7 @@ namespace ADODB
 			Record record = Source as Record;
 			if (record == null || record.State != ObjectStateEnum.adStateOpen || Directory.Exists(record._path))
 				throw Store.Error(Store.adErrIllegalOperation, "A stream opens from an open item record");
-			_data = Encoding.UTF8.GetBytes(record.Text);
+			_data = Store.Utf8.GetBytes(record.Text);
 			_position = 0;
 		}
 

@@ -24,6 +24,7 @@ namespace ADODB
 	internal static class Store
 	{
 		internal const string Prefix = "file://./backofficestorage/";
+		internal static readonly Encoding Utf8 = new UTF8Encoding(false);
 		internal const int adErrProviderNotFound = unchecked((int)0x800A0E7A);
 		internal const int adErrIllegalOperation = unchecked((int)0x800A0C93);
 		internal const int adErrURLDoesNotExist = unchecked((int)0x800A0E8F);
@@ -142,7 +143,7 @@ namespace ADODB
 			List<Field> fields = new List<Field>();
 			if (File.Exists(path + ".fields"))
 			{
-				foreach (string line in File.ReadAllLines(path + ".fields", Encoding.UTF8))
+				foreach (string line in File.ReadAllLines(path + ".fields", Store.Utf8))
 				{
 					string[] cols = line.Split(new char[] { '\t' }, 3);
 					fields.Add(new Field(owner, Unescape(cols[0]), Decode(cols[1], cols[2])));
@@ -168,7 +169,7 @@ namespace ADODB
 			StringBuilder text = new StringBuilder();
 			foreach (Field f in fields)
 				text.Append(Escape(f.Name)).Append('\t').Append(Encode(f.Value)).Append('\n');
-			File.WriteAllText(path + ".fields", text.ToString(), Encoding.UTF8);
+			File.WriteAllText(path + ".fields", text.ToString(), Store.Utf8);
 		}
 
 		static string Encode(object v)

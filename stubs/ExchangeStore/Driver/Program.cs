@@ -159,19 +159,11 @@ namespace ExchangeStore
 							continue;
 						}
 						object sink = Activator.CreateInstance(sinkType);
-						try
-						{
-							Console.WriteLine(method + " " + progId + " " + (url ?? registration));
-							if (method == "OnTimer")
-								((IExStoreSystemEvents)sink).OnTimer(registration, flags);
-							else
-								((IExStoreSyncEvents)sink).OnSyncSave(null, url, flags);
-						}
-						finally
-						{
-							if (sink is IDisposable)
-								((IDisposable)sink).Dispose();
-						}
+						Console.WriteLine(method + " " + progId + " " + (url ?? registration));
+						if (method == "OnTimer")
+							((IExStoreSystemEvents)sink).OnTimer(registration, flags);
+						else
+							((IExStoreSyncEvents)sink).OnSyncSave(null, url, flags);
 					}
 					con.Close();
 				}

@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using ADODB;
+using Record = ADODB.Record;
+using PellaLor.Enterprise.Interface;
+using PellaLor.Enterprise.MailServer;
+using PellaLor.Enterprise.UserDirectory;
+using Xunit;
+
+namespace PellaLor.Tests
+{
+	/// <summary>
+	/// One ExchangeServer for the process (it publishes itself on tcp port 2410), on a fresh
+	/// Exchange store stand-in, with the directory stand-in (slapd, started by tests/run).
+	/// </summary>
+	public class ExchangeFixture : IDisposable
+	{
+		internal const string Events = "file://./backofficestorage/corp.example/MBX/SystemMailbox{0F3A1C2B-5D4E-4F60-8A7B-9C0D1E2F3A4B}/StoreEvents/GlobalEvents/";
+		public readonly string Store = Path.Combine(Path.GetTempPath(), "exchange-store-" + Guid.NewGuid().ToString("N"));
+		public readonly ExchangeServer Server;
+
+		public ExchangeFixture()
+		{
+			Environment.SetEnvironmentVariable("EXCHANGE_STORE", Store);
+			// a registration of an earlier install, which the module removes when it starts
+			Record stale = Open(Events + "OldSink", RecordCreateOptionsEnum.adCreateNonCollection);
+			stale.Fields["http://schemas.microsoft.com/exchange/events/SinkClass"].Value = "PellaLor.SinkProcessor";
+			stale.Fields.Update();
+			Server = new ExchangeServer();
+		}
+
+		internal static Record Open(string url, RecordCreateOptionsEnum options)
+		{
+			Connection con = new Connection();
+			con.Provider = "ExOLEDB.DataSource";
+			con.Open(url, "", "", -1);
+			Record record = new Record();
+			record.Open(url, con, ConnectModeEnum.adModeReadWrite, options, RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
+			return record;
+		}
+
+		public void Dispose()
+		{
+			Server.Dispose();
+			Directory.Delete(Store, true);
+		}
+	}
+
+	public class ExchangeTests : IClassFixture<ExchangeFixture>
+	{
+		private const string Query = "http://www.pellalor.com/enterprise/query/";
+		private const string Sink = "http://schemas.microsoft.com/exchange/events/";
+		private readonly ExchangeServer _server;
+
+		public ExchangeTests(ExchangeFixture fixture)
+		{
+			_server = fixture.Server;
+		}
+
+		private static IUser User(string name)
+		{
+			return new ActiveDirectory()[name, "corp.example"];
+		}
+
+		private static string Deliver(string alias, string mime, params string[] fields)
+		{
+			Dictionary<string, object> extra = new Dictionary<string, object>();
+			for (int i = 0; i < fields.Length; i += 2)
+				extra[fields[i]] = fields[i + 1];
+			return ExchangeStore.Driver.Put("corp.example", alias, mime, extra);
+		}
+
+		private static Fields Read(string url)
+		{
+			return ExchangeFixture.Open(url, RecordCreateOptionsEnum.adFailIfNotExists).Fields;
+		}
+
+		[Fact]
+		public void ReadsADeliveredMessage()
+		{
+			string mime = "Sender: Ann Other <ann@corp.example>\r\nReply-To: other@else.example\r\nTo: jo@corp.example\r\nSubject: Lunch\r\n\r\nAt noon?\r\n";
+			string url = Deliver("jo", mime);
+			ExchangeMailMessage mail = new ExchangeMailMessage(User("jo"), url);
+			Assert.Equal(url, mail.PermanentLocation);
+			Assert.Equal("ann@corp.example", mail.SenderEmail);
+			Assert.Equal(new[] { "jo@corp.example" }, mail.ToEmail);
+			Assert.Equal(mime, mail.OrginalMessage);
+		}
+
+		[Fact]
+		public void FilterPropertiesAreKeptInTheConfigurationMessageMadeWhenMissing()
+		{
+			IUser ann = User("ann");
+			Deliver("ann", "Subject: hello\r\n\r\n");
+			StringDictionary properties = new StringDictionary();
+			properties.Add("UWLE", "a@x.example,b@y.example");
+			_server.SetFilterProperties("1b4f8e2a-0c3d-4e5f-9a6b-7c8d9e0f1a2b", ann, properties);
+
+			Assert.Equal(true, Read("file://./backofficestorage/corp.example/MBX/ann/Inbox/SFCfg.EML")["DAV:ishidden"].Value);
+			StringDictionary read = _server.GetFilterProperties("1b4f8e2a-0c3d-4e5f-9a6b-7c8d9e0f1a2b", ann);
+			Assert.Single(read);
+			Assert.Equal("a@x.example,b@y.example", read["UWLE"]);
+		}
+
+		[Fact]
+		public void BlockMessageMovesIntoTheSpamFolderMadeWhenMissingAndRenamesOnAClash()
+		{
+			IUser ann = User("ann");
+			string first = Deliver("ann", "Subject: Offer\r\n\r\nBuy now\r\n");
+			IMailMessage mail = new ExchangeMailMessage(ann, first);
+			_server.BlockMessage(ref mail, true);
+			string second = Deliver("ann", "Subject: Offer\r\n\r\nBuy now\r\n");
+			Assert.Equal(first, second);
+			mail = new ExchangeMailMessage(ann, second);
+			_server.BlockMessage(ref mail, true);
+
+			Connection con = new Connection();
+			con.Provider = "ExOLEDB.DataSource";
+			con.Open(first, "", "", -1);
+			object count;
+			con.Execute("SELECT * FROM SCOPE('SHALLOW TRAVERSAL OF \"file://./backofficestorage/corp.example/MBX/ann/PellaLor\"') WHERE \"DAV:isfolder\" = False", out count, -1);
+			Assert.Equal(2, count);
+			Assert.Throws<System.Runtime.InteropServices.COMException>(() => Read(first));
+		}
+
+		[Fact]
+		public void ClientMessagesAreReadOnceAndCleared()
+		{
+			IUser jo = User("jo");
+			string url = Deliver("jo", "Subject: query\r\n\r\n", Query + "count", "2", Query + "item0", "first", Query + "item1", "second");
+			Assert.Equal(new[] { "first", "second" }, new ExchangeMailMessage(jo, url).ClientMessages);
+			Assert.Empty(new ExchangeMailMessage(jo, url).ClientMessages);
+			Fields fields = Read(url);
+			Assert.Equal("0", fields[Query + "count"].Value);
+			Assert.Null(fields[Query + "item0"].Value);
+		}
+
+		[Fact]
+		public void SinksAreRegisteredInTheSystemMailboxAndStaleRegistrationsRemoved()
+		{
+			Fields save = Read(ExchangeFixture.Events + "PellaLorSS");
+			Assert.Equal("OnSyncSave", save[Sink + "EventMethod"].Value);
+			Assert.Equal("PellaLor.SinkProcessor", save[Sink + "SinkClass"].Value);
+			Assert.Equal(true, save[Sink + "Enabled"].Value);
+			Fields timer = Read(ExchangeFixture.Events + "PellaLorST");
+			Assert.Equal("OnTimer", timer[Sink + "EventMethod"].Value);
+			Assert.Equal("60", timer[Sink + "TimerInterval"].Value);
+			Assert.Throws<System.Runtime.InteropServices.COMException>(() => Read(ExchangeFixture.Events + "OldSink"));
+		}
+	}
+}
