@@ -29,6 +29,8 @@ namespace PellaLor.Tests
 		public void SetHeader(string headerName, string headerValue) { }
 		public IUser Owner { get { return null; } }
 		public string[] ClientMessages { get { return new string[0]; } }
+		public string Subject { get { return ""; } }
+		public string BlockedByFilterGUID { get { return null; } set { } }
 		public void Dispose() { }
 	}
 

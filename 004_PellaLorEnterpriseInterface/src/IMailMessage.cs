@@ -23,6 +23,13 @@ namespace PellaLor.Enterprise.Interface
 		void SetHeader(string headerName, string headerValue);
 		IUser Owner { get; }
 		string[] ClientMessages { get; }
+		string Subject { get; }
+
+		/// <summary>
+		/// The filter that decided on the message; the processing queue sets it for the blocking
+		/// queue and the statistics.
+		/// </summary>
+		string BlockedByFilterGUID { get; set; }
 		
 	}
 }

@@ -59,6 +59,7 @@ namespace PellaLor.Enterprise {
             _properties.Add("machinekey", "");
             _properties.Add("licenseserver", "");
             _properties.Add("customerid", "");
+            _properties.Add("perfmon", false);
 
             RegistryKey key = Registry.LocalMachine.OpenSubKey(SW_REGISTRY_SETTINGS);
 
@@ -75,6 +76,7 @@ namespace PellaLor.Enterprise {
                 // This default differs from the one added above. With no Settings key the URI is
                 // empty; with the key present but no ToolbarURI value it is the vendor URL.
                 _properties["toolbaruri"] = key.GetValue("ToolbarURI", "http://www.vendor.example").ToString();
+                _properties["perfmon"] = Convert.ToInt32(key.GetValue("Perfmon", 0)) != 0;
 
                 RegistryKey filterKey = key.OpenSubKey("Filters");
 
@@ -109,7 +111,7 @@ namespace PellaLor.Enterprise {
             // written back there.
             key = Registry.LocalMachine.OpenSubKey(SW_REGISTRY_INSTALLATION);
             if (key != null) {
-                _properties["email"] = key.GetValue("EMail", "").ToString();
+                _properties["email"] = key.GetValue("Email", "").ToString();
                 _properties["company"] = key.GetValue("Company", "").ToString();
                 _properties["contact"] = key.GetValue("Contact", "").ToString();
                 _properties["identity"] = key.GetValue("Identity", "").ToString();
@@ -153,6 +155,12 @@ namespace PellaLor.Enterprise {
             // order without writing the registry.
             get { return _properties["filterorder"] as string[]; }
             set { SetFilterOrder(value); }
+        }
+        /// <summary>
+        /// Whether the engine publishes its performance counters
+        /// </summary>
+        public static bool Perfmon {
+            get { return (bool)_properties["perfmon"]; }
         }
         /// <summary>
         /// The http:// URL containing the PellaLor Toolbar used by the end users in Outlook

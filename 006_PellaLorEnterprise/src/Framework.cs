@@ -1,5 +1,6 @@
 namespace PellaLor.Enterprise {
     using System;
+    using System.IO;
     using System.Security.Cryptography;
     using System.Text;
 
@@ -23,6 +24,13 @@ namespace PellaLor.Enterprise {
             // Example: "abc" becomes 3 UTF-8 bytes, hashed to 16 MD5 bytes, encoded as 24 Base64
             // characters ending in "==". A null key throws.
             return Convert.ToBase64String(_md5Provider.ComputeHash(_encoder.GetBytes(key)));
+        }
+
+        /// <summary>
+        /// The folder the PellaLor assemblies lie in, where the engine also finds its filters
+        /// </summary>
+        public static string AssemblyPath {
+            get { return Path.GetDirectoryName(typeof(Framework).Assembly.Location); }
         }
 
     }

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Collections;
 using PellaLor.Enterprise.MailServer;
-using PellaLor.Enterprise.Diagnostics;
+using PellaLor.Enterprise.Interface;
 
 namespace PellaLor.Enterprise {
     /// <summary>

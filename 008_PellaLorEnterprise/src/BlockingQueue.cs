@@ -21,18 +21,17 @@ namespace PellaLor.Enterprise {
 
                     if (mailMsg != null) {
                         try {
-                            Engine.Current.MailServer.BlockMessage(ref mailMsg);
-                            Statistics.Collect.UpdateBlocked(mailMsg.Owner.UniqueID, mailMsg.SenderEmail, mailMsg.BlockedByFilterGUID);
+                            Statistics.Collect.UpdateBlocked(mailMsg.Owner.Username, mailMsg.SenderEmail, mailMsg.BlockedByFilterGUID);
+                            Engine.Current.MailServer.BlockMessage(mailMsg);
                         }
                         catch (Exception ex) {
                             // A failure on one message is logged and does not stop the worker. The
-                            // message is still disposed and counted below.
+                            // message is still counted below.
                             ExceptionManager.Publish(ex);
                         }
 
-                        // The message is disposed only after the mail server and the statistics
-                        // have used it.
-                        mailMsg.Dispose();
+                        // The mail server module moves the message on its own thread and disposes
+                        // it there, so it is not disposed here.
                         mailMsg = null;
                         EnginePerfMon.IncrementCounter(EnginePerfMon.PerfMonCounters.BlockQueueItemProcessed);
                     }

@@ -35,7 +35,7 @@ namespace PellaLor.Enterprise
         /// </summary>
         public static void InitializePerfMon() {
 			//Enable performance monitor
-			if (Configuration.GetSection("").GetBoolean("Perfmon", false)) {
+			if (Configuration.Perfmon) {
 				t = new System.Threading.Thread(new System.Threading.ThreadStart(EnginePerfMon.InternalInitializePerfMon));
 				t.Priority = System.Threading.ThreadPriority.BelowNormal;
 				t.IsBackground = true;

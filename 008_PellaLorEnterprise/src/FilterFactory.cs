@@ -16,7 +16,7 @@ namespace PellaLor.Enterprise
 		{
 		}
 
-		public ISPAMfilter CreateInstance(string assemblyFilename, string assemblyTypeName, object[] arguments)
+		public ISPAMfilter CreateInstance(string assemblyFilename, string assemblyTypeName, object[] arguments = null)
 		{
 			// The type name match ignores case.
 			object obj = Activator.CreateInstanceFrom(assemblyFilename, assemblyTypeName, true, 

@@ -44,8 +44,8 @@ namespace PellaLor.Enterprise
 			}
 			catch (Exception e)
 			{
-				Diagnostics.LogWarningEvent(e.Message);
-				Diagnostics.LogException("Licencing", "Construct", e, Diagnostics.ExceptionLevel.Error);
+				ExceptionManager.PublishMessage(e.Message, System.Diagnostics.EventLogEntryType.Warning);
+				ExceptionManager.Publish(e, ExceptionLogLevel.Important);
 			}
 
 			this._logonTimer = new Timer();
@@ -60,7 +60,7 @@ namespace PellaLor.Enterprise
            		}
 			catch(Exception ex)
 			{
-				Diagnostics.LogWarningEvent("Failed to logon.\n" + ex.ToString());
+				ExceptionManager.PublishMessage("Failed to logon.\n" + ex.ToString(), System.Diagnostics.EventLogEntryType.Warning);
 			}
 		}
 		
@@ -120,8 +120,8 @@ namespace PellaLor.Enterprise
 
 			if(response.Connection.ReturnCode != 200)
 			{
-				Diagnostics.LogWarningEvent("Failed to confirm registration\n" + response.Connection.ReturnMessage);
-				Diagnostics.WriteLine(response.Connection.ReturnMessage);
+				ExceptionManager.PublishMessage("Failed to confirm registration\n" + response.Connection.ReturnMessage, System.Diagnostics.EventLogEntryType.Warning);
+				System.Diagnostics.Trace.WriteLine(response.Connection.ReturnMessage);
 				return "Failed to confirm registration. \n" + response.Connection.ReturnMessage;
 			}
 
@@ -220,8 +220,8 @@ namespace PellaLor.Enterprise
 
 			if(result.ReturnCode != 200)
 			{
-				Diagnostics.LogWarningEvent("Failed to confirm registration\n" + result.ReturnMessage);
-				Diagnostics.WriteLine(result.ReturnMessage);
+				ExceptionManager.PublishMessage("Failed to confirm registration\n" + result.ReturnMessage, System.Diagnostics.EventLogEntryType.Warning);
+				System.Diagnostics.Trace.WriteLine(result.ReturnMessage);
 			}
 			return result.ReturnCode;
 		}
@@ -262,7 +262,7 @@ namespace PellaLor.Enterprise
 
 			if(res.Connection.ReturnCode != 200)
 			{
-				Diagnostics.LogWarningEvent("Server error:\n" + res.Connection.ReturnCode.ToString() + ":" + res.Connection.ReturnMessage);
+				ExceptionManager.PublishMessage("Server error:\n" + res.Connection.ReturnCode.ToString() + ":" + res.Connection.ReturnMessage, System.Diagnostics.EventLogEntryType.Warning);
 				return;
 			}
 
@@ -279,7 +279,7 @@ namespace PellaLor.Enterprise
 			}
 			catch (Exception ex)
 			{
-				Diagnostics.LogWarningEvent("Unable to set customer id\n" + ex.ToString());
+				ExceptionManager.PublishMessage("Unable to set customer id\n" + ex.ToString(), System.Diagnostics.EventLogEntryType.Warning);
 			}
 
 			ProductKeys.Clear();
@@ -302,7 +302,7 @@ namespace PellaLor.Enterprise
 
 			foreach(ProductKey k in key)
 			{
-				licenceCount += k.Licences;
+				licenceCount += k.MailboxCount;
 			}
 
 			
@@ -315,10 +315,10 @@ namespace PellaLor.Enterprise
 
 		private void NotEnoughLicencesError(long activeMailboxes, long licences)
 		{
-			Diagnostics.LogWarningEvent("You have " + activeMailboxes + " LansaVio enabled mailboxes but only " + licences + " licences, please buy more licences");
+			ExceptionManager.PublishMessage("You have " + activeMailboxes + " LansaVio enabled mailboxes but only " + licences + " licences, please buy more licences", System.Diagnostics.EventLogEntryType.Warning);
 			if((++Licence_Error_Count) > 3)//on the 4th time disable several mailboxes
 			{
-				Diagnostics.LogWarningEvent("PellaLor will now disable SPAMfiltering on " + (activeMailboxes - licences) + " mailboxes");
+				ExceptionManager.PublishMessage("PellaLor will now disable SPAMfiltering on " + (activeMailboxes - licences) + " mailboxes", System.Diagnostics.EventLogEntryType.Warning);
 				DataSet dsUserList = _engineReference.GetUserlist();
 				DataRow[] rows = dsUserList.Tables[0].Select("FilterEnabled=true");
 				for(int i = 0; i < (activeMailboxes - licences); i++)
@@ -342,7 +342,7 @@ namespace PellaLor.Enterprise
 
 		private void CommunicationsError(Exception e)
 		{
-			Diagnostics.LogWarningEvent("Connection to PellaLor licence server failed. This is the " + ++Check_Error_Count + " time.\n\n" + ((e != null) ? e.ToString() : ""));
+			ExceptionManager.PublishMessage("Connection to PellaLor licence server failed. This is the " + ++Check_Error_Count + " time.\n\n" + ((e != null) ? e.ToString() : ""), System.Diagnostics.EventLogEntryType.Warning);
 			//after more than 5 failures, stop all SPAM processing
 			if(Check_Error_Count>5)
 			{
@@ -353,7 +353,7 @@ namespace PellaLor.Enterprise
 				if(_engineReference != null)
 					_engineReference.Stop();
 
-				Diagnostics.LogWarningEvent("PellaLor Enterprise failed to validate licences " + Check_Error_Count + " times, spam processing has stopped.");
+				ExceptionManager.PublishMessage("PellaLor Enterprise failed to validate licences " + Check_Error_Count + " times, spam processing has stopped.", System.Diagnostics.EventLogEntryType.Warning);
 			}
 
 			throw new Exception("Communication error, server did not deliver the expected content");
@@ -378,7 +378,7 @@ namespace PellaLor.Enterprise
 			}
 			catch (Exception e)
 			{
-				Diagnostics.LogWarningEvent("Failed to create connection information\n" + e.ToString());
+				ExceptionManager.PublishMessage("Failed to create connection information\n" + e.ToString(), System.Diagnostics.EventLogEntryType.Warning);
 			}
 			return cd;
 		}

@@ -12,7 +12,7 @@ namespace PellaLor.Enterprise
     using System.Timers;
 
     #region using SFCmm
-    using SfCmm = PellaLor;
+    using SfCmm = PellaLor.Enterprise;
     #endregion
 
 	/// <summary>
@@ -326,7 +326,7 @@ namespace PellaLor.Enterprise
                 ProductKey[] activeKeys = _productKeys.ActiveKeys();
                 long licenses = 0;
                 foreach (ProductKey key in activeKeys)
-                    licenses += key.Licences;
+                    licenses += key.MailboxCount;
 
                 // Count filter enabled users
                 long fEnabled = Engine.Current.UserDirectory.FilterEnabledUsers.Length;
@@ -422,7 +422,7 @@ namespace PellaLor.Enterprise
             }
             catch (Exception ex)
             {
-                ExceptionManager.Publish(ex, ExceptionLogLevel.Error);
+                ExceptionManager.Publish(ex, ExceptionLogLevel.Important);
             }
         }
 
@@ -442,7 +442,7 @@ namespace PellaLor.Enterprise
             }
             catch (Exception ex)
             {
-                ExceptionManager.Publish(ex, ExceptionLogLevel.Error);
+                ExceptionManager.Publish(ex, ExceptionLogLevel.Important);
             }
         }
 

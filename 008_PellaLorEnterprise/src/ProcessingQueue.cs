@@ -53,17 +53,16 @@ namespace PellaLor.Enterprise {
                     }
                 }
                 catch (Exception ex) {
-                    ExceptionManager.Publish(ex, ExceptionLogLevel.NORMAL);
+                    ExceptionManager.Publish(ex, ExceptionLogLevel.Medium);
                 }
             }
 
             FilterProcessingOrder.Clear();
 
             {
-                Configuration.Section   sctFilters  = Configuration.GetSection("Filters");
 
                 {
-                    string[]                sctKeys             = sctFilters.ValueNames;
+                    string[]                sctKeys             = Configuration.FilterOrder;
 
                     for (int i = 0; i < sctKeys.Length; i++) {
                         // Configuration keys may carry braces. They are stripped so the key
@@ -71,12 +70,11 @@ namespace PellaLor.Enterprise {
                         string  guid    = sctKeys[i].Replace("{", "").Replace("}", "");
 
                         if (FilterAssemblyInfo.ContainsKey(guid)) {
-                            int order   = sctFilters.GetInt32(sctKeys[i]);
+                            int order   = i;
 
-                            // Positions are applied in the order the keys are read. An order past
-                            // the current end is appended. For example, if orders 2 and then 0 are
-                            // read, the first goes to index 0 because the list is empty, and the
-                            // second is inserted ahead of it.
+                            // Configuration.FilterOrder is already in position order, so a position
+                            // past the current end (a configured filter that is not loaded came
+                            // before) is appended.
                             if (order < FilterProcessingOrder.Count)
                                 FilterProcessingOrder.Insert(order, guid);
                             else
@@ -187,7 +185,7 @@ namespace PellaLor.Enterprise {
                         filters.Add(filterfact.CreateInstance(info.Filename, info.ISPAMfilterType));
                     }
                     catch (Exception ex) {
-                        ExceptionManager.Publish(ex, ExceptionLogLevel.CRITICAL);
+                        ExceptionManager.Publish(ex, ExceptionLogLevel.Important);
                     }
                 }
             }
@@ -221,7 +219,7 @@ namespace PellaLor.Enterprise {
                         }
 
                         // Processing is counted for each filter that ran, not once per message.
-                        Statistics.Collect.UpdateProcessed(mailMsg.Owner.UniqueID, mailMsg.SenderEmail, filter.ModuleGUID.ToString("D"));
+                        Statistics.Collect.UpdateProcessed(mailMsg.Owner.Username, mailMsg.SenderEmail, filter.ModuleGUID.ToString("D"));
 
                         if (frep != 0) {
                             mailMsg.BlockedByFilterGUID = filter.ModuleGUID.ToString("D");
@@ -230,18 +228,18 @@ namespace PellaLor.Enterprise {
                         }
                     }
 
-                    ActivityLog.LogActivityEvent(PellaLor.Enterprise.Interface.ACTIVITY_TYPE.PROCESSING, PellaLor.Enterprise.Interface.STATUS_TYPE.SUCCESS, "Message processed: " + mailMsg.Subject);
+                    ExceptionManager.PublishMessage("Message processed: " + mailMsg.Subject);
 
                     // Blocked messages pass to the engine without being disposed here. All other
                     // messages are disposed.
-                    if (PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.Block == frep)
+                    if (PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.adBlock == frep)
                         Engine.Current.BlockMessage(mailMsg);
                     else {
-                        if (PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.Ignore == frep)
-                            Statistics.Collect.UpdateIgnored(mailMsg.Owner.UniqueID, mailMsg.SenderEmail, mailMsg.BlockedByFilterGUID);
+                        if (PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.adIgnore == frep)
+                            Statistics.Collect.UpdateIgnored(mailMsg.Owner.Username, mailMsg.SenderEmail, mailMsg.BlockedByFilterGUID);
 
                         mailMsg.Dispose();
-                        ActivityLog.LogActivityEvent(PellaLor.Enterprise.Interface.ACTIVITY_TYPE.MESSAGE_IGNORED, PellaLor.Enterprise.Interface.STATUS_TYPE.SUCCESS, "Message ignored: " + mailMsg.Subject);
+                        ExceptionManager.PublishMessage("Message ignored: " + mailMsg.Subject);
                     }
 
                     EnginePerfMon.IncrementCounter(EnginePerfMon.PerfMonCounters.InboundQueueItemProcessed);

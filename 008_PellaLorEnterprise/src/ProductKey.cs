@@ -1,8 +1,14 @@
 namespace PellaLor.Enterprise {
-	using PellaLor.Enterprise.Tools.Security;
 	using System;
 	using System.Globalization;
-	using Z = PellaLor.Enterprise.Diagnostics;
+
+	[Flags]
+	public enum PRODUCTKEY_TYPE
+	{
+		adMailboxKey		= 0x02
+		,   adFunctionKey	= 0x04
+		,     adVIRUSfighterKey	= 0x08
+	}
 
 	/// <summary>
 	/// Summary description for ProductKey.
@@ -107,7 +113,7 @@ namespace PellaLor.Enterprise {
 			DateTime endDate = DateTime.ParseExact(keyValues[6], "yyyyMMddHHmm", CultureInfo.CurrentCulture).ToLocalTime();
 
 			// Hashish the main part
-			keyDataHashish = Cryptography.Hasish(keyValues[0] + keyValues[2] + keyValues[3] + keyValues[4] + keyValues[6]);
+			keyDataHashish = Framework.Hasish(keyValues[0] + keyValues[2] + keyValues[3] + keyValues[4] + keyValues[6]);
 
 			// If the result was not equal to the hash of the entire product key, die on it. (Data was wrong)
 			if(keyDataHashish != keyValues[1])
@@ -115,7 +121,7 @@ namespace PellaLor.Enterprise {
 
 
 			// Hashish keyValues[1] (not machine name, no machine name hashish) and PK: must give keyValues[5]
-			finalHash = Cryptography.Hasish(keyDataHashish + Configuration.Identity + productKey);
+			finalHash = Framework.Hasish(keyDataHashish + Configuration.Identity + productKey);
 
 			// If hashish does not equal keyValues[5]
 			if(finalHash != keyValues[5])

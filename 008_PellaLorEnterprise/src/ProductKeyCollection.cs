@@ -1,10 +1,8 @@
 namespace PellaLor.Enterprise {
     using System;
     using System.Data;
-    using PellaLor.Enterprise.Diagnostics;
     using System.Collections;
     using Microsoft.Win32;
-    using PellaLor.Enterprise.Tools.Security;
 
     /// <summary>
     /// Support for managing a collection of product keys.
@@ -24,7 +22,7 @@ namespace PellaLor.Enterprise {
 			try {
 				return ProductKey.Parse(key, sumKey);
 			} catch(Exception exception) {
-				ExceptionManager.Publish(exception, EXCEPTION_LOG_LEVEL.Debug);
+				ExceptionManager.Publish(exception, ExceptionLogLevel.Verbose);
 			}
 
 			return null;
@@ -96,7 +94,7 @@ namespace PellaLor.Enterprise {
 			} catch(Exception exc) {
 				ExceptionManager.Publish(
 					new Exception("Error while correcting existing keys", exc),
-					EXCEPTION_LOG_LEVEL.Debug);
+					ExceptionLogLevel.Verbose);
 			}
 
 			
@@ -111,7 +109,7 @@ namespace PellaLor.Enterprise {
 			} catch(Exception exc) {
 				ExceptionManager.Publish(
 					new Exception("Error while updating key information", exc),
-					EXCEPTION_LOG_LEVEL.Debug);
+					ExceptionLogLevel.Verbose);
 			}
 
 			// Close the registry key

@@ -12,14 +12,6 @@ using PellaLor.Enterprise.UserDirectory;
 
 namespace PellaLor.Enterprise
 {
-	[Flags]
-	public enum PRODUCTKEY_TYPE
-	{
-		adMailboxKey		= 0x02
-		,   adFunctionKey	= 0x04
-		,     adVIRUSfighterKey	= 0x08
-	}
-
 	/// <summary>Class igniting processing of SMTP messages from the Engine.</summary>
 	public class SMTPProcessor
 		: IMailProcessor, IDisposable

@@ -1,7 +1,4 @@
 using System.Web.Services;
-using PellaLor.Enterprise.Diagnostics;
-using PellaLor.Enterprise.Configuration;
-using Trace = PellaLor.Enterprise.Diagnostics.Trace;
 
 namespace PellaLor.Enterprise.Administration
 {
