@@ -18,6 +18,8 @@ namespace PellaLor.Enterprise.MailServer
 		private bool _hasAttachments = false;
 		private string _originalMessage = "";
 		private string[] _clientMessages = null;
+		private string _subject = "";
+		private string _blockedByFilterGUID = null;
 
 		/// <summary>
 		/// Constructor to create a new instance of the class ExchangeMailMessage.
@@ -91,6 +93,10 @@ namespace PellaLor.Enterprise.MailServer
 						senderEmail = senderEmail.Substring( 0, senderEmail.IndexOf( ">" ) );
 					}
 					this._from = senderEmail;
+				}
+				if( record.Fields["urn:schemas:httpmail:subject"] != null && record.Fields["urn:schemas:httpmail:subject"].Value != null )
+				{
+					this._subject = record.Fields["urn:schemas:httpmail:subject"].Value.ToString();
 				}
 				if( record.Fields["urn:schemas:httpmail:to"].Value != null )
 				{
@@ -331,6 +337,32 @@ namespace PellaLor.Enterprise.MailServer
 			get
 			{
 				return this._to.Split( ';' );
+			}
+		}
+
+		/// <summary>
+		/// Gets the subject of the mail message.
+		/// </summary>
+		public string Subject
+		{
+			get
+			{
+				return this._subject;
+			}
+		}
+
+		/// <summary>
+		/// Gets or sets the GUID of the filter that decided on the message.
+		/// </summary>
+		public string BlockedByFilterGUID
+		{
+			get
+			{
+				return this._blockedByFilterGUID;
+			}
+			set
+			{
+				this._blockedByFilterGUID = value;
 			}
 		}
 

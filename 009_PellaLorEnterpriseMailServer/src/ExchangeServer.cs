@@ -275,7 +275,9 @@ namespace PellaLor.Enterprise.MailServer
 		internal SearchResultCollection SelectADObjects(string LDAPQuery)
 		{
 			string LDAPlocation = "LDAP://" + this.DEFAULT_NAMING_CONTEXT;
-			using (DirectorySearcher ds = new DirectorySearcher(new DirectoryEntry(LDAPlocation)))
+			// Not disposed: under Mono, disposing the searcher closes the connection that the
+			// entries of its results go on using.
+			DirectorySearcher ds = new DirectorySearcher(new DirectoryEntry(LDAPlocation));
 			{
 				ds.Filter = LDAPQuery;
 				ds.CacheResults = true;
