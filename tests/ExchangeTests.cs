@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using ADODB;
+using Microsoft.Win32;
 using Record = ADODB.Record;
 using PellaLor.Enterprise.Interface;
 using PellaLor.Enterprise.MailServer;
@@ -12,12 +13,13 @@ using Xunit;
 namespace PellaLor.Tests
 {
 	/// <summary>
-	/// One ExchangeServer for the process (it publishes itself on tcp port 2410), on a fresh
+	/// One ExchangeServer for the process (it publishes itself over remoting), on a fresh
 	/// Exchange store stand-in, with the directory stand-in (slapd, started by tests/run).
 	/// </summary>
 	public class ExchangeFixture : IDisposable
 	{
 		internal const string Events = "file://./backofficestorage/corp.example/MBX/SystemMailbox{0F3A1C2B-5D4E-4F60-8A7B-9C0D1E2F3A4B}/StoreEvents/GlobalEvents/";
+		private const string ModuleKey = @"Software\PellaLor\Enterprise\Modules\MS\Exchange";
 		public readonly string Store = Path.Combine(Path.GetTempPath(), "exchange-store-" + Guid.NewGuid().ToString("N"));
 		public readonly ExchangeServer Server;
 
@@ -28,6 +30,8 @@ namespace PellaLor.Tests
 			Record stale = Open(Events + "OldSink", RecordCreateOptionsEnum.adCreateNonCollection);
 			stale.Fields["http://schemas.microsoft.com/exchange/events/SinkClass"].Value = "PellaLor.SinkProcessor";
 			stale.Fields.Update();
+			// any free port for its remoting channel, so that a running engine's 2410 does not clash
+			Registry.LocalMachine.CreateSubKey(ModuleKey).SetValue("Remoting", 0);
 			Server = new ExchangeServer();
 		}
 
@@ -44,6 +48,7 @@ namespace PellaLor.Tests
 		public void Dispose()
 		{
 			Server.Dispose();
+			Registry.LocalMachine.CreateSubKey(ModuleKey).DeleteValue("Remoting", false);
 			Directory.Delete(Store, true);
 		}
 	}
