@@ -116,6 +116,10 @@ namespace ExchangeStore
 			for (int i = 0; i < httpmail.GetLength(0); i++)
 				if (headers.ContainsKey(httpmail[i, 1]) && record.Fields["urn:schemas:httpmail:" + httpmail[i, 0]].Value == null)
 					record.Fields["urn:schemas:httpmail:" + httpmail[i, 0]].Value = headers[httpmail[i, 1]];
+			// Exchange gives the subject and the recipient lists as empty text when a message has none.
+			foreach (string f in new string[] { "subject", "to", "cc", "bcc" })
+				if (record.Fields["urn:schemas:httpmail:" + f].Value == null)
+					record.Fields["urn:schemas:httpmail:" + f].Value = "";
 			if (headers.ContainsKey("From"))
 				record.Fields["urn:schemas:httpmail:fromemail"].Value = Regex.Match(headers["From"], "<([^>]*)>").Success ? Regex.Match(headers["From"], "<([^>]*)>").Groups[1].Value : headers["From"];
 			record.Fields["urn:schemas:httpmail:hasattachment"].Value = Regex.IsMatch(mime, "^Content-Disposition:\\s*attachment", RegexOptions.IgnoreCase | RegexOptions.Multiline);
