@@ -13,21 +13,24 @@ using Xunit;
 namespace PellaLor.Tests
 {
 	/// <summary>
-	/// One ExchangeServer for the process (it publishes itself over remoting), on a fresh
-	/// Exchange store stand-in, with the directory stand-in (slapd, started by tests/run).
+	/// One ExchangeServer for the process (it publishes itself over remoting), with the directory
+	/// stand-in, on an Exchange store of its own: EXCHANGE_STORE points at a fresh folder while
+	/// these tests run (they do not run in parallel with others) and back at the service's after.
 	/// </summary>
 	public class ExchangeFixture : IDisposable
 	{
 		internal const string Events = "file://./backofficestorage/corp.example/MBX/SystemMailbox{0F3A1C2B-5D4E-4F60-8A7B-9C0D1E2F3A4B}/StoreEvents/GlobalEvents/";
 		private const string ModuleKey = @"Software\PellaLor\Enterprise\Modules\MS\Exchange";
-		public readonly string Store = Path.Combine(Path.GetTempPath(), "exchange-store-" + Guid.NewGuid().ToString("N"));
+		private readonly string _serviceStore = Environment.GetEnvironmentVariable("EXCHANGE_STORE");
+		private readonly string _folder = Path.Combine(Path.GetTempPath(), "exchange-store-" + Guid.NewGuid().ToString("N"));
 		public readonly ExchangeServer Server;
 
 		public ExchangeFixture()
 		{
-			Environment.SetEnvironmentVariable("EXCHANGE_STORE", Store);
+			Environment.SetEnvironmentVariable("EXCHANGE_STORE", _folder);
 			// a registration of an earlier install, which the module removes when it starts
-			Record stale = Open(Events + "OldSink", RecordCreateOptionsEnum.adCreateNonCollection);
+			Record stale = new Record();
+			stale.Open(Events + "OldSink", Store.Connect(Events), ConnectModeEnum.adModeReadWrite, RecordCreateOptionsEnum.adCreateNonCollection, RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
 			stale.Fields["http://schemas.microsoft.com/exchange/events/SinkClass"].Value = "PellaLor.SinkProcessor";
 			stale.Fields.Update();
 			// any free port for its remoting channel, so that a running engine's 2410 does not clash
@@ -35,21 +38,12 @@ namespace PellaLor.Tests
 			Server = new ExchangeServer();
 		}
 
-		internal static Record Open(string url, RecordCreateOptionsEnum options)
-		{
-			Connection con = new Connection();
-			con.Provider = "ExOLEDB.DataSource";
-			con.Open(url, "", "", -1);
-			Record record = new Record();
-			record.Open(url, con, ConnectModeEnum.adModeReadWrite, options, RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
-			return record;
-		}
-
 		public void Dispose()
 		{
 			Server.Dispose();
 			Registry.LocalMachine.CreateSubKey(ModuleKey).DeleteValue("Remoting", false);
-			Directory.Delete(Store, true);
+			Environment.SetEnvironmentVariable("EXCHANGE_STORE", _serviceStore);
+			Directory.Delete(_folder, true);
 		}
 	}
 
@@ -79,7 +73,7 @@ namespace PellaLor.Tests
 
 		private static Fields Read(string url)
 		{
-			return ExchangeFixture.Open(url, RecordCreateOptionsEnum.adFailIfNotExists).Fields;
+			return Store.Open(Store.Connect(url), url, false).Fields;
 		}
 
 		[Fact]
@@ -121,11 +115,8 @@ namespace PellaLor.Tests
 			mail = new ExchangeMailMessage(ann, second);
 			_server.BlockMessage(ref mail, true);
 
-			Connection con = new Connection();
-			con.Provider = "ExOLEDB.DataSource";
-			con.Open(first, "", "", -1);
 			object count;
-			con.Execute("SELECT * FROM SCOPE('SHALLOW TRAVERSAL OF \"file://./backofficestorage/corp.example/MBX/ann/PellaLor\"') WHERE \"DAV:isfolder\" = False", out count, -1);
+			Store.Connect(first).Execute("SELECT * FROM SCOPE('SHALLOW TRAVERSAL OF \"file://./backofficestorage/corp.example/MBX/ann/PellaLor\"') WHERE \"DAV:isfolder\" = False", out count, -1);
 			Assert.Equal(2, count);
 			Assert.Throws<System.Runtime.InteropServices.COMException>(() => Read(first));
 		}
