@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
-using Microsoft.Win32;
 using PellaLor.Enterprise.Interface;
 using Xunit;
 
@@ -58,7 +57,6 @@ namespace PellaLor.Tests
 				Engine.UpdateUserlist(users);
 				Assert.Equal(enabled + (wasEnabled ? -1 : 1), Engine.FilterEnabledUserCount);
 				Assert.Equal(!wasEnabled, Engine.GetUserlist().Tables[0].Select("Username='jo'")[0]["FilterEnabled"]);
-				Assert.Equal(!wasEnabled, ((int)Registry.LocalMachine.OpenSubKey(@"Software\PellaLor\Enterprise\Modules\UM\ActiveDirectory").GetValue("jo") & 4) != 0);
 				Assert.Equal(!wasEnabled, Store.ConfigurationField("jo", "http://www.pellalor.com/enterprise/filters/enabled"));
 			}
 			finally

@@ -118,6 +118,8 @@ namespace PellaLor.Tests
 			object count;
 			Store.Connect(first).Execute("SELECT * FROM SCOPE('SHALLOW TRAVERSAL OF \"file://./backofficestorage/corp.example/MBX/ann/PellaLor\"') WHERE \"DAV:isfolder\" = False", out count, -1);
 			Assert.Equal(2, count);
+			Read("file://./backofficestorage/corp.example/MBX/ann/PellaLor/Offer.EML");
+			Read("file://./backofficestorage/corp.example/MBX/ann/PellaLor/Offerx.EML");
 			Assert.Throws<System.Runtime.InteropServices.COMException>(() => Read(first));
 		}
 

@@ -23,6 +23,7 @@ namespace PellaLor.Tests
 		[Fact]
 		public void FilterOrderIsReadFromTheFiltersKeyAsPositions()
 		{
+			string[] installed = Configuration.FilterOrder;
 			Registry.LocalMachine.DeleteSubKeyTree(Configuration.SW_REGISTRY_SETTINGS + @"\Filters", false);
 			RegistryKey filters = Registry.LocalMachine.CreateSubKey(Configuration.SW_REGISTRY_SETTINGS + @"\Filters");
 			filters.SetValue("{AA-01}", 0);
@@ -39,8 +40,7 @@ namespace PellaLor.Tests
 			}
 			finally
 			{
-				Registry.LocalMachine.DeleteSubKeyTree(Configuration.SW_REGISTRY_SETTINGS + @"\Filters", false);
-				ReloadConfiguration();
+				Configuration.FilterOrder = installed;
 			}
 		}
 

@@ -17,7 +17,11 @@ namespace PellaLor.Enterprise {
     /// filters, and is published with .NET Remoting for the administration site.
     /// </summary>
     public sealed class Engine : MarshalByRefObject, IEngine {
-        private const int PROCESSING_THREADS = 2;
+        /// <summary>
+        /// One worker: the filters count in the registry, and Mono's registry loses writes to
+        /// one key from several threads at once.
+        /// </summary>
+        private const int PROCESSING_THREADS = 1;
         private const int BLOCKING_THREADS = 1;
 
         private static Engine _current = null;

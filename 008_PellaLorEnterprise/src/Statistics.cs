@@ -35,7 +35,8 @@ namespace PellaLor.Enterprise {
         /// </summary>
         public DataSet GetGlobalStatistics() {
             DataTable dt = NewTable("GlobalStatistics", false);
-            AddRow(dt, SW_REGISTRY_ROOT, null);
+            lock (this)
+                AddRow(dt, SW_REGISTRY_ROOT, null);
             return InDataSet(dt);
         }
 
@@ -44,11 +45,13 @@ namespace PellaLor.Enterprise {
         /// </summary>
         public DataSet GetUserStatistics() {
             DataTable dt = NewTable("UserStatistics", true);
-            RegistryKey users = Registry.LocalMachine.OpenSubKey(SW_REGISTRY_ROOT + @"\Users");
-            if (users != null) {
-                foreach (string username in users.GetSubKeyNames())
-                    AddRow(dt, SW_REGISTRY_ROOT + @"\Users\" + username, username);
-                users.Close();
+            lock (this) {
+                RegistryKey users = Registry.LocalMachine.OpenSubKey(SW_REGISTRY_ROOT + @"\Users");
+                if (users != null) {
+                    foreach (string username in users.GetSubKeyNames())
+                        AddRow(dt, SW_REGISTRY_ROOT + @"\Users\" + username, username);
+                    users.Close();
+                }
             }
             return InDataSet(dt);
         }

@@ -219,7 +219,7 @@ namespace PellaLor.Enterprise.MailServer
 		string ToUnicode(string asciiString)
 		{
 			byte[] asciiBytes = Encoding.ASCII.GetBytes(asciiString);
-			return Encoding.Unicode.GetString(asciiBytes);
+			return Encoding.ASCII.GetString(asciiBytes);
 		}
 		#region Remoting
 		private void PublishRemoting()
