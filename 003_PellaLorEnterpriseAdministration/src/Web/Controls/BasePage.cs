@@ -17,7 +17,7 @@ namespace PellaLor.Enterprise.Administration.Web.Controls
 			Controls.Add(new PageFooter());
 		}
 
-		protected override void OnPreRender(EventArgs e)
+		protected override void OnInit(EventArgs e)
 		{
 			base.OnInit (e);
 			if (Request.Url.AbsolutePath.ToLower().EndsWith("logon.aspx"))
