@@ -11,6 +11,9 @@ namespace PellaLor.Enterprise.Administration.Web.Controls
 		public Menu menu = new Menu();
 		public BasePage()
 		{
+			// Written for ASP.NET 1.1, which had no event validation: the Filters page binds its
+			// repeater again on every load, so a Configure click reaches a button no longer in the tree.
+			EnableEventValidation = false;
 			Controls.Add(new PageHeader());
 			Controls.Add(this.menu);
 			Controls.Add(this.form);
