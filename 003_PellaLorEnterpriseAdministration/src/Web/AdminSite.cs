@@ -115,6 +115,7 @@ namespace PellaLor.Enterprise.Administration.Web
 							if (ds==null || ds.Tables.Count==0 || ds.Tables[0].Rows.Count==0)
 							{
 								context.Response.Write("Error");
+								context.Response.End();
 								return null;
 							}
 
@@ -143,6 +144,8 @@ namespace PellaLor.Enterprise.Administration.Web
 							}
 							context.Response.Write("</table>");
 
+							// Ends the request here: the text written is the whole answer and no handler follows.
+							context.Response.End();
 							return null;
 					}
 				}
@@ -154,6 +157,7 @@ namespace PellaLor.Enterprise.Administration.Web
 
 
 			context.Response.Write("QUERY ERROR");
+			context.Response.End();
 			return null;
 		}
 
