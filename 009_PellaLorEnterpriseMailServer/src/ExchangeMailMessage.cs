@@ -18,6 +18,8 @@ namespace PellaLor.Enterprise.MailServer
 		private bool _hasAttachments = false;
 		private string _originalMessage = "";
 		private string[] _clientMessages = null;
+		private string _subject = "";
+		private string _blockedByFilterGUID = null;
 
 		/// <summary>
 		/// Constructor to create a new instance of the class ExchangeMailMessage.
@@ -92,6 +94,10 @@ namespace PellaLor.Enterprise.MailServer
 					}
 					this._from = senderEmail;
 				}
+				if( record.Fields["urn:schemas:httpmail:subject"] != null && record.Fields["urn:schemas:httpmail:subject"].Value != null )
+				{
+					this._subject = record.Fields["urn:schemas:httpmail:subject"].Value.ToString();
+				}
 				if( record.Fields["urn:schemas:httpmail:to"].Value != null )
 				{
 					this._to = record.Fields["urn:schemas:httpmail:to"].Value.ToString();
@@ -134,7 +140,7 @@ namespace PellaLor.Enterprise.MailServer
 					extraInfo.Add( "Owner", owner.MailboxUsername + "::" + owner.Username );
 				}
 				extraInfo.Add( "LoadFromUri", loadFromUri );
-				PellaLor.Enterprise.MailServer.ExceptionManager.Publish( ex, Interface.ExceptionLogLevel.ERROR, extraInfo );
+				PellaLor.Enterprise.ExceptionManager.Publish( ex, ExceptionLogLevel.Important, extraInfo );
 			}
 			finally
 			{
@@ -296,7 +302,7 @@ namespace PellaLor.Enterprise.MailServer
 							extraInfo.Add( "Owner", this._owner.MailboxUsername + "::" + this._owner.Username );
 						}
 						extraInfo.Add( "LoadFromUri", this._permanentUri );
-						PellaLor.Enterprise.MailServer.ExceptionManager.Publish( ex, Interface.ExceptionLogLevel.ERROR, extraInfo );
+						PellaLor.Enterprise.ExceptionManager.Publish( ex, ExceptionLogLevel.Important, extraInfo );
 					}
 					finally
 					{
@@ -331,6 +337,32 @@ namespace PellaLor.Enterprise.MailServer
 			get
 			{
 				return this._to.Split( ';' );
+			}
+		}
+
+		/// <summary>
+		/// Gets the subject of the mail message.
+		/// </summary>
+		public string Subject
+		{
+			get
+			{
+				return this._subject;
+			}
+		}
+
+		/// <summary>
+		/// Gets or sets the GUID of the filter that decided on the message.
+		/// </summary>
+		public string BlockedByFilterGUID
+		{
+			get
+			{
+				return this._blockedByFilterGUID;
+			}
+			set
+			{
+				this._blockedByFilterGUID = value;
 			}
 		}
 
@@ -387,7 +419,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				extraInfo.Add( "LoadFromUri", this._permanentUri );
 				// Unlike the other members, this error is published without an explicit log level.
-				PellaLor.Enterprise.MailServer.ExceptionManager.Publish( ex, extraInfo );
+				PellaLor.Enterprise.ExceptionManager.Publish( ex, extraInfo );
 			}
 			finally
 			{
@@ -479,7 +511,7 @@ namespace PellaLor.Enterprise.MailServer
 								extraInfo.Add( "Owner", this.Owner.MailboxUsername + "::" + this.Owner.Username );
 							}
 							extraInfo.Add( "LoadFromUri", this._permanentUri );
-							PellaLor.Enterprise.MailServer.ExceptionManager.Publish( ex, Interface.ExceptionLogLevel.WARNING, extraInfo );
+							PellaLor.Enterprise.ExceptionManager.Publish( ex, ExceptionLogLevel.Medium, extraInfo );
 						}
 					}
 					finally
