@@ -153,30 +153,39 @@ namespace PellaLor.Enterprise.Filter
 			this.TblMain = new Table();
 			
 			this.RdoCustom = new RadioButton();
+			// Named, so that on Mono the posted value matches the one rendered (an automatic
+			// id is not the button's value on a postback).
+			this.RdoCustom.ID = "RdoCustom";
 			this.RdoCustom.GroupName = "Thresholds";
 			this.RdoCustom.Text = "Custom";
 			
 			this.RdoDisable = new RadioButton();
+			this.RdoDisable.ID = "RdoDisable";
 			this.RdoDisable.GroupName = "Thresholds";
 			this.RdoDisable.Text = "Disable";
 			
 			this.RdoHigh = new RadioButton();
+			this.RdoHigh.ID = "RdoHigh";
 			this.RdoHigh.GroupName = "Thresholds";
 			this.RdoHigh.Text = "High";
 			
 			this.RdoLow = new RadioButton();
+			this.RdoLow.ID = "RdoLow";
 			this.RdoLow.GroupName = "Thresholds";
 			this.RdoLow.Text = "Low";
 			
 			this.RdoMedium = new RadioButton();
+			this.RdoMedium.ID = "RdoMedium";
 			this.RdoMedium.GroupName = "Thresholds";
 			this.RdoMedium.Text = "Medium";
 			
 			this.RdoVeryHigh = new RadioButton();
+			this.RdoVeryHigh.ID = "RdoVeryHigh";
 			this.RdoVeryHigh.GroupName = "Thresholds";
 			this.RdoVeryHigh.Text = "Very high";
 			
 			this.RdoVeryLow = new RadioButton();
+			this.RdoVeryLow.ID = "RdoVeryLow";
 			this.RdoVeryLow.GroupName = "Thresholds";
 			this.RdoVeryLow.Text = "Very low";
 			
