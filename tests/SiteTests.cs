@@ -165,15 +165,17 @@ namespace PellaLor.Tests
 		{
 			Browser b = Browser.LoggedOn();
 			b.Get("mailboxes.aspx");
-			Assert.Contains("value=\"jo\"", b.Html);
-			b.Post("chkFilter", "jo", "btnUpdate", "Save changes");
+			string enabled = "";
+			foreach (Match m in Regex.Matches(b.Html, "name=\"chkFilter\" value=\"([^\"]+)\" checked"))
+				if (m.Groups[1].Value != "kim") enabled += m.Groups[1].Value + ",";
+			b.Post("chkFilter", enabled + "kim", "btnUpdate", "Save changes");
 			b.Get("mailboxes.aspx");
-			Assert.Contains("name=\"chkFilter\" value=\"jo\" checked", b.Html);
+			Assert.Contains("name=\"chkFilter\" value=\"kim\" checked", b.Html);
 			// the licence stand-in grants no key, so every filtered mailbox is missing one
 			Assert.Contains("mailboxes are missing", b.Text);
-			b.Post("btnUpdate", "Save changes");
+			b.Post("chkFilter", enabled, "btnUpdate", "Save changes");
 			b.Get("mailboxes.aspx");
-			Assert.DoesNotContain("name=\"chkFilter\" value=\"jo\" checked", b.Html);
+			Assert.Contains("name=\"chkFilter\" value=\"kim\" />", b.Html);
 		}
 
 		[Fact]
@@ -230,8 +232,8 @@ namespace PellaLor.Tests
 			Assert.Contains("Block 1 is not valid", b.Text);
 			b.Post("npk1", "ABCDP", "npk2", "ABCDP", "npk3", "ABCDP", "npk4", "ABCDP", "npk5", "ABCDP", "btnAddNpk", "Add");
 			Assert.DoesNotContain("is not valid", b.Text);
+			Assert.Contains("The licence server refuses", b.Text);
 			Assert.Contains("0 active keys", b.Text);
-			Assert.Matches("Add a product key - - - - \\S+", b.Text);
 		}
 
 		[Fact]
