@@ -11,13 +11,16 @@ namespace PellaLor.Enterprise.Administration.Web.Controls
 		public Menu menu = new Menu();
 		public BasePage()
 		{
+			// Written for ASP.NET 1.1, which had no event validation: the Filters page binds its
+			// repeater again on every load, so a Configure click reaches a button no longer in the tree.
+			EnableEventValidation = false;
 			Controls.Add(new PageHeader());
 			Controls.Add(this.menu);
 			Controls.Add(this.form);
 			Controls.Add(new PageFooter());
 		}
 
-		protected override void OnPreRender(EventArgs e)
+		protected override void OnInit(EventArgs e)
 		{
 			base.OnInit (e);
 			if (Request.Url.AbsolutePath.ToLower().EndsWith("logon.aspx"))
