@@ -124,18 +124,19 @@ namespace PellaLor.Tests
 		[Fact]
 		public void AdminPasswordChangesOnlyWithTheCurrentOne()
 		{
-			Assert.True(Engine.ValidateAdminPassword(""));
-			Assert.ThrowsAny<Exception>(() => Engine.SetAdminPassword("wrong", "secret1"));
-			Assert.True(Engine.ValidateAdminPassword(""));
-			Engine.SetAdminPassword("", "secret1");
+			string installed = PellaLor.Enterprise.Configuration.AdminPassword;
+			Assert.True(Engine.ValidateAdminPassword(installed));
+			Assert.ThrowsAny<Exception>(() => Engine.SetAdminPassword(installed + "-wrong", "secret1"));
+			Assert.True(Engine.ValidateAdminPassword(installed));
+			Engine.SetAdminPassword(installed, "secret1");
 			try
 			{
-				Assert.False(Engine.ValidateAdminPassword(""));
+				Assert.False(Engine.ValidateAdminPassword(installed));
 				Assert.True(Engine.ValidateAdminPassword("secret1"));
 			}
 			finally
 			{
-				Engine.SetAdminPassword("secret1", "");
+				Engine.SetAdminPassword("secret1", installed);
 			}
 		}
 	}
