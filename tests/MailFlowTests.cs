@@ -165,6 +165,34 @@ namespace PellaLor.Tests
 		}
 
 		[Fact]
+		public void EnablingAMailboxWritesItsConfigurationMessage()
+		{
+			DataSet toolbar = EngineTests.Engine.GetToolbarSettings();
+			DataSet newToolbar = toolbar.Copy();
+			newToolbar.Tables[0].Rows[0]["ToolbarURI"] = "http://toolbar.example/ann";
+			newToolbar.Tables[0].Rows[0]["ToolbarIMGData"] = Convert.ToBase64String(new byte[] { 66, 77, 9, 9 });
+			EngineTests.Engine.SetToolbarSettings(newToolbar);
+			try
+			{
+				SetFilterEnabled("ann", true);
+				const string Field = "http://www.pellalor.com/enterprise/";
+				Assert.Equal(true, Store.ConfigurationField("ann", Field + "filters/enabled"));
+				Assert.Equal("http://toolbar.example/ann", Store.ConfigurationField("ann", Field + "toolbar/uri"));
+				Assert.Matches("^[0-9A-F]{40}$", (string)Store.ConfigurationField("ann", Field + "spamfolder/entryid"));
+				string url = Store.Mailbox("ann") + "/Inbox/SFCfg.EML";
+				ADODB.Stream text = new ADODB.Stream();
+				text.Open(Store.Open(Store.Connect(url), url, false), ADODB.ConnectModeEnum.adModeRead, ADODB.StreamOpenOptionsEnum.adOpenStreamFromRecord, "", "");
+				text.Charset = "ascii";
+				Assert.Contains("Content-Disposition: attachment; filename=\"toolbar.bmp\"", text.ReadText(-1));
+			}
+			finally
+			{
+				SetFilterEnabled("ann", false);
+				EngineTests.Engine.SetToolbarSettings(toolbar);
+			}
+		}
+
+		[Fact]
 		public void TheTimerRescansUnreadInboxMessages()
 		{
 			string url = Driver("put", "corp.example", "jo", Mail(Spammer, "Unread offer"));
