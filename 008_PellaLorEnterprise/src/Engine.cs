@@ -232,18 +232,8 @@ namespace PellaLor.Enterprise {
             return filter == null ? "" : filter.FilterAdmin;
         }
 
-        /// <summary>
-        /// Each worker of the processing queue holds filter instances of its own, which read
-        /// their settings when they are made; a new queue takes over the waiting messages with
-        /// workers that use the new settings.
-        /// </summary>
         public void SetFilterSettings(string filterGuid, DataSet filterSettings) {
             ProcessingQueue.GetFilterByGUID(filterGuid).SetFilterSettings(filterSettings);
-            ProcessingQueue oldQueue = _processingQueue;
-            _processingQueue = new ProcessingQueue(PROCESSING_THREADS);
-            oldQueue.Dispose();
-            while (oldQueue.Count > 0)
-                _processingQueue.Enqueue(oldQueue.Dequeue());
         }
 
         public DataSet GetFilterSettings(string filterGuid) {

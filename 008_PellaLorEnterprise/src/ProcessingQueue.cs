@@ -6,8 +6,8 @@ namespace PellaLor.Enterprise {
     using System.IO;
 
     /// <summary>
-    /// Worker queue that runs each message through the filters in the configured order. Each worker
-    /// thread has its own filter instances.
+    /// Worker queue that runs each message through the filters in the configured order. The workers
+    /// use the engine's instance of each filter, so that settings changed through the engine apply.
     /// </summary>
     internal class ProcessingQueue : BaseQueue {
 
@@ -181,8 +181,7 @@ namespace PellaLor.Enterprise {
 
                 if (FilterAssemblyInfo.ContainsKey(s)) {
                     try {
-                        ISPAMfilterAssemblyInfo info    = (ISPAMfilterAssemblyInfo)FilterAssemblyInfo[s];
-                        filters.Add(filterfact.CreateInstance(info.Filename, info.ISPAMfilterType));
+                        filters.Add(GetFilterByGUID(s));
                     }
                     catch (Exception ex) {
                         ExceptionManager.Publish(ex, ExceptionLogLevel.Important);
