@@ -173,15 +173,17 @@ namespace PellaLor.Enterprise {
 
 		public override void ProcessQueue() {
             ArrayList               filters     = new ArrayList();
-            FilterFactory           filterfact  = new FilterFactory();
 
-            // A filter that fails to instantiate is logged and left out of this worker's chain.
+            // A filter that fails to instantiate (GetFilterByGUID gives null) is left out of this
+            // worker's chain.
             for (int i = 0; i < FilterProcessingOrder.Count; i++) {
                 string s = FilterProcessingOrder[i].ToString();
 
                 if (FilterAssemblyInfo.ContainsKey(s)) {
                     try {
-                        filters.Add(GetFilterByGUID(s));
+                        PellaLor.Enterprise.Interface.ISPAMfilter filter = GetFilterByGUID(s);
+                        if (filter != null)
+                            filters.Add(filter);
                     }
                     catch (Exception ex) {
                         ExceptionManager.Publish(ex, ExceptionLogLevel.Important);
