@@ -44,7 +44,6 @@ namespace PellaLor.Tests
 		[Fact]
 		public void UserListUpdatesAreKeptAndPushedToTheMailbox()
 		{
-			Store.EnsureMailbox("jo");
 			DataSet users = Engine.GetUserlist();
 			Assert.Equal(new[] { "ann", "jo", "kim" }, users.Tables[0].Rows.Cast<DataRow>().Select(r => (string)r["Username"]).OrderBy(n => n).ToArray());
 			long enabled = Engine.FilterEnabledUserCount;

@@ -24,8 +24,6 @@ namespace PellaLor.Tests
 
 		public MailFlowTests()
 		{
-			foreach (string alias in new[] { "jo", "ann" })
-				Store.EnsureMailbox(alias);
 			SetFilterEnabled("jo", true);
 			SetFilterEnabled("ann", false);
 			_senderSettings = EngineTests.Engine.GetFilterSettings(EngineTests.SenderFilterGuid);
@@ -165,21 +163,21 @@ namespace PellaLor.Tests
 		}
 
 		[Fact]
-		public void EnablingAMailboxWritesItsConfigurationMessage()
+		public void EnablingAMailboxBeforeItsFirstMailWritesItsConfigurationMessage()
 		{
 			DataSet toolbar = EngineTests.Engine.GetToolbarSettings();
 			DataSet newToolbar = toolbar.Copy();
-			newToolbar.Tables[0].Rows[0]["ToolbarURI"] = "http://toolbar.example/ann";
+			newToolbar.Tables[0].Rows[0]["ToolbarURI"] = "http://toolbar.example/kim";
 			newToolbar.Tables[0].Rows[0]["ToolbarIMGData"] = Convert.ToBase64String(new byte[] { 66, 77, 9, 9 });
 			EngineTests.Engine.SetToolbarSettings(newToolbar);
 			try
 			{
-				SetFilterEnabled("ann", true);
+				SetFilterEnabled("kim", true);
 				const string Field = "http://www.pellalor.com/enterprise/";
-				Assert.Equal(true, Store.ConfigurationField("ann", Field + "filters/enabled"));
-				Assert.Equal("http://toolbar.example/ann", Store.ConfigurationField("ann", Field + "toolbar/uri"));
-				Assert.Matches("^[0-9A-F]{40}$", (string)Store.ConfigurationField("ann", Field + "spamfolder/entryid"));
-				string url = Store.Mailbox("ann") + "/Inbox/SFCfg.EML";
+				Assert.Equal(true, Store.ConfigurationField("kim", Field + "filters/enabled"));
+				Assert.Equal("http://toolbar.example/kim", Store.ConfigurationField("kim", Field + "toolbar/uri"));
+				Assert.Matches("^[0-9A-F]{40}$", (string)Store.ConfigurationField("kim", Field + "spamfolder/entryid"));
+				string url = Store.Mailbox("kim") + "/Inbox/SFCfg.EML";
 				ADODB.Stream text = new ADODB.Stream();
 				text.Open(Store.Open(Store.Connect(url), url, false), ADODB.ConnectModeEnum.adModeRead, ADODB.StreamOpenOptionsEnum.adOpenStreamFromRecord, "", "");
 				text.Charset = "ascii";
@@ -187,7 +185,7 @@ namespace PellaLor.Tests
 			}
 			finally
 			{
-				SetFilterEnabled("ann", false);
+				SetFilterEnabled("kim", false);
 				EngineTests.Engine.SetToolbarSettings(toolbar);
 			}
 		}

@@ -30,29 +30,6 @@ namespace PellaLor.Tests
 		}
 
 		/// <summary>
-		/// Makes the mailbox with its Inbox, as Exchange has it for every mail user.
-		/// </summary>
-		internal static void EnsureMailbox(string alias)
-		{
-			Connection con = Connect(Mailbox(alias));
-			Record record = new Record();
-			try
-			{
-				record.Open(Mailbox(alias), con, ConnectModeEnum.adModeRead, RecordCreateOptionsEnum.adFailIfNotExists, RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
-			}
-			catch (System.Runtime.InteropServices.COMException)
-			{
-				record.Open(Mailbox(alias), con, ConnectModeEnum.adModeReadWrite, RecordCreateOptionsEnum.adCreateCollection, RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
-				record.Fields["urn:schemas:httpmail:inbox"].Value = Mailbox(alias) + "/Inbox";
-				record.Fields.Update();
-				record.Close();
-				record.Open(Mailbox(alias) + "/Inbox", con, ConnectModeEnum.adModeReadWrite, RecordCreateOptionsEnum.adCreateCollection, RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
-			}
-			record.Close();
-			con.Close();
-		}
-
-		/// <summary>
 		/// A field of the mailbox's configuration message (SFCfg.EML in the Inbox).
 		/// </summary>
 		internal static object ConfigurationField(string alias, string field)

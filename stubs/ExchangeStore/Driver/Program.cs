@@ -9,6 +9,9 @@
 //       EVT_SYNC_COMMITTED | EVT_NEW_ITEM.
 //   ExchangeDriver timer
 //       calls OnTimer on every OnTimer sink.
+//   ExchangeDriver mailbox <domain> <alias> [<folder> ...]
+//       makes the mailbox with its Inbox and the given folders where missing, as Exchange has
+//       them for the users homed on it.
 //
 // Sinks are the registration items under StoreEvents/GlobalEvents of every mailbox; the class
 // named by a registration's SinkClass ProgId is looked up in the assemblies beside the driver.
@@ -43,9 +46,15 @@ namespace ExchangeStore
 				}
 				else if (args.Length == 1 && args[0] == "timer")
 					Fire("OnTimer", null, 0);
+				else if (args.Length >= 3 && args[0] == "mailbox")
+				{
+					string[] folders = new string[args.Length - 3];
+					Array.Copy(args, 3, folders, 0, folders.Length);
+					Console.WriteLine("mailbox " + Mailbox(args[1], args[2], folders));
+				}
 				else
 				{
-					Console.Error.WriteLine("usage: ExchangeDriver deliver <domain> <alias> <file.eml>\n       ExchangeDriver put <domain> <alias> <file.eml> [<field>=<value> ...]\n       ExchangeDriver timer");
+					Console.Error.WriteLine("usage: ExchangeDriver deliver <domain> <alias> <file.eml>\n       ExchangeDriver put <domain> <alias> <file.eml> [<field>=<value> ...]\n       ExchangeDriver timer\n       ExchangeDriver mailbox <domain> <alias> [<folder> ...]");
 					return 2;
 				}
 				return 0;
@@ -66,11 +75,10 @@ namespace ExchangeStore
 		}
 
 		/// <summary>
-		/// Stores MIME text in the Inbox of domain/alias, named by its subject, with the fields
-		/// Exchange takes from its headers and the extra fields; makes the mailbox when missing.
-		/// Returns the item's URL.
+		/// Makes the mailbox domain/alias with its Inbox, and the folders named, where missing.
+		/// Returns the Inbox's URL.
 		/// </summary>
-		public static string Put(string domain, string alias, string mime, IDictionary<string, object> extra)
+		public static string Mailbox(string domain, string alias, params string[] folders)
 		{
 			string mailbox = Store.Prefix + domain.ToLowerInvariant() + "/MBX/" + alias;
 			Connection con = Open(mailbox);
@@ -92,6 +100,26 @@ namespace ExchangeStore
 				record.Fields.Update();
 				record.Close();
 			}
+			foreach (string folder in folders)
+				if (!Store.Exists(Store.PathOf(mailbox + "/" + folder)))
+				{
+					record.Open(mailbox + "/" + folder, con, ConnectModeEnum.adModeReadWrite, RecordCreateOptionsEnum.adCreateCollection, RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
+					record.Close();
+				}
+			con.Close();
+			return inbox;
+		}
+
+		/// <summary>
+		/// Stores MIME text in the Inbox of domain/alias, named by its subject, with the fields
+		/// Exchange takes from its headers and the extra fields; makes the mailbox when missing.
+		/// Returns the item's URL.
+		/// </summary>
+		public static string Put(string domain, string alias, string mime, IDictionary<string, object> extra)
+		{
+			string inbox = Mailbox(domain, alias);
+			Connection con = Open(inbox);
+			Record record = new Record();
 
 			string body;
 			Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
