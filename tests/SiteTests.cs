@@ -239,8 +239,12 @@ namespace PellaLor.Tests
 		[Fact]
 		public void AdminChangesThePasswordThatLogonThenTakes()
 		{
-			string old = Browser.AdminPassword, changed = "site-test-" + Environment.TickCount;
+			// a password with characters that the logon page URL-encodes
+			string old = Browser.AdminPassword, changed = "site test+&" + Environment.TickCount;
 			Browser b = Browser.LoggedOn();
+			b.Get("admin.aspx");
+			b.Post("cPW", old + "-wrong", "nPW", changed, "nPWR", changed, "btnChange", "Change password");
+			Assert.Contains("The current password is not correct", b.Text);
 			b.Get("admin.aspx");
 			b.Post("cPW", old, "nPW", changed, "nPWR", changed, "btnChange", "Change password");
 			Assert.Contains("Password has been changed", b.Text);

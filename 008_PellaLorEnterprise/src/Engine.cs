@@ -8,6 +8,7 @@ namespace PellaLor.Enterprise {
     using System.Runtime.Remoting.Channels;
     using System.Runtime.Remoting.Channels.Tcp;
     using System.Runtime.Serialization.Formatters;
+    using System.Web;
     using PellaLor.Enterprise.Interface;
     using PellaLor.Enterprise.MailServer;
     using PellaLor.Enterprise.UserDirectory;
@@ -80,8 +81,13 @@ namespace PellaLor.Enterprise {
             }
             if (_licencing != null)
                 _licencing.Dispose();
-            if (Configuration.Perfmon)
-                EnginePerfMon.UnInitializePerfMon();
+            if (Configuration.Perfmon) {
+                try {
+                    EnginePerfMon.UnInitializePerfMon();
+                } catch (Exception ex) {
+                    ExceptionManager.Publish(ex);
+                }
+            }
             if (_blockingQueue != null)
                 _blockingQueue.Dispose();
             if (_processingQueue != null)
@@ -143,10 +149,13 @@ namespace PellaLor.Enterprise {
             return password == Configuration.AdminPassword;
         }
 
+        /// <summary>
+        /// Keeps the password in the form the logon page sends it (URL-encoded).
+        /// </summary>
         public void SetAdminPassword(string currentPassword, string newPassword) {
-            if (!ValidateAdminPassword(currentPassword))
+            if (!ValidateAdminPassword(HttpUtility.UrlEncode(currentPassword)))
                 throw new ArgumentException("The current password is not correct.");
-            Configuration.AdminPassword = newPassword;
+            Configuration.AdminPassword = HttpUtility.UrlEncode(newPassword);
         }
 
         public long FilterEnabledUserCount {
