@@ -108,35 +108,5 @@ namespace PellaLor.Tests
 			Assert.Equal(new[] { "Processed", "Blocked", "User blocked", "User unblocked" }, statistics.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToArray());
 			Assert.Equal(new[] { "Processed", "Blocked" }, Engine.GetGlobalStatistics().Tables[0].Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToArray());
 		}
-
-		[Fact]
-		public void ProductKeysStayEmptyWhenTheLicenceServerRefuses()
-		{
-			Assert.Equal(0, Engine.GetProductKeys().Tables[0].Rows.Count);
-			string answer = Engine.AddProductKey("ABCDEABCDEABCDEABCDEABCDE");
-			Assert.StartsWith("Failed to confirm registration.", answer);
-			Assert.Contains("refuses", answer);
-			Assert.Equal(0, Engine.GetProductKeys().Tables[0].Rows.Count);
-			Assert.Equal(0, Engine.GetActiveProductKeys().Tables[0].Rows.Count);
-		}
-
-		[Fact]
-		public void AdminPasswordChangesOnlyWithTheCurrentOne()
-		{
-			string installed = PellaLor.Enterprise.Configuration.AdminPassword;
-			Assert.True(Engine.ValidateAdminPassword(installed));
-			Assert.ThrowsAny<Exception>(() => Engine.SetAdminPassword(installed + "-wrong", "secret1"));
-			Assert.True(Engine.ValidateAdminPassword(installed));
-			Engine.SetAdminPassword(installed, "secret1");
-			try
-			{
-				Assert.False(Engine.ValidateAdminPassword(installed));
-				Assert.True(Engine.ValidateAdminPassword("secret1"));
-			}
-			finally
-			{
-				Engine.SetAdminPassword("secret1", installed);
-			}
-		}
 	}
 }

@@ -107,6 +107,14 @@ namespace PellaLor.Tests
 			return File.Exists(log) ? File.ReadAllText(log) : "";
 		}
 
+		private static bool EngineLogged(string message)
+		{
+			foreach (EventLogEntry entry in new EventLog("Application").Entries)
+				if (entry.Message.StartsWith(message))
+					return true;
+			return false;
+		}
+
 		private static int Failures()
 		{
 			return Logged().Split(new[] { "Community filter failure" }, StringSplitOptions.None).Length;
@@ -203,9 +211,11 @@ namespace PellaLor.Tests
 		public void ClientMessagesReachEveryFilter()
 		{
 			int failures = Failures();
-			string url = Driver("put", "corp.example", "jo", Mail("jo@corp.example", "Vote"), "http://www.pellalor.com/enterprise/query/count=1", "http://www.pellalor.com/enterprise/query/item0=block");
-			// the Community filter passes the vote to the rating component, which Mono cannot create
-			Assert.True(Eventually(() => Failures() > failures));
+			const string Query = "http://www.pellalor.com/enterprise/query/";
+			string url = Driver("put", "corp.example", "jo", Mail("jo@corp.example", "Vote"), Query + "count=3", Query + "item0=block", Query + "item1=Unblock", Query + "item2=maybe");
+			// the sink hands the notes on before the driver returns; the Community filter passes
+			// each vote (not other text) to the rating component, which Mono cannot create
+			Assert.Equal(failures + 2, Failures());
 			Assert.Equal("0", Store.Open(Store.Connect(url), url, false).Fields["http://www.pellalor.com/enterprise/query/count"].Value);
 		}
 
@@ -221,11 +231,10 @@ namespace PellaLor.Tests
 			client.SetFilterProperties(EngineTests.SenderFilterGuid, jo, lists);
 			try
 			{
-				long processed = Count(null, "Processed");
 				string url = Deliver("jo", Spammer, "Wanted offer");
-				Assert.True(Eventually(() => Count(null, "Processed") > processed));
-				Thread.Sleep(500);
-				Assert.True(Exists(url));
+				// the filter's decision is on the message before the engine logs it processed
+				Assert.True(Eventually(() => EngineLogged("Message processed: Wanted offer")));
+				Assert.Equal("SfSf::adIgnore::" + EngineTests.SenderFilterGuid, Store.Open(Store.Connect(url), url, false).Fields["urn:schemas:mailheader:X-SEM-FILTER-STATUS"].Value);
 			}
 			finally
 			{

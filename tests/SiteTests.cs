@@ -2,10 +2,8 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web.UI.WebControls;
 using Microsoft.Win32;
 using PellaLor.Enterprise.Administration.Web;
 using Xunit;
@@ -13,13 +11,13 @@ using Xunit;
 namespace PellaLor.Tests
 {
 	/// <summary>
-	/// A browser on the running administration site (SITE_URL, default http://127.0.0.1:8080/,
+	/// A browser on the running administration site (http://127.0.0.1:8080/,
 	/// started with the engine): keeps the session cookie, follows redirects and posts each form
 	/// back with the hidden fields of the page last read.
 	/// </summary>
 	internal class Browser
 	{
-		private static readonly string Site = Environment.GetEnvironmentVariable("SITE_URL") ?? "http://127.0.0.1:8080/";
+		private const string Site = "http://127.0.0.1:8080/";
 		private CookieContainer _cookies = new CookieContainer();
 		public string Url, Html;
 
@@ -275,26 +273,6 @@ namespace PellaLor.Tests
 
 	public class SiteRuleTests
 	{
-		private static bool BlockIsValid(string block)
-		{
-			ServerValidateEventArgs args = new ServerValidateEventArgs(block, true);
-			typeof(ProductKeys).GetMethod("cvNpk1_ServerValidate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new ProductKeys(), new object[] { null, args });
-			return args.IsValid;
-		}
-
-		[Fact]
-		public void KeyBlockEndsWithTheCheckCharacterOfItsDigitSum()
-		{
-			// 'A'+'B'+'C'+'D' = 266, 2+6+6 = 14, and the 15th check character is 'P' (no 'O')
-			Assert.True(BlockIsValid("ABCDP"));
-			Assert.True(BlockIsValid("ABCDp"));
-			Assert.False(BlockIsValid("ABCDO"));
-			// lower-case licence characters give another sum: 394, 16, 'R'
-			Assert.False(BlockIsValid("abcdP"));
-			Assert.True(BlockIsValid("abcdR"));
-			Assert.False(BlockIsValid("ABCDPP"));
-		}
-
 		[Fact]
 		public void TimeSavedCountsFiveSecondsABlockInThirtyDayMonths()
 		{

@@ -156,8 +156,8 @@ namespace PellaLor.Enterprise.Filter
 
 			string email=message.SenderEmail.ToLower();
 
-			// A message with an empty sender address is deleted and counted as blocked before any
-			// list is consulted.
+			// A message with an empty sender address is blocked (moved to the spam folder) and
+			// counted before any list is consulted.
 			if(email=="")
 			{
 				//Update blocked
@@ -226,7 +226,7 @@ namespace PellaLor.Enterprise.Filter
 			else //the sender isn't on global white list
 			{
 				// For a sender on neither global list, the user blacklist is checked before the
-				// user whitelist, so an address on both is deleted.
+				// user whitelist, so an address on both is blocked.
 				if(Array.BinarySearch(userBlackListEmail,email,this._comparer)>-1 || Array.BinarySearch(userBlackListDomain,domain,this._comparer)>-1)
 				{
 					//Update blocked

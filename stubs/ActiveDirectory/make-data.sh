@@ -29,7 +29,6 @@ sn: Smith
 givenName: Jo
 objectCategory: person
 sAMAccountName: jo
-userPrincipalName: jo@corp.example
 mailNickname: jo
 mail: jo@corp.example
 userAccountControl: 512
@@ -44,7 +43,6 @@ cn: Ann Lee
 sn: Lee
 objectCategory: person
 sAMAccountName: ann
-userPrincipalName: ann@corp.example
 mailNickname: ann
 mail: ann@corp.example
 userAccountControl: 66048
@@ -59,7 +57,6 @@ cn: Kim Plain
 sn: Plain
 objectCategory: person
 sAMAccountName: kim
-userPrincipalName: kim@corp.example
 mailNickname: kim
 mail: kim
 userAccountControl: 512
@@ -74,7 +71,6 @@ cn: Bob Gone
 sn: Gone
 objectCategory: person
 sAMAccountName: bob
-userPrincipalName: bob@corp.example
 mailNickname: bob
 mail: bob@corp.example
 userAccountControl: 514
@@ -89,7 +85,6 @@ cn: Eve Elsewhere
 sn: Elsewhere
 objectCategory: person
 sAMAccountName: eve
-userPrincipalName: eve@corp.example
 mailNickname: eve
 mail: eve@corp.example
 userAccountControl: 512

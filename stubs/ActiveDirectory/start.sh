@@ -1,15 +1,15 @@
 #!/bin/sh
 # Stand-in for Active Directory: starts a private slapd (an ordinary background process, not a
 # service) on 127.0.0.1:389 with the data of make-data.sh, homed on this machine's host name.
-# AD_RUN names its folder (default: .run/slapd of the checkout). A slapd already answering on
-# 389 is left as it is. Processes that use the directory run with
+# Its folder is .run/slapd of the checkout. A slapd already answering on 389 is left as it is.
+# Processes that use the directory run with
 #   LD_PRELOAD=libnss_wrapper.so NSS_WRAPPER_HOSTS=<this folder>/hosts.nsswrap
 # so that Mono's "LDAP://rootDSE" and "LDAP://DC=corp,DC=example" reach 127.0.0.1.
 set -e
 # slapd itself runs without the name mapping (with it, it binds 127.0.0.1 twice and fails).
 unset LD_PRELOAD
 S=$(cd "$(dirname "$0")" && pwd)
-D=${AD_RUN:-$S/../../.run/slapd}
+D=$S/../../.run/slapd
 mkdir -p "$D/db"
 D=$(cd "$D" && pwd)
 if ldapsearch -x -H ldap://127.0.0.1:389 -b "" -s base -LLL dn >/dev/null 2>&1; then

@@ -1,7 +1,7 @@
 #!/bin/sh
 # Stand-in for Active Directory: stops the private slapd by the pid it wrote (never by name).
 S=$(cd "$(dirname "$0")" && pwd)
-PF=${AD_RUN:-$S/../../.run/slapd}/slapd.pid
+PF=$S/../../.run/slapd/slapd.pid
 [ -f "$PF" ] || { echo "no slapd pid file"; exit 0; }
 PID=$(cat "$PF")
 kill "$PID" 2>/dev/null || { echo "pid $PID not running"; rm -f "$PF"; exit 0; }

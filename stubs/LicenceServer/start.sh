@@ -1,15 +1,15 @@
 #!/bin/sh
 # Start the licence-server / error-report stand-in (ordinary background process) on
-# 127.0.0.1:${LICENCE_PORT:-8086}. The stubs/Registry seed points Connect and WebURL at port 8086.
+# 127.0.0.1:8086, where the stubs/Registry seed points Connect and WebURL.
 # Run folder: $PELLALOR_RUN (pid file, log, error-reports/). Build first (dotnet build).
 set -e
 D=$(cd "$(dirname "$0")" && pwd)
 RUN=${PELLALOR_RUN:?set PELLALOR_RUN to the run folder}
-PORT=${LICENCE_PORT:-8086}
+PORT=8086
 PF="$RUN/licenceserver.pid"
 mkdir -p "$RUN"
 if [ -f "$PF" ] && kill -0 "$(cat "$PF")" 2>/dev/null; then echo "already running, pid $(cat "$PF")"; exit 0; fi
-nohup mono "$D/bin/${CONFIGURATION:-Debug}/net48/LicenceServer.exe" "$PORT" "$RUN/error-reports" > "$RUN/licenceserver.log" 2>&1 &
+nohup mono "$D/bin/Debug/net48/LicenceServer.exe" "$PORT" "$RUN/error-reports" > "$RUN/licenceserver.log" 2>&1 &
 echo $! > "$PF"
 for i in $(seq 1 50); do
   grep -q listening "$RUN/licenceserver.log" && break

@@ -174,16 +174,16 @@ namespace ExchangeStore
 					continue;
 				foreach (string mailbox in Directory.GetDirectories(Path.Combine(domain, "MBX")))
 				{
-					string events = Store.UrlOf(Path.Combine(mailbox, "StoreEvents/GlobalEvents"));
-					if (!Directory.Exists(Store.PathOf(events)))
+					string events = Path.Combine(mailbox, "StoreEvents/GlobalEvents");
+					if (!Directory.Exists(events))
 						continue;
-					Connection con = Open(events);
-					object affected;
-					Recordset rs = con.Execute("SELECT * FROM SCOPE('SHALLOW TRAVERSAL OF \"" + events.Replace("'", "''") + "\"') WHERE \"" + EVENTS + "EventMethod\" = '" + method + "' AND \"" + EVENTS + "Enabled\" = True", out affected, -1);
-					for (; !rs.EOF; rs.MoveNext())
+					foreach (string entry in Store.List(events))
 					{
-						string progId = rs.Fields[EVENTS + "SinkClass"].Value.ToString();
-						string registration = rs.Fields["http://schemas.microsoft.com/exchange/permanenturl"].Value.ToString();
+						List<Field> fields = Store.LoadFields(entry, null);
+						if (!method.Equals(Value(fields, EVENTS + "EventMethod")) || !true.Equals(Value(fields, EVENTS + "Enabled")))
+							continue;
+						string progId = Convert.ToString(Value(fields, EVENTS + "SinkClass"));
+						string registration = Store.UrlOf(entry);
 						Type sinkType = FindClass(progId);
 						if (sinkType == null)
 						{
@@ -197,9 +197,14 @@ namespace ExchangeStore
 						else
 							((IExStoreSyncEvents)sink).OnSyncSave(null, url, flags);
 					}
-					con.Close();
 				}
 			}
+		}
+
+		static object Value(List<Field> fields, string name)
+		{
+			Field field = fields.Find(delegate(Field f) { return f.Name == name; });
+			return field == null ? null : field.Value;
 		}
 
 		static Type FindClass(string progId)
