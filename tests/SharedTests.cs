@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using Microsoft.Win32;
 using PellaLor.Enterprise;
 using Xunit;
@@ -14,6 +15,19 @@ namespace PellaLor.Tests
 		/// Configuration and ExceptionManager read the registry once per process; the tests make
 		/// them read it again after writing it.
 		/// </summary>
+		/// <summary>
+		/// The setup of an application domain of the tests' own, as another host has it.
+		/// </summary>
+		internal static AppDomainSetup TestsDomain
+		{
+			get
+			{
+				AppDomainSetup setup = new AppDomainSetup();
+				setup.ApplicationBase = Path.GetDirectoryName(typeof(SharedTests).Assembly.Location);
+				return setup;
+			}
+		}
+
 		internal static void ReloadConfiguration()
 		{
 			((Hashtable)typeof(Configuration).GetField("_properties", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
@@ -70,6 +84,12 @@ namespace PellaLor.Tests
 				Assert.StartsWith("<ExceptionInformation>", report);
 				Assert.Contains("worth a report", report);
 				Assert.Contains("System.InvalidOperationException", report);
+
+				// a host with no entry assembly, as a web site or an unmanaged host is
+				AppDomain host = AppDomain.CreateDomain("host without an entry assembly", null, TestsDomain);
+				host.DoCallBack(PublishInAHostWithoutEntryAssembly);
+				AppDomain.Unload(host);
+				Assert.Contains("published in a host without an entry assembly", File.ReadAllText(logFile));
 			}
 			finally
 			{
@@ -79,6 +99,24 @@ namespace PellaLor.Tests
 				cache.SetValue(null, null);
 				File.Delete(logFile);
 			}
+		}
+
+		private static void PublishInAHostWithoutEntryAssembly()
+		{
+			ExceptionManager.Publish(new InvalidOperationException("published in a host without an entry assembly"), ExceptionLogLevel.Important);
+		}
+
+		[Fact]
+		public void ResetWakesTheCallersWaitingForTheSemaphore()
+		{
+			PellaLor.Enterprise.Common.Semaphore semaphore = new PellaLor.Enterprise.Common.Semaphore(1);
+			semaphore.Request();
+			Thread waiter = new Thread(semaphore.Request);
+			waiter.IsBackground = true;
+			waiter.Start();
+			Thread.Sleep(300);
+			semaphore.Reset();
+			Assert.True(waiter.Join(5000));
 		}
 	}
 }

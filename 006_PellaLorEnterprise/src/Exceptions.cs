@@ -62,9 +62,12 @@ namespace PellaLor.Enterprise {
         private static Hashtable ExceptionConfig{
             get { 
                 // The table is loaded on first access and kept for the life of the process.
-                // Registry changes made afterwards are not picked up.
-                if (_configData == null)
-                    LoadConfiguration();
+                // Registry changes made afterwards are not picked up. The lock keeps a second
+                // caller from reading the table while the first is still filling it.
+                lock (typeof(ExceptionManager)) {
+                    if (_configData == null)
+                        LoadConfiguration();
+                }
                 return _configData;
             }
         }
@@ -129,6 +132,7 @@ namespace PellaLor.Enterprise {
                         break;
                     }
                 }
+                key.Close();
             } catch (Exception e) {
                 // Load failures go straight to the event log. The defaults already added stay in
                 // effect.
@@ -151,7 +155,8 @@ namespace PellaLor.Enterprise {
                 additionalInfo = new NameValueCollection();
 
             // get some information that will be usefull in the exception
-            string assemblyName = Assembly.GetEntryAssembly().GetName().Name;
+            // A host with no entry assembly (a web site, an unmanaged host) names this assembly.
+            string assemblyName = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Name;
 
             // Each item has its own try block. A failing lookup records its error text as the
             // value instead of losing the whole report.
@@ -186,7 +191,8 @@ namespace PellaLor.Enterprise {
             }
 
             try {
-                additionalInfo.Add(assemblyName + ".WindowsIdentity", WindowsIdentity.GetCurrent().Name);
+                using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+                    additionalInfo.Add(assemblyName + ".WindowsIdentity", identity.Name);
             } catch (Exception ex) {
                 additionalInfo.Add(assemblyName + ".WindowsIdentity", "Exception: " + ex.ToString());
             }
@@ -508,9 +514,8 @@ namespace PellaLor.Enterprise {
                 lock (typeof(ExceptionManager)) {
                     // The file is opened in append mode with the system's default ANSI code page.
                     // Each message is written as is, with no newline added.
-                    StreamWriter logFile = new StreamWriter(filePath, true, Encoding.Default);
-                    logFile.Write(logmessage);
-                    logFile.Close();
+                    using (StreamWriter logFile = new StreamWriter(filePath, true, Encoding.Default))
+                        logFile.Write(logmessage);
                 }
             } catch (Exception e) {
                 PublishToEventLog("Failed to write log file.\n" + e.ToString(), EventLogEntryType.FailureAudit, 0, 0);

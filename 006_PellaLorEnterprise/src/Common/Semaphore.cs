@@ -58,9 +58,9 @@ namespace PellaLor.Enterprise.Common
         // Reset the semaphore
         public void Reset(){
             lock( this ) {
-                // Reset restores the count without pulsing, so blocked callers wake only on a
-                // later Release.
+                // Every waiter is woken to take one of the restored slots.
                 m_freeRequests = m_maxFreeRequests;
+                Monitor.PulseAll( this );
             }
         }
     }
