@@ -263,7 +263,11 @@ namespace PellaLor.Tests
 		[Fact]
 		public void PrintUserListWritesTheDirectorysUsers()
 		{
-			Browser b = Browser.LoggedOn();
+			Browser b = new Browser();
+			b.Get("printuserlist.aspx");
+			Assert.EndsWith("logon.aspx", b.Url);
+			Assert.DoesNotContain("<td>ann</td>", b.Html);
+			b = Browser.LoggedOn();
 			b.Get("printuserlist.aspx");
 			Assert.StartsWith("<table", b.Html);
 			Assert.Contains("<td>MailboxDomainName</td>", b.Html);

@@ -54,6 +54,9 @@ namespace PellaLor.Enterprise.Administration.Web
 
 		private void btnChange_Click(object sender, System.EventArgs e)
 		{
+			// The validators also check on the server, for a form posted without client script.
+			if (!Page.IsValid)
+				return;
 			System.String ret = "";
 			try
 			{

@@ -111,42 +111,48 @@ namespace PellaLor.Enterprise.Administration.Web
 							page.menu.PageIndex = 0;
 							return page;
 						case 9: // printuserlist
-							 ds = EngineClient.Current.GetUserlist();
-							if (ds==null || ds.Tables.Count==0 || ds.Tables[0].Rows.Count==0)
+							// A page, so that the logon check of BasePage.OnInit runs first; the list is written
+							// when the page loads.
+							page = new Controls.BasePage();
+							page.Load += delegate
 							{
-								context.Response.Write("Error");
-								context.Response.End();
-								return null;
-							}
+								 ds = EngineClient.Current.GetUserlist();
+								if (ds==null || ds.Tables.Count==0 || ds.Tables[0].Rows.Count==0)
+								{
+									context.Response.Write("Error");
+									context.Response.End();
+									return;
+								}
 
-							// write header
+								// write header
 
-							context.Response.Write("<table border=0 width=100%><tr>");
-							for(int h=0;h<ds.Tables[0].Columns.Count;h++)
-							{
-								context.Response.Write("<td>"+ds.Tables[0].Columns[h].ColumnName+"</td>");
-							}
-							context.Response.Write("</tr>");
-
-							for(int i=0;i<ds.Tables[0].Rows.Count;i++)
-							{
-								context.Response.Write("<tr>");
+								context.Response.Write("<table border=0 width=100%><tr>");
 								for(int h=0;h<ds.Tables[0].Columns.Count;h++)
 								{
-									context.Response.Write("<td>");
-									if (ds.Tables[0].Rows[i].IsNull(h))
-										context.Response.Write("NULL");
-									else
-										context.Response.Write(ds.Tables[0].Rows[i][h].ToString());
-									context.Response.Write("</td>");
+									context.Response.Write("<td>"+ds.Tables[0].Columns[h].ColumnName+"</td>");
 								}
 								context.Response.Write("</tr>");
-							}
-							context.Response.Write("</table>");
 
-							// Ends the request here: the text written is the whole answer and no handler follows.
-							context.Response.End();
-							return null;
+								for(int i=0;i<ds.Tables[0].Rows.Count;i++)
+								{
+									context.Response.Write("<tr>");
+									for(int h=0;h<ds.Tables[0].Columns.Count;h++)
+									{
+										context.Response.Write("<td>");
+										if (ds.Tables[0].Rows[i].IsNull(h))
+											context.Response.Write("NULL");
+										else
+											context.Response.Write(HttpUtility.HtmlEncode(ds.Tables[0].Rows[i][h].ToString()));
+										context.Response.Write("</td>");
+									}
+									context.Response.Write("</tr>");
+								}
+								context.Response.Write("</table>");
+
+								// Ends the request here: the text written is the whole answer and the page renders nothing.
+								context.Response.End();
+							};
+							return page;
 					}
 				}
 			}

@@ -12,8 +12,11 @@ namespace PellaLor.Enterprise.Administration.Web
 		{
 			get 
 			{
-				if (_instance==null)
-					_instance = new EngineClient();
+				lock(typeof(EngineClient))
+				{
+					if (_instance==null)
+						_instance = new EngineClient();
+				}
 				return _instance.GetServer();
 			}
 		}

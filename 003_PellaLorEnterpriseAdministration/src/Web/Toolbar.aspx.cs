@@ -130,9 +130,8 @@ namespace PellaLor.Enterprise.Administration.Web
 				// to stream
 				MemoryStream m = new MemoryStream();
 				_image.Save(m, ImageFormat.Bmp);
-				// GetBuffer returns the whole internal buffer, which may be longer than the
-				// written data.
-				byte[] binData = m.GetBuffer();
+				// ToArray gives the written data only (GetBuffer would give the whole, longer buffer).
+				byte[] binData = m.ToArray();
 				string myVal = Convert.ToBase64String(binData);
 				m.Close();
 				
