@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Microsoft.Win32;
 using PellaLor.Enterprise.Interface;
 using PellaLor.Enterprise.UserDirectory;
@@ -35,6 +36,26 @@ namespace PellaLor.Tests
 			Assert.Equal("Jo Smith", jo.Fullname);
 			Assert.Equal("jo", jo.MailboxUsername);
 			Assert.Equal("corp.example", jo.MailboxDomainName);
+		}
+
+		[Fact]
+		public void CallersDuringARefreshSeeTheWholeTable()
+		{
+			IUserDirectoryModule directory = FreshDirectory();
+			string[] seen = new string[8];
+			Thread[] callers = new Thread[seen.Length];
+			for (int i = 0; i < callers.Length; i++)
+			{
+				int n = i;
+				callers[n] = new Thread(() =>
+				{
+					try { seen[n] = string.Join(",", Names(directory.AllUsers)); }
+					catch (Exception e) { seen[n] = e.Message; }
+				});
+			}
+			foreach (Thread t in callers) t.Start();
+			foreach (Thread t in callers) t.Join();
+			Assert.All(seen, s => Assert.Equal("ann,jo,kim", s));
 		}
 
 		[Fact]

@@ -113,9 +113,9 @@ namespace PellaLor.Enterprise.UserDirectory
 				// table will each rebuild it in turn.
 				lock(typeof(ActiveDirectory))
 				{
-					// Readers use _users without taking the lock, so while a rebuild runs they can
-					// see a table that is only partly filled.
-					_users = new Hashtable();
+					// The new table is filled aside and then put in place whole, since readers use
+					// _users without taking the lock.
+					Hashtable users = new Hashtable();
 					String ldapQuery = String.Format(LDAPQUERY_SEARCH_MAILENABLED, System.Environment.MachineName);
 					System.DirectoryServices.SearchResultCollection exchangeUsers = SelectADObjects(ldapQuery);
 					foreach(System.DirectoryServices.SearchResult user in exchangeUsers)
@@ -135,10 +135,11 @@ namespace PellaLor.Enterprise.UserDirectory
 							}
 						// Keys are "alias@domain" with both parts lower-cased. Hashtable.Add
 						// throws on a duplicate key, which ends the whole refresh, and then the
-						// refresh time is not updated.
-						_users.Add(adUser.MailboxUsername.ToLower()+"@"+adUser.MailboxDomainName, adUser);
+						// old table and refresh time stay.
+						users.Add(adUser.MailboxUsername.ToLower()+"@"+adUser.MailboxDomainName, adUser);
 					}
 					}
+					_users = users;
 					_usersLastRefresh = DateTime.Now;
 				}
 			}
