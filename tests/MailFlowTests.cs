@@ -220,6 +220,21 @@ namespace PellaLor.Tests
 		}
 
 		[Fact]
+		public void TwoSinkClientsOfOneProcessBothReachTheService()
+		{
+			// a process of its own, as the store's event sinks run in Exchange's
+			AppDomain sinks = AppDomain.CreateDomain("store event sinks", null, SharedTests.TestsDomain);
+			sinks.DoCallBack(CallFromTwoSinkClients);
+			AppDomain.Unload(sinks);
+		}
+
+		private static void CallFromTwoSinkClients()
+		{
+			new ExchangeServerClient().ProcessClientMessage(Store.Mailbox("jo"), 0);
+			new ExchangeServerClient().ProcessClientMessage(Store.Mailbox("jo"), 0);
+		}
+
+		[Fact]
 		public void TheUsersOwnListsComeFromTheirConfigurationMessage()
 		{
 			StringDictionary lists = new StringDictionary();

@@ -17,8 +17,10 @@ namespace PellaLor.Enterprise.MailServer
     public class ExchangeServerClient : IDisposable, IExchangeServer
     {
 
-        private TcpChannel _channel = null;
-        private IExchangeServer _serverHandle = null;
+        // Static, as one process can register only one channel under the default name: every
+        // client (the pooled handlers share one, but two can be made at once) uses the same.
+        private static TcpChannel _channel = null;
+        private static IExchangeServer _serverHandle = null;
 
 
         public ExchangeServerClient()
@@ -35,27 +37,27 @@ namespace PellaLor.Enterprise.MailServer
         private void HookServer()
         {
 
-            // Locks on the type rather than the instance, so all clients share one lock, matching
-            // the static connector shared by every pooled handler.
+            // Locks on the type rather than the instance, as the channel and proxy it guards are
+            // shared by all clients.
             lock (typeof(ExchangeServerClient))
             {
 
-                if (this._channel == null)
+                if (_channel == null)
                 {
                     // Port 0 lets the system pick a free local port; the channel is needed to
                     // carry calls out, not to listen on a fixed address.
-                    this._channel = new TcpChannel(0);
-                    ChannelServices.RegisterChannel(this._channel);
+                    _channel = new TcpChannel(0);
+                    ChannelServices.RegisterChannel(_channel);
                 }
 
 
-                if (this._serverHandle == null)
+                if (_serverHandle == null)
                 {
                     // Activator.GetObject only builds a proxy and does not contact the service, so
                     // an unreachable service shows up later as a SocketException from the call
                     // itself.
-                    this._serverHandle = (IExchangeServer)Activator.GetObject(typeof(IExchangeServer), "tcp://" + System.Environment.MachineName + ":2410/PellaLorExServer");
-                    if (this._serverHandle == null)
+                    _serverHandle = (IExchangeServer)Activator.GetObject(typeof(IExchangeServer), "tcp://" + System.Environment.MachineName + ":2410/PellaLorExServer");
+                    if (_serverHandle == null)
                     {
                         throw new ApplicationException("Unable to connect to PellaLor Exchange Server Module");
                     }
@@ -73,11 +75,11 @@ namespace PellaLor.Enterprise.MailServer
         {
             lock (typeof(ExchangeServerClient))
             {
-                if (this._channel != null)
+                if (_channel != null)
                 {
-                    ChannelServices.UnregisterChannel(this._channel);
-                    this._channel = null;
-                    this._serverHandle = null;
+                    ChannelServices.UnregisterChannel(_channel);
+                    _channel = null;
+                    _serverHandle = null;
                 }
             }
         }

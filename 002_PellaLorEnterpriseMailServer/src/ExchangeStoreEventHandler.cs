@@ -99,7 +99,11 @@ namespace PellaLor.Enterprise.MailServer
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry("PellaLor Exchange Module", ex.ToString(), EventLogEntryType.Error);
+                try
+                {
+                    EventLog.WriteEntry("PellaLor Exchange Module", ex.ToString(), EventLogEntryType.Error);
+                }
+                catch { ; } //eventlog can be denied, catch to escape crash
             }
         }
 
@@ -116,7 +120,11 @@ namespace PellaLor.Enterprise.MailServer
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry("PellaLor Exchange Module", ex.ToString(), EventLogEntryType.Error);
+                try
+                {
+                    EventLog.WriteEntry("PellaLor Exchange Module", ex.ToString(), EventLogEntryType.Error);
+                }
+                catch { ; } //eventlog can be denied, catch to escape crash
             }
         }
 
@@ -133,15 +141,20 @@ namespace PellaLor.Enterprise.MailServer
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry("PellaLor Exchange Module", ex.ToString(), EventLogEntryType.Error);
+                try
+                {
+                    EventLog.WriteEntry("PellaLor Exchange Module", ex.ToString(), EventLogEntryType.Error);
+                }
+                catch { ; } //eventlog can be denied, catch to escape crash
             }
         }
 
         #endregion
 
 
-        protected internal bool CanBePooled() {
-            return base.CanBePooled();
+        // Overrides ServicedComponent's, which answers false, so that the pooling set above applies.
+        protected override bool CanBePooled() {
+            return true;
         }        
     }
 }
