@@ -86,6 +86,11 @@ namespace PellaLor.Tests
 			Assert.Equal("ann@corp.example", mail.SenderEmail);
 			Assert.Equal(new[] { "jo@corp.example" }, mail.ToEmail);
 			Assert.Equal(mime, mail.OrginalMessage);
+
+			// an item gone before the module reads it
+			ExchangeMailMessage gone = new ExchangeMailMessage(User("jo"), Store.Mailbox("jo") + "/Inbox/Gone.EML");
+			Assert.Equal(new[] { "" }, gone.ToEmail);
+			Assert.Equal(new[] { "" }, gone.BccEmail);
 		}
 
 		[Fact]

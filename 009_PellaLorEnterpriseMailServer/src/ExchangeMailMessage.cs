@@ -12,9 +12,9 @@ namespace PellaLor.Enterprise.MailServer
 		private PellaLor.Enterprise.Interface.IUser _owner = null;
 		private string _permanentUri;
 		private string _from;
-		private string _to;
-		private string _bcc;
-		private string _cc;
+		private string _to = "";
+		private string _bcc = "";
+		private string _cc = "";
 		private bool _hasAttachments = false;
 		private string _originalMessage = "";
 		private string[] _clientMessages = null;
@@ -391,10 +391,10 @@ namespace PellaLor.Enterprise.MailServer
 			try
 			{
 				con.Open( this._permanentUri, "", "", (int)ADODB.ConnectOptionEnum.adConnectUnspecified );
-				position = 1;
 				// The write runs inside a transaction and only becomes visible in the store after
 				// CommitTrans.
 				con.BeginTrans();
+				position = 1;
 				ADODB.Record record = new Record();
 				record.Open( this._permanentUri, con, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
 				position = 2;
@@ -402,6 +402,7 @@ namespace PellaLor.Enterprise.MailServer
 				// For example, "X-Spam" becomes "urn:schemas:mailheader:X-Spam".
 				record.Fields["urn:schemas:mailheader:" + headerName].Value = headerValue;
 				record.Fields.Update();
+				record.Close();
 				position = 3;
 				con.CommitTrans();
 			}
@@ -420,6 +421,11 @@ namespace PellaLor.Enterprise.MailServer
 				extraInfo.Add( "LoadFromUri", this._permanentUri );
 				// Unlike the other members, this error is published without an explicit log level.
 				PellaLor.Enterprise.ExceptionManager.Publish( ex, extraInfo );
+				// A connection must not be closed with its transaction pending.
+				if( position >= 1 && position < 3 )
+				{
+					con.RollbackTrans();
+				}
 			}
 			finally
 			{
@@ -468,6 +474,7 @@ namespace PellaLor.Enterprise.MailServer
 						// store gets logged as a warning.
 						if( messageCount == 0 )
 						{
+							record.Close();
 							throw new Exception( "no new messages" );
 						}
 						position = 4;
@@ -512,6 +519,11 @@ namespace PellaLor.Enterprise.MailServer
 							}
 							extraInfo.Add( "LoadFromUri", this._permanentUri );
 							PellaLor.Enterprise.ExceptionManager.Publish( ex, ExceptionLogLevel.Medium, extraInfo );
+						}
+						// A connection must not be closed with its transaction pending.
+						if( position >= 2 && position < 7 )
+						{
+							con.RollbackTrans();
 						}
 					}
 					finally

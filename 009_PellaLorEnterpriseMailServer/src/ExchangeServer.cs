@@ -293,7 +293,9 @@ namespace PellaLor.Enterprise.MailServer
 			ArrayList mailboxes = new ArrayList(query.Length);
 			
 			foreach(SearchResult sr in rslt)
-				mailboxes.Add(sr.GetDirectoryEntry().Name.Remove(0,3));
+				using (DirectoryEntry mailbox = sr.GetDirectoryEntry())
+					mailboxes.Add(mailbox.Name.Remove(0,3));
+			rslt.Dispose();
 			
 			return (mailboxes.ToArray(typeof(string)) as string[]);
 		}
@@ -372,6 +374,8 @@ namespace PellaLor.Enterprise.MailServer
 
 		internal void SetUserMessage(string mailboxUsername, string mailboxDomainName, bool filterEnabled, bool toolbarEnabled)
 		{
+			// Made before this call takes its connection slot, as CreateSPAMfolder takes one of its own.
+			string spamFolderEntryId = this.CreateSPAMfolder(mailboxUsername, mailboxDomainName);
 			_adoConnections.Request();
 			try
 			{
@@ -402,7 +406,7 @@ namespace PellaLor.Enterprise.MailServer
 
 						Mail_Record.Fields[FIELD_FILTERS_ENABLED].Value = filterEnabled;
 						Mail_Record.Fields[FIELD_TOOLBAR_ENABLED].Value = toolbarEnabled;
-						Mail_Record.Fields[FIELD_SPAMFOLDER_ENTRYID].Value = this.CreateSPAMfolder(mailboxUsername, mailboxDomainName);
+						Mail_Record.Fields[FIELD_SPAMFOLDER_ENTRYID].Value = spamFolderEntryId;
 						Mail_Record.Fields[FIELD_TOOLBAR_URI].Value = settingsRow == null ? "http://www.pellalor.com" : (settingsRow.IsNull("ToolbarURI") ? "http://www.pellalor.com" : settingsRow["ToolbarURI"].ToString());
 
 						Mail_Record.Fields.Update();
@@ -784,7 +788,17 @@ namespace PellaLor.Enterprise.MailServer
 
 							ExchangeMailMessage mail = new ExchangeMailMessage(user,messageUri);
 							
-							this._engineReference.ProcessClientMessages(mail);
+							// The slot is given back while the engine works: its filters read and
+							// write the user's properties, which take slots of their own.
+							_adoConnections.Release();
+							try
+							{
+								this._engineReference.ProcessClientMessages(mail);
+							}
+							finally
+							{
+								_adoConnections.Request();
+							}
 
 						}
 					
@@ -822,12 +836,15 @@ namespace PellaLor.Enterprise.MailServer
 
 		public void ProcessTimer(string timerUri)
 		{
-			if (_timerIsRunning)
-				return;
+			lock (this)
+			{
+				if (_timerIsRunning)
+					return;
+				_timerIsRunning = true;
+			}
 
 			try
 			{
-				_timerIsRunning = true;
 				_timerThread = new Thread(new ThreadStart(this.ProcessTimerThread));
 				_timerThread.Name = "SEMExTimerThread";
 				_timerThread.Priority = ThreadPriority.BelowNormal;

@@ -20,7 +20,8 @@ namespace ADODB
 
 	/// <summary>
 	/// A connection to the store. Saves made between BeginTrans and CommitTrans are written at
-	/// CommitTrans; RollbackTrans or Close drops them.
+	/// CommitTrans; RollbackTrans drops them. As in ADO, closing with a transaction pending is an
+	/// error.
 	/// </summary>
 	public class Connection
 	{
@@ -40,7 +41,8 @@ namespace ADODB
 
 		public void Close()
 		{
-			_pending = null;
+			if (_pending != null)
+				throw Store.Error(Store.adErrInTransaction, "Connection object cannot be explicitly closed while in a transaction");
 			State = 0;
 		}
 

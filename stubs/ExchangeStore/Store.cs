@@ -31,6 +31,7 @@ namespace ADODB
 		internal const int adErrInvalidURL = unchecked((int)0x800A0E91);
 		internal const int adErrResourceExists = unchecked((int)0x800A0E93);
 		internal const int adErrNotSupported = unchecked((int)0x800A0CB3);
+		internal const int adErrInTransaction = unchecked((int)0x800A0CAE);
 
 		internal static string Root
 		{
