@@ -438,6 +438,7 @@ namespace PellaLor.Enterprise
 								}
                             }
                         }
+                        proc.Dispose();
 
                         retval = true;
                     }

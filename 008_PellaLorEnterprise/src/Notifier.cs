@@ -66,7 +66,7 @@ namespace PellaLor.Enterprise
                                                       "Company:",
                                                       "Contact:",
                                                       "Email:",
-                                                      "PellaLor Exchange Module - Statistics for |startdate| - |enddate|",
+                                                      "PellaLor Exchange Module - Statistics for {0} - {1}",
                                                       "Update available for OWA Toolbar",
                                                       "SEM: Latest News",
                                                       "PellaLor Exchange Module - Latest News",
@@ -352,10 +352,12 @@ namespace PellaLor.Enterprise
                         UserGroupListEx userGroupList = EngineBase.Current.UserGroupDirectory.GetUserGroups();
 
                         // Enable notifications through IPC channel if at least one organisation has setup type/email
+                        bool enabled = false;
                         foreach (UserGroupList.UserGroupRow userGroupRow in userGroupList.UserGroup.Select("suspended=0"))
                         {
-                            NotificationManager.Enabled = (GetEntities(type, (int)userGroupRow.userGroupID).Count != 0);
+                            enabled |= (GetEntities(type, (int)userGroupRow.userGroupID).Count != 0);
                         }
+                        NotificationManager.Enabled = enabled;
                     }
                 }
                 catch (Exception ex)
@@ -986,6 +988,7 @@ namespace PellaLor.Enterprise
                                     // with the same image folder. It is removed again in finally.
                                     FileUtilities.DeleteFile(ImageFilePath + "graph.jpg");
                                     bitmap.Save(ImageFilePath + "graph.jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+                                    bitmap.Dispose();
 
                                     htmlSource = htmlSource.Replace("{TITLE}", title);
                                     htmlSource = htmlSource.Replace("{HEADER}", String.Format(TextResourceBase.GetText(userGroupConfiguration.DefaultLanguage, TEXT_SECTION, 23, TEXT[23]), startDate.ToShortDateString(), endDate.ToShortDateString()));

@@ -110,6 +110,9 @@ namespace PellaLor.Enterprise {
                 else {
                     ISPAMfilterAssemblyInfo info = (ISPAMfilterAssemblyInfo)FilterAssemblyInfo[filterGUID];
                     lock (SingleFilterInstances.SyncRoot) {
+                        // Another caller may have made the instance while this one waited.
+                        if (SingleFilterInstances.ContainsKey(filterGUID))
+                            return SingleFilterInstances[filterGUID] as PellaLor.Enterprise.Interface.ISPAMfilter;
                         FilterFactory filterfact    = new FilterFactory();
                         PellaLor.Enterprise.Interface.ISPAMfilter t              = filterfact.CreateInstance(info.Filename, info.ISPAMfilterType);
                         SingleFilterInstances.Add(filterGUID, t);

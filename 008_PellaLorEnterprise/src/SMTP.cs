@@ -167,6 +167,13 @@ namespace PellaLor.Enterprise
 
                 try
                 {
+                    // Made first, so that mail goes out unauthenticated when the credentials
+                    // cannot be read.
+                    smtp = new Smtp();
+                    
+                    smtp.Host = this._smtpServer;
+                    smtp.Port = this._smtpPort;
+
                     System.Data.DataSet dsDetails = IDataManager.Current.GetUserAccountCredentials();
 
                     ISecurity _security = EngineBase.Current.Security;
@@ -178,11 +185,6 @@ namespace PellaLor.Enterprise
                     string userName = _security.AsymmetricDecryptString(row[0].ToString());
                     string password = _security.AsymmetricDecryptString(row[1].ToString());
                     string primaryDomain = _security.AsymmetricDecryptString(row[2].ToString());
-
-                    smtp = new Smtp();
-                    
-                    smtp.Host = this._smtpServer;
-                    smtp.Port = this._smtpPort;
 
                     // Credentials are used only when both user name and password are non-empty and
                     // the user directory accepts them. Otherwise mail goes out unauthenticated.

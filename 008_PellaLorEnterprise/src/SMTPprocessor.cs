@@ -64,19 +64,25 @@ namespace PellaLor.Enterprise
 							this._lFilters[j] = new ArrayList();
 							this._lFilterGUIDs[j] = new ArrayList();
 							// Both lists follow FilterProcessingOrder, so index i in _lFilters[j]
-							// and _lFilterGUIDs[j] refers to the same filter. A null from
-							// NewInstanceOf is stored as is.
+							// and _lFilterGUIDs[j] refers to the same filter. A filter that
+							// NewInstanceOf cannot give (null) is left out of both.
 							foreach (Guid filterGuid in filterManager.FilterProcessingOrder)
 							{
-								this._lFilters[j].Add(filterManager.NewInstanceOf(filterGuid));
+								object filter = filterManager.NewInstanceOf(filterGuid);
+								if (null == filter)
+									continue;
+								this._lFilters[j].Add(filter);
 								this._lFilterGUIDs[j].Add(filterGuid.ToString("D"));
 							}
 						}
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				// A processor that could not make its filters is not handed out half built.
+				ExceptionManager.Publish(ex);
+				throw;
 			}
 		}
 
@@ -308,6 +314,8 @@ namespace PellaLor.Enterprise
 						// run again.
 						if ((int)(result = fResult.Result) == -1)
 						{
+							// A filter that does not filter this message leaves it processed.
+							result = FILTER_RESPONSE.PROCESSED;
 							ISMTPfilter processor	= filters[fIdx] as ISMTPfilter;
 							bool fromDetected		= false;
 

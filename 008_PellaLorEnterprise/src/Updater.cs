@@ -739,6 +739,7 @@ namespace PellaLor.Enterprise
 							process.StartInfo.FileName = exeName;
 							process.StartInfo.Arguments = arguments;
 							process.Start();
+							process.Dispose();
 						}
 						else
 						{

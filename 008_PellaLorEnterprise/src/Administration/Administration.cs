@@ -819,7 +819,7 @@ namespace PellaLor.Enterprise.Administration
                     switch (row["PropertyName"].ToString().ToLower().Trim())
                     {
                         case "tdisabled":
-                            dt.Rows[0]["Enabled"] = Convert.ToBoolean(row["Value"]);
+                            dt.Rows[0]["Enabled"] = !Convert.ToBoolean(row["Value"]);
                             break;
 
                         case "talternate":
@@ -1220,7 +1220,8 @@ namespace PellaLor.Enterprise.Administration
                 DataRow row = param.Rows[0];
                 row.BeginEdit();
                 row[0] = security.AsymmetricDecryptString(row[0].ToString());
-                row[1] = security.AsymmetricDecryptString(row[1].ToString());
+                // The password leaves encrypted with the caller's symmetric password.
+                row[1] = security.SymmetricEncryptString(security.AsymmetricDecryptString(row[1].ToString()), symmetricPassword);
                 row[2] = security.AsymmetricDecryptString(row[2].ToString());
                 row.EndEdit();
                 row.AcceptChanges();
