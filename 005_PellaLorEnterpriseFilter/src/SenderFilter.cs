@@ -29,7 +29,7 @@ namespace PellaLor.Enterprise.Filter
 
 			if(regKey==null)
 			{
-				Registry.LocalMachine.CreateSubKey(SW_REGISTRY_ROOT);
+				Registry.LocalMachine.CreateSubKey(SW_REGISTRY_ROOT).Close();
 				// The retry reopens the key that has just been created. It recurses for as long as
 				// OpenSubKey keeps returning null.
 				UpdateProcessed();
@@ -57,7 +57,7 @@ namespace PellaLor.Enterprise.Filter
 
 			if(regKey==null)
 			{
-				Registry.LocalMachine.CreateSubKey(SW_REGISTRY_ROOT);
+				Registry.LocalMachine.CreateSubKey(SW_REGISTRY_ROOT).Close();
 				UpdateBlocked();
 				return;
 			}

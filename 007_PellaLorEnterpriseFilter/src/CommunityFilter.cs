@@ -62,7 +62,7 @@ namespace PellaLor.Enterprise.Filter
 			{
 				// Creates the missing key and recurses once so the increment is retried with a
 				// writable handle; if creation fails the recursion does not stop.
-				Registry.LocalMachine.CreateSubKey(SW_REGISTRY_ROOT);
+				Registry.LocalMachine.CreateSubKey(SW_REGISTRY_ROOT).Close();
 				IncrementStats(statisticsName);
 				return;
 			}
@@ -197,8 +197,8 @@ namespace PellaLor.Enterprise.Filter
 				retVal          = mailRaterType.InvokeMember("Score", BindingFlags.InvokeMethod, null, mailRaterObject, new object[] {message.OrginalMessage, true });
 				msgRating		= Convert.ToInt64(retVal);
 				// The comparison is inclusive: with threshold 50, a score of 50 blocks. A
-				// threshold of 0 blocks every message that scores 0 or more.
-				if (msgRating>=_filterThreshold)
+				// threshold of 0 (the Disable preset) blocks nothing.
+				if (_filterThreshold>0 && msgRating>=_filterThreshold)
 				{
 					UpdateBlocked();
 					return PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.adBlock;
