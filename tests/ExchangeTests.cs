@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.Threading;
 using ADODB;
 using Microsoft.Win32;
 using Record = ADODB.Record;
@@ -138,6 +139,29 @@ namespace PellaLor.Tests
 			Fields fields = Read(url);
 			Assert.Equal("0", fields[Query + "count"].Value);
 			Assert.Null(fields[Query + "item0"].Value);
+		}
+
+		[Fact]
+		public void ConcurrentUserStateUpdatesAllFinish()
+		{
+			// the toolbar settings come from the running engine
+			_server.PellaLorEngine = EngineTests.Engine;
+			IUser jo = User("jo");
+			Thread[] updates = new Thread[8];
+			for (int i = 0; i < updates.Length; i++)
+			{
+				updates[i] = new Thread(() => _server.UpdateUserState(jo));
+				updates[i].IsBackground = true;
+			}
+			try
+			{
+				foreach (Thread t in updates) t.Start();
+				Assert.True(Array.TrueForAll(updates, t => t.Join(30000)));
+			}
+			finally
+			{
+				_server.PellaLorEngine = null;
+			}
 		}
 
 		[Fact]
