@@ -41,7 +41,7 @@ namespace PellaLor.Enterprise
 		private IMessageInfoCache						_messageInfoCache		= null;
 		private bool									_initialized			= false;
 		private StringFormatter							_stringFormatter		= new StringFormatter();
-		private readonly object							SyncObject				= new Object();
+		private readonly object							_initSyncObject			= new Object();
 
 		/// <summary>Constructor.</summary>
 		public SMTPProcessor(int queueLength)
@@ -150,17 +150,17 @@ namespace PellaLor.Enterprise
 		public int ShouldProcessMessage(ref string[] toAddrs, ref string fromAddrs)
 		{
 			int		result		= 0;
-			IUser	aUser		= (IUser)null;
+			IUser	aUser		= null;
 
 			try
 			{
 				if (false == this._isDisposing)
 				{
 					// Double-checked, so the directory and cache are fetched once under
-					// SyncObject.
+					// _initSyncObject.
 					if (false == this._initialized)
 					{
-						lock (this.SyncObject)
+						lock (this._initSyncObject)
 						{
 							if (false == this._initialized)
 							{
@@ -265,9 +265,9 @@ namespace PellaLor.Enterprise
 			, out string response)
 		{
 			FILTER_RESPONSE result	= FILTER_RESPONSE.PROCESSED;
-			response				= (string)null;
-			string filterGuid		= (string)null;
-			string processorGuid	= (string)null;
+			response				= null;
+			string filterShortName	= null;
+			string processorGuid	= null;
 			IFilterConfiguration filterConfiguration = null;
 
 			if (false == this._isDisposing)
@@ -352,11 +352,11 @@ namespace PellaLor.Enterprise
 
 						PerformanceCounter.DecrementFilterCurrentlyProcessing(processorGuid);
 						// BLOCK and DELETE end the chain, and later filters never see the message.
-						// filterGuid receives the module short name for the log line.
+						// filterShortName receives the module short name for the log line.
 						if ((result == FILTER_RESPONSE.BLOCK)
 							|| (result == FILTER_RESPONSE.DELETE))
 						{
-							filterGuid = ((ISMTPfilter)filters[fIdx]).ModuleShortName;
+							filterShortName = ((ISMTPfilter)filters[fIdx]).ModuleShortName;
 							if (result == FILTER_RESPONSE.DELETE)
 							{
 								PerformanceCounter.IncrementFilterDeleted(processorGuid);
@@ -391,19 +391,19 @@ namespace PellaLor.Enterprise
 			{
 				ActivityLog.LogActivityEvent(ACTIVITY_TYPE.MESSAGE_BLOCKED, STATUS_TYPE.VALID
 					, this._stringFormatter.Format("SMTP : Message blocked ; Message-ID: {0} ; BlockFilter: {1}::{2}"
-													, messageID, filterGuid, processorGuid));
+													, messageID, filterShortName, processorGuid));
 			}
 			else if(FILTER_RESPONSE.DELETE == result)
 			{
 				ActivityLog.LogActivityEvent(ACTIVITY_TYPE.MESSAGE_DELETED, STATUS_TYPE.VALID
 					, this._stringFormatter.Format("SMTP : Message deleted ; Message-ID: {0} ; DeleteFilter: {1}::{2}"
-													, messageID, filterGuid, processorGuid));
+													, messageID, filterShortName, processorGuid));
 			}
 			else if (FILTER_RESPONSE.IGNORE == result)
 			{
 				ActivityLog.LogActivityEvent(ACTIVITY_TYPE.MESSAGE_IGNORED, STATUS_TYPE.VALID
 					, this._stringFormatter.Format("SMTP : Message ignored ; Message-ID: {0} ; IgnoreFilter: {1}::{2}"
-													, messageID, filterGuid, processorGuid));
+													, messageID, filterShortName, processorGuid));
 			}
 			else
 			{
