@@ -123,26 +123,26 @@ namespace PellaLor.Enterprise
             // The Smtp property builds a new object on every read, so it is read once here. That
             // way the SendUsing change made in the catch block applies to the object being
             // retried.
-            Smtp Smtp = this.Smtp;
+            Smtp smtp = this.Smtp;
             // Delivery starts with the Exchange method. Any failure switches to network delivery
             // and tries once more. A second failure is rethrown, so the loop runs at most twice.
-            Smtp.SendUsing = Smtp.SendMethod.Exchange;
+            smtp.SendUsing = Smtp.SendMethod.Exchange;
             bool retry = true;
             while(retry)
             {
                 try
                 {
-                    result = Smtp.SendRaw(mail);
+                    result = smtp.SendRaw(mail);
                     retry = false;
                 }
                 catch(Exception ex)
                 {
-                    Smtp.SendMethod currMethod = Smtp.SendUsing;
+                    Smtp.SendMethod currMethod = smtp.SendUsing;
                     // Only a failure under Exchange leads to a retry. Any other method rethrows at
                     // once.
                     if(currMethod == Smtp.SendMethod.Exchange)
                     {
-                        Smtp.SendUsing = Smtp.SendMethod.Network;
+                        smtp.SendUsing = Smtp.SendMethod.Network;
                     }
                     else
                     {
@@ -176,15 +176,15 @@ namespace PellaLor.Enterprise
 
                     System.Data.DataSet dsDetails = IDataManager.Current.GetUserAccountCredentials();
 
-                    ISecurity _security = EngineBase.Current.Security;
+                    ISecurity security = EngineBase.Current.Security;
 
                     // Only the first row of the first table is read. Its columns 0, 1 and 2 hold
                     // the encrypted user name, password and primary domain, in that order.
                     System.Data.DataRow row = dsDetails.Tables[0].Rows[0];
 
-                    string userName = _security.AsymmetricDecryptString(row[0].ToString());
-                    string password = _security.AsymmetricDecryptString(row[1].ToString());
-                    string primaryDomain = _security.AsymmetricDecryptString(row[2].ToString());
+                    string userName = security.AsymmetricDecryptString(row[0].ToString());
+                    string password = security.AsymmetricDecryptString(row[1].ToString());
+                    string primaryDomain = security.AsymmetricDecryptString(row[2].ToString());
 
                     // Credentials are used only when both user name and password are non-empty and
                     // the user directory accepts them. Otherwise mail goes out unauthenticated.
