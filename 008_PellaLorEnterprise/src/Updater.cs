@@ -614,7 +614,7 @@ namespace PellaLor.Enterprise
 				ActivityLog.LogActivityEvent( ACTIVITY_TYPE.UPDATEHANDLING, STATUS_TYPE.INFORM, "OWA updating timer elabsed" ) ;
 				if (EngineBase.Current.CheckOWAIntegration() == true)
 				{
-					bool bUpdateOWA = false;
+					bool bAutoUpdate = false;
 					using (FileUpdater updater = new FileUpdater())
 					{
 
@@ -623,12 +623,12 @@ namespace PellaLor.Enterprise
 						{
 							if (response.UpdateType == Web.SEMConnect.UpdateTypeEnum.Major && response.AutoUpdate == true)
 							{
-								bUpdateOWA = true;
+								bAutoUpdate = true;
 								break;
 							}
 						}
 					}
-					if (bUpdateOWA == true)
+					if (bAutoUpdate == true)
 					{
 						this.Update(UpdateProductTypeEnum.OWA, UpdateTypeEnum.Major, 2057);
 					}
