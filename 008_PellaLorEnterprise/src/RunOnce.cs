@@ -30,10 +30,10 @@ namespace PellaLor.Enterprise
 			int index = 0;
 
 			// A missing setting means no step has run yet, so the sequence starts at step 0.
-			string tmpString = IDataManager.Current.GetSEMSetting("runOnceVersion");
+			string storedVersion = IDataManager.Current.GetSEMSetting("runOnceVersion");
 
-			if (tmpString != null)
-				index = Convert.ToInt32(tmpString);
+			if (storedVersion != null)
+				index = Convert.ToInt32(storedVersion);
 
 			do
 			{
