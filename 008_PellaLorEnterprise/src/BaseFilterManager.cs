@@ -148,7 +148,7 @@ namespace PellaLor.Enterprise
 
         protected readonly Tools.ReaderWriterLock SyncObject = new Tools.ReaderWriterLock();
 
-        #region Constructorr Methods
+        #region Constructor Methods
 
         protected BaseFilterManager() {
 		}

@@ -187,7 +187,7 @@ namespace PellaLor.Enterprise
 				{
 					fs = new FileStream(filename, FileMode.Open, FileAccess.Read,FileShare.Read);
 
-					MD5 md5  = new MD5CryptoServiceProvider ();;
+					MD5 md5  = new MD5CryptoServiceProvider ();
 					byte[] hash = md5.ComputeHash (fs);
 					hash_value = BitConverter.ToString (hash).Replace ("-", "");
 				}
