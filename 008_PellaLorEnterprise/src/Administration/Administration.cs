@@ -83,15 +83,15 @@ namespace PellaLor.Enterprise.Administration
             int count = selectedRows.Length;
             StringBuilder stringBuilder = new StringBuilder(256);
             int i = 0;
-            int result = 0;
+            int userPage = 0;
             foreach (UserList.UserRow row in selectedRows)
             {
                 IUser user = row as IUser;
                 if (user.IncludeUser)
                 {
                     //calculate the current page                    
-                    result = i / (pageSize > 0 ? pageSize : count);
-                    if (result != page)
+                    userPage = i / (pageSize > 0 ? pageSize : count);
+                    if (userPage != page)
                     {
                         usersEx.User.AddUserRow("", "", "", "", user.FilterEnabled, user.ToolbarEnabled, user.AntivirusEnabled, "", user.HideFromAddressList,
                       (int)user.UserType, (int)user.MailboxType, user.UserGroupID, user.AccountDisabled);
@@ -1260,13 +1260,13 @@ namespace PellaLor.Enterprise.Administration
                     string password = security.AsymmetricDecryptString(row[1].ToString());
                     string domain = security.AsymmetricDecryptString(row[2].ToString());
 
-                    DataSet sRow = IDataManager.Current.GetUserAccountCredentials();
-                    DataTable param1 = sRow.Tables[0];
-                    DataRow row1 = param1.Rows[0];
+                    DataSet oldAccountInfo = IDataManager.Current.GetUserAccountCredentials();
+                    DataTable oldTable = oldAccountInfo.Tables[0];
+                    DataRow oldRow = oldTable.Rows[0];
 
-                    string oldUsername = security.AsymmetricDecryptString(row1[0].ToString());
-                    string oldPassword = security.AsymmetricDecryptString(row1[1].ToString());
-                    string oldDomain = security.AsymmetricDecryptString(row1[2].ToString());
+                    string oldUsername = security.AsymmetricDecryptString(oldRow[0].ToString());
+                    string oldPassword = security.AsymmetricDecryptString(oldRow[1].ToString());
+                    string oldDomain = security.AsymmetricDecryptString(oldRow[2].ToString());
 
                     // Validate Credentials
                     if (EngineBase.Current.UserDirectory.ValidateCredentials(username, password, domain))
