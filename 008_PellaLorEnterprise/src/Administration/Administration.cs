@@ -561,10 +561,7 @@ namespace PellaLor.Enterprise.Administration
 
                 foreach (DataRow row in table.Rows)
                 {
-                    string identification;
-
-                    identification = Convert.ToString(row[0]);
-                    values.GhostRegistration.AddGhostRegistrationRow(identification);
+                    values.GhostRegistration.AddGhostRegistrationRow(Convert.ToString(row[0]));
                 }
             }
             #endregion
@@ -575,7 +572,7 @@ namespace PellaLor.Enterprise.Administration
 
         public virtual void SetInstallationDetails(InstallationDetailsEx dsValue)
         {
-            InstallationDetails.RegistrationRow row = (InstallationDetails.RegistrationRow)dsValue.Registration.Rows[0] as InstallationDetails.RegistrationRow;
+            InstallationDetails.RegistrationRow row = (InstallationDetails.RegistrationRow)dsValue.Registration.Rows[0];
 
             Configuration.Company = row.Company;
             Configuration.Contact = row.Contact;
@@ -1288,7 +1285,7 @@ namespace PellaLor.Enterprise.Administration
             catch (Exception ex)
             {
                 ExceptionManager.Publish(ex);
-                return TextResourceBase.GetText(TextResourceBase.DEFAULT_LANGUAGE, TEXT_SECTION, 0, "An error occured:") + " " + ex.Message;
+                return TextResourceBase.GetText(TextResourceBase.DEFAULT_LANGUAGE, TEXT_SECTION, 0, TEXT[0]) + " " + ex.Message;
             }
             return "";
         }
@@ -1448,7 +1445,7 @@ namespace PellaLor.Enterprise.Administration
         #region IOWAInteraction Members
         public virtual byte GetOWAInterfaceVersion()
         {
-            return (byte) 2;
+            return 2;
         }
 
         public virtual bool CheckFilterEnabled(string username, string domain)
