@@ -999,14 +999,14 @@ namespace PellaLor.Enterprise
                                     htmlSource = htmlSource.Replace("{CONTACT}", contact);
                                     htmlSource = htmlSource.Replace("{EMAIL}", email);
 
-                                    string dashboardMarketingText = TextResourceBase.GetText(userGroupConfiguration.DefaultLanguage, TEXT_SECTION, 16, TEXT[16]);
+                                    string titleSuffix = TextResourceBase.GetText(userGroupConfiguration.DefaultLanguage, TEXT_SECTION, 16, TEXT[16]);
 
                                     // Fill in filter statistics
                                     StringBuilder builder = new StringBuilder(1024);
                                     builder.Append("<table cellspacing=\"10\" cellpadding=\"0\" border=\"0\">");
                                     builder.Append("<tr><td>");
                                     ListData control = new ListData();
-                                    control.TxtTitleAppend = dashboardMarketingText;
+                                    control.TxtTitleAppend = titleSuffix;
                                     // The same control is reused for every box. TxtTitleAppend and
                                     // LanguageID are set once here and carry over to the period
                                     // and filter boxes.
@@ -1032,17 +1032,17 @@ namespace PellaLor.Enterprise
                                     builder.Append(control.InnerHtml.Replace("src=\"images/", "src=\"cid:"));
                                     builder.Append("</td></tr>");
                                     // Iterate filters
-                                    bool leftSite = true;
+                                    bool leftSide = true;
                                     IFilterManager filterManager = FilterManagerFactory.GetFilterManager(FilterManagerType.SPAMfilterManager);
                                     foreach (Guid filterGuid in filterManager.FilterProcessingOrder)
                                     {
                                         ISPAMfilter filter = filterManager.NewInstanceOf(filterGuid) as ISPAMfilter;
                                         if (!filter.FilterHide)
                                         {
-                                            // Filters are laid out two per row. leftSite opens a
+                                            // Filters are laid out two per row. leftSide opens a
                                             // row on the left cell and adds a spacer before the
                                             // right cell. A hidden filter does not flip it.
-                                            if (leftSite)
+                                            if (leftSide)
                                             {
                                                 builder.Append("<tr>");
                                             }
@@ -1059,7 +1059,7 @@ namespace PellaLor.Enterprise
                                             builder.AppendFormat("<b>{0} {1}</b>", control.Title, control.TxtTitleAppend);
                                             builder.Append(control.InnerHtml.Replace("src=\"images/", "src=\"cid:"));
                                             builder.Append("</td>");
-                                            leftSite = !leftSite;
+                                            leftSide = !leftSide;
                                         }
                                         // Every instance obtained from NewInstanceOf is released,
                                         // hidden filters included.
