@@ -394,18 +394,14 @@ namespace PellaLor.Enterprise
                 StopTimer(ref timer);
             }
 
-            bool eventFound = true;
-            if (eventFound)
-            {
-                // Create trigger
-                timer = new TaskTimer(TaskTimer.TriggerRecurrence.DAILY, this._updateHour, this._updateMinute, false);
-                // The handler must be set before Start so the first trigger has a callback.
-                timer.Handler = handler;
+            // Create trigger
+            timer = new TaskTimer(TaskTimer.TriggerRecurrence.DAILY, this._updateHour, this._updateMinute, false);
+            // The handler must be set before Start so the first trigger has a callback.
+            timer.Handler = handler;
 
-                // Start the trigger
-                timer.Start();
-                ActivityLog.LogActivityEvent(ACTIVITY_TYPE.MERID_NEUTRAL, STATUS_TYPE.DEBUG, "Notifier ResetTimer");
-            }
+            // Start the trigger
+            timer.Start();
+            ActivityLog.LogActivityEvent(ACTIVITY_TYPE.MERID_NEUTRAL, STATUS_TYPE.DEBUG, "Notifier ResetTimer");
         }
 
 
