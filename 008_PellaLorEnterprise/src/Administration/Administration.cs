@@ -83,15 +83,15 @@ namespace PellaLor.Enterprise.Administration
             int count = selectedRows.Length;
             StringBuilder stringBuilder = new StringBuilder(256);
             int i = 0;
-            int result = 0;
+            int userPage = 0;
             foreach (UserList.UserRow row in selectedRows)
             {
                 IUser user = row as IUser;
                 if (user.IncludeUser)
                 {
                     //calculate the current page                    
-                    result = i / (pageSize > 0 ? pageSize : count);
-                    if (result != page)
+                    userPage = i / (pageSize > 0 ? pageSize : count);
+                    if (userPage != page)
                     {
                         usersEx.User.AddUserRow("", "", "", "", user.FilterEnabled, user.ToolbarEnabled, user.AntivirusEnabled, "", user.HideFromAddressList,
                       (int)user.UserType, (int)user.MailboxType, user.UserGroupID, user.AccountDisabled);
@@ -561,10 +561,7 @@ namespace PellaLor.Enterprise.Administration
 
                 foreach (DataRow row in table.Rows)
                 {
-                    string identification;
-
-                    identification = Convert.ToString(row[0]);
-                    values.GhostRegistration.AddGhostRegistrationRow(identification);
+                    values.GhostRegistration.AddGhostRegistrationRow(Convert.ToString(row[0]));
                 }
             }
             #endregion
@@ -575,7 +572,7 @@ namespace PellaLor.Enterprise.Administration
 
         public virtual void SetInstallationDetails(InstallationDetailsEx dsValue)
         {
-            InstallationDetails.RegistrationRow row = (InstallationDetails.RegistrationRow)dsValue.Registration.Rows[0] as InstallationDetails.RegistrationRow;
+            InstallationDetails.RegistrationRow row = (InstallationDetails.RegistrationRow)dsValue.Registration.Rows[0];
 
             Configuration.Company = row.Company;
             Configuration.Contact = row.Contact;
@@ -1260,13 +1257,13 @@ namespace PellaLor.Enterprise.Administration
                     string password = security.AsymmetricDecryptString(row[1].ToString());
                     string domain = security.AsymmetricDecryptString(row[2].ToString());
 
-                    DataSet sRow = IDataManager.Current.GetUserAccountCredentials();
-                    DataTable param1 = sRow.Tables[0];
-                    DataRow row1 = param1.Rows[0];
+                    DataSet oldAccountInfo = IDataManager.Current.GetUserAccountCredentials();
+                    DataTable oldTable = oldAccountInfo.Tables[0];
+                    DataRow oldRow = oldTable.Rows[0];
 
-                    string oldUsername = security.AsymmetricDecryptString(row1[0].ToString());
-                    string oldPassword = security.AsymmetricDecryptString(row1[1].ToString());
-                    string oldDomain = security.AsymmetricDecryptString(row1[2].ToString());
+                    string oldUsername = security.AsymmetricDecryptString(oldRow[0].ToString());
+                    string oldPassword = security.AsymmetricDecryptString(oldRow[1].ToString());
+                    string oldDomain = security.AsymmetricDecryptString(oldRow[2].ToString());
 
                     // Validate Credentials
                     if (EngineBase.Current.UserDirectory.ValidateCredentials(username, password, domain))
@@ -1288,7 +1285,7 @@ namespace PellaLor.Enterprise.Administration
             catch (Exception ex)
             {
                 ExceptionManager.Publish(ex);
-                return TextResourceBase.GetText(TextResourceBase.DEFAULT_LANGUAGE, TEXT_SECTION, 0, "An error occured:") + " " + ex.Message;
+                return TextResourceBase.GetText(TextResourceBase.DEFAULT_LANGUAGE, TEXT_SECTION, 0, TEXT[0]) + " " + ex.Message;
             }
             return "";
         }
@@ -1448,7 +1445,7 @@ namespace PellaLor.Enterprise.Administration
         #region IOWAInteraction Members
         public virtual byte GetOWAInterfaceVersion()
         {
-            return (byte) 2;
+            return 2;
         }
 
         public virtual bool CheckFilterEnabled(string username, string domain)
