@@ -37,7 +37,7 @@ namespace PellaLor.Enterprise.UserDirectory
 					"(!(userAccountControl:1.2.840.113556.1.4.803:=2)))";
 		internal const string SW_REGISTRY_ROOT = @"Software\PellaLor\Enterprise\Modules\UM\ActiveDirectory";
 
-		private string _default_naming_contect = "";
+		private string _default_naming_context = "";
 		private string _local_domain = "";
 		private DateTime _usersLastRefresh = DateTime.MinValue;
 		private Hashtable _users;
@@ -49,12 +49,12 @@ namespace PellaLor.Enterprise.UserDirectory
 
 		internal System.DirectoryServices.SearchResult SelectSingleADObject(String LDAPQuery)
 		{
-			using(System.DirectoryServices.DirectorySearcher withBlock = 
+			using(System.DirectoryServices.DirectorySearcher searcher = 
 					  new System.DirectoryServices.DirectorySearcher(new System.DirectoryServices.DirectoryEntry("LDAP://" + DEFAULT_NAMING_CONTEXT)))
 			{
-				withBlock.Filter = LDAPQuery;
-				withBlock.CacheResults = true;
-				return withBlock.FindOne();
+				searcher.Filter = LDAPQuery;
+				searcher.CacheResults = true;
+				return searcher.FindOne();
 			}
 		}
 
@@ -63,12 +63,12 @@ namespace PellaLor.Enterprise.UserDirectory
 		{
 			// Not disposed: under Mono, disposing the searcher closes the connection that the
 			// entries of its results go on using.
-			System.DirectoryServices.DirectorySearcher withBlock = 
+			System.DirectoryServices.DirectorySearcher searcher = 
 					  new System.DirectoryServices.DirectorySearcher(new System.DirectoryServices.DirectoryEntry("LDAP://" + DEFAULT_NAMING_CONTEXT));
 			{
-				withBlock.Filter = LDAPQuery;
-				withBlock.CacheResults = true;
-				return withBlock.FindAll();
+				searcher.Filter = LDAPQuery;
+				searcher.CacheResults = true;
+				return searcher.FindAll();
 			}
 		}
 
@@ -78,14 +78,13 @@ namespace PellaLor.Enterprise.UserDirectory
 			{
 				// Read from rootDSE once per instance; if that attribute is absent, Value is null
 				// and ToString throws.
-				if (_default_naming_contect=="")
+				if (_default_naming_context=="")
 				{
-					String adPath = string.Format("LDAP://rootDSE");
-					System.DirectoryServices.DirectoryEntry ldapRootDSE = new System.DirectoryServices.DirectoryEntry(adPath);
-					_default_naming_contect = ldapRootDSE.Properties["defaultNamingContext"].Value.ToString().Trim();
+					System.DirectoryServices.DirectoryEntry ldapRootDSE = new System.DirectoryServices.DirectoryEntry("LDAP://rootDSE");
+					_default_naming_context = ldapRootDSE.Properties["defaultNamingContext"].Value.ToString().Trim();
 					ldapRootDSE.Close();
 				}
-				return _default_naming_contect;
+				return _default_naming_context;
 			}
 		}
 
