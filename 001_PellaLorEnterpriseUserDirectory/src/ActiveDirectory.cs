@@ -14,7 +14,7 @@ namespace PellaLor.Enterprise.UserDirectory
 	{
 		#region Privates
 		internal ActiveDirectory _instance = null;
-		internal ActiveDirectory GetInstance
+		internal ActiveDirectory Instance
 		{
 			get
 			{
@@ -218,14 +218,14 @@ namespace PellaLor.Enterprise.UserDirectory
 				LoadUsers();
 				// Looks for an exact "user@domain" match first, then "user@", which is the key for
 				// users whose mail address has no '@'.
-				Interface.IUser Iuser = _users[mailboxUsername.ToLower()+"@"+mailboxDomainName.ToLower()] as Interface.IUser;
-				if (Iuser == null)
+				Interface.IUser user = _users[mailboxUsername.ToLower()+"@"+mailboxDomainName.ToLower()] as Interface.IUser;
+				if (user == null)
 				{
 					// mailboxUsername and mailboxDomainName must not be null, because ToLower
 					// would throw.
-					Iuser = _users[mailboxUsername.ToLower()+"@"] as Interface.IUser;
+					user = _users[mailboxUsername.ToLower()+"@"] as Interface.IUser;
 				}
-				return Iuser;
+				return user;
 				}
 			}
 
