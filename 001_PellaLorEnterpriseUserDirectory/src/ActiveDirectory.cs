@@ -14,7 +14,7 @@ namespace PellaLor.Enterprise.UserDirectory
 	{
 		#region Privates
 		internal ActiveDirectory _instance = null;
-		internal ActiveDirectory GetInstance
+		internal ActiveDirectory Instance
 		{
 			get
 			{
@@ -37,7 +37,7 @@ namespace PellaLor.Enterprise.UserDirectory
 					"(!(userAccountControl:1.2.840.113556.1.4.803:=2)))";
 		internal const string SW_REGISTRY_ROOT = @"Software\PellaLor\Enterprise\Modules\UM\ActiveDirectory";
 
-		private string _default_naming_contect = "";
+		private string _default_naming_context = "";
 		private string _local_domain = "";
 		private DateTime _usersLastRefresh = DateTime.MinValue;
 		private Hashtable _users;
@@ -49,12 +49,12 @@ namespace PellaLor.Enterprise.UserDirectory
 
 		internal System.DirectoryServices.SearchResult SelectSingleADObject(String LDAPQuery)
 		{
-			using(System.DirectoryServices.DirectorySearcher withBlock = 
+			using(System.DirectoryServices.DirectorySearcher searcher = 
 					  new System.DirectoryServices.DirectorySearcher(new System.DirectoryServices.DirectoryEntry("LDAP://" + DEFAULT_NAMING_CONTEXT)))
 			{
-				withBlock.Filter = LDAPQuery;
-				withBlock.CacheResults = true;
-				return withBlock.FindOne();
+				searcher.Filter = LDAPQuery;
+				searcher.CacheResults = true;
+				return searcher.FindOne();
 			}
 		}
 
@@ -63,12 +63,12 @@ namespace PellaLor.Enterprise.UserDirectory
 		{
 			// Not disposed: under Mono, disposing the searcher closes the connection that the
 			// entries of its results go on using.
-			System.DirectoryServices.DirectorySearcher withBlock = 
+			System.DirectoryServices.DirectorySearcher searcher = 
 					  new System.DirectoryServices.DirectorySearcher(new System.DirectoryServices.DirectoryEntry("LDAP://" + DEFAULT_NAMING_CONTEXT));
 			{
-				withBlock.Filter = LDAPQuery;
-				withBlock.CacheResults = true;
-				return withBlock.FindAll();
+				searcher.Filter = LDAPQuery;
+				searcher.CacheResults = true;
+				return searcher.FindAll();
 			}
 		}
 
@@ -78,14 +78,13 @@ namespace PellaLor.Enterprise.UserDirectory
 			{
 				// Read from rootDSE once per instance; if that attribute is absent, Value is null
 				// and ToString throws.
-				if (_default_naming_contect=="")
+				if (_default_naming_context=="")
 				{
-					String adPath = string.Format("LDAP://rootDSE");
-					System.DirectoryServices.DirectoryEntry ldapRootDSE = new System.DirectoryServices.DirectoryEntry(adPath);
-					_default_naming_contect = ldapRootDSE.Properties["defaultNamingContext"].Value.ToString().Trim();
+					System.DirectoryServices.DirectoryEntry ldapRootDSE = new System.DirectoryServices.DirectoryEntry("LDAP://rootDSE");
+					_default_naming_context = ldapRootDSE.Properties["defaultNamingContext"].Value.ToString().Trim();
 					ldapRootDSE.Close();
 				}
-				return _default_naming_contect;
+				return _default_naming_context;
 			}
 		}
 
@@ -219,14 +218,14 @@ namespace PellaLor.Enterprise.UserDirectory
 				LoadUsers();
 				// Looks for an exact "user@domain" match first, then "user@", which is the key for
 				// users whose mail address has no '@'.
-				Interface.IUser Iuser = _users[mailboxUsername.ToLower()+"@"+mailboxDomainName.ToLower()] as Interface.IUser;
-				if (Iuser == null)
+				Interface.IUser user = _users[mailboxUsername.ToLower()+"@"+mailboxDomainName.ToLower()] as Interface.IUser;
+				if (user == null)
 				{
 					// mailboxUsername and mailboxDomainName must not be null, because ToLower
 					// would throw.
-					Iuser = _users[mailboxUsername.ToLower()+"@"] as Interface.IUser;
+					user = _users[mailboxUsername.ToLower()+"@"] as Interface.IUser;
 				}
-				return Iuser;
+				return user;
 				}
 			}
 
