@@ -172,7 +172,7 @@ namespace PellaLor.Enterprise {
         /// <summary>
         /// The http:// URL pointing to the Toolbar Background Image
         /// </summary>
-        public static string TollbarIMG {
+        public static string ToolbarIMG {
             get { return _properties["toolbarimg"].ToString(); }
             set { SetToolbarIMG(value); }
         }

@@ -204,7 +204,7 @@ namespace PellaLor.Enterprise {
             dt.Columns.Add("ToolbarURI", typeof(string));
             dt.Columns.Add("ToolbarIMG", typeof(string));
             dt.Columns.Add("ToolbarIMGData", typeof(string));
-            string image = Configuration.TollbarIMG;
+            string image = Configuration.ToolbarIMG;
             string imageData = (image != "" && File.Exists(image)) ? Convert.ToBase64String(File.ReadAllBytes(image)) : "";
             dt.Rows.Add(new object[] { Configuration.ToolbarURI, image, imageData });
             return InDataSet(dt);
@@ -219,7 +219,7 @@ namespace PellaLor.Enterprise {
             if (!row.IsNull("ToolbarIMGData") && row["ToolbarIMGData"].ToString() != "") {
                 string image = Path.Combine(Framework.AssemblyPath, "toolbar.bmp");
                 File.WriteAllBytes(image, Convert.FromBase64String(row["ToolbarIMGData"].ToString()));
-                Configuration.TollbarIMG = image;
+                Configuration.ToolbarIMG = image;
             }
         }
         #endregion
