@@ -467,14 +467,14 @@ namespace PellaLor.Enterprise {
                     EventLog.CreateEventSource("PellaLor", "Application");
                     
                     try {
-                        RegistryKey makeLoaded;
-                        makeLoaded = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Eventlog\Application\PellaLor", true);
+                        RegistryKey sourceKey;
+                        sourceKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Eventlog\Application\PellaLor", true);
 
-                        if (makeLoaded != null) {
+                        if (sourceKey != null) {
                             // This registers the message file for the source as RalroDex.dll, in
                             // the directory of the assembly that called this method.
-                            makeLoaded.SetValue("EventMessageFile", Path.Combine(Path.GetDirectoryName(Assembly.GetCallingAssembly().Location), "RalroDex.dll"));
-                            makeLoaded.Close();
+                            sourceKey.SetValue("EventMessageFile", Path.Combine(Path.GetDirectoryName(Assembly.GetCallingAssembly().Location), "RalroDex.dll"));
+                            sourceKey.Close();
                         }
                     } catch {
 
