@@ -103,7 +103,7 @@ namespace PellaLor.Enterprise {
                             // cast to ExceptionLogLevel still works because the enum's underlying
                             // type is int. Out-of-range values such as 7 are reset to 0 (Any).
                             _configData["loglevel"] = Convert.ToInt32(key.GetValue(valueName, _configData["loglevel"]));
-                            if (((int)_configData["loglevel"]) < 0 || ((int)_configData["loglevel"]) > 3)
+                            if (((int)_configData["loglevel"]) < 0 || ((int)_configData["loglevel"]) > (int)ExceptionLogLevel.Important)
                                 _configData["loglevel"] = 0;
                         } catch {
                             // skip missconfigured logLevel value
