@@ -103,7 +103,7 @@ namespace PellaLor.Enterprise {
                             // cast to ExceptionLogLevel still works because the enum's underlying
                             // type is int. Out-of-range values such as 7 are reset to 0 (Any).
                             _configData["loglevel"] = Convert.ToInt32(key.GetValue(valueName, _configData["loglevel"]));
-                            if (((int)_configData["loglevel"]) < 0 || ((int)_configData["loglevel"]) > 3)
+                            if (((int)_configData["loglevel"]) < 0 || ((int)_configData["loglevel"]) > (int)ExceptionLogLevel.Important)
                                 _configData["loglevel"] = 0;
                         } catch {
                             // skip missconfigured logLevel value
@@ -467,14 +467,14 @@ namespace PellaLor.Enterprise {
                     EventLog.CreateEventSource("PellaLor", "Application");
                     
                     try {
-                        RegistryKey makeLoaded;
-                        makeLoaded = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Eventlog\Application\PellaLor", true);
+                        RegistryKey sourceKey;
+                        sourceKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Eventlog\Application\PellaLor", true);
 
-                        if (makeLoaded != null) {
+                        if (sourceKey != null) {
                             // This registers the message file for the source as RalroDex.dll, in
                             // the directory of the assembly that called this method.
-                            makeLoaded.SetValue("EventMessageFile", Path.Combine(Path.GetDirectoryName(Assembly.GetCallingAssembly().Location), "RalroDex.dll"));
-                            makeLoaded.Close();
+                            sourceKey.SetValue("EventMessageFile", Path.Combine(Path.GetDirectoryName(Assembly.GetCallingAssembly().Location), "RalroDex.dll"));
+                            sourceKey.Close();
                         }
                     } catch {
 
