@@ -173,22 +173,22 @@ namespace PellaLor.Enterprise.Filter
 			string[] userWhiteListEmail=new string[]{};
 			if(filterProperties.ContainsKey("UWLE"))
 				//Get user white list email
-				userWhiteListEmail=((string)filterProperties["UWLE"]).Split(new char[]{','});
+				userWhiteListEmail=filterProperties["UWLE"].Split(new char[]{','});
 
 			string[] userWhiteListDomain=new string[]{};
 			if(filterProperties.ContainsKey("UWLD"))
 				//Get user white list domain
-				userWhiteListDomain=((string)filterProperties["UWLD"]).Split(new char[]{','});
+				userWhiteListDomain=filterProperties["UWLD"].Split(new char[]{','});
 			
 			string[] userBlackListEmail=new string[]{};
 			if(filterProperties.ContainsKey("UBLE"))
 				//Get user black list email
-				userBlackListEmail=((string)filterProperties["UBLE"]).Split(new char[]{','});
+				userBlackListEmail=filterProperties["UBLE"].Split(new char[]{','});
 
 			string[] userBlackListDomain=new string[]{};
 			if(filterProperties.ContainsKey("UBLD"))
 				//Get user black list domain
-				userBlackListDomain=((string)filterProperties["UBLD"]).Split(new char[]{','});
+				userBlackListDomain=filterProperties["UBLD"].Split(new char[]{','});
 
 			// BinarySearch below only works on arrays sorted with the same comparer, so each user
 			// list is sorted here with _comparer before any lookup.
