@@ -45,7 +45,7 @@ namespace PellaLor.Enterprise.Filter
 			{
 				// The preset buttons map to 0, 20, 40, 50, 60 and 80; Custom leaves the typed
 				// value in the text box. This mapping must match the switch in
-				// SenderFilterAdmin_Load.
+				// CommunityFilterAdmin_Load.
 				if (RdoDisable.Checked)
 				{
 					TxtCustom.Text = "0";
@@ -148,7 +148,7 @@ namespace PellaLor.Enterprise.Filter
 		
 		private void InitializeComponent()
 		{
-			this.Load += new EventHandler(SenderFilterAdmin_Load);
+			this.Load += new EventHandler(CommunityFilterAdmin_Load);
 
 			this.TblMain = new Table();
 			
@@ -260,7 +260,7 @@ namespace PellaLor.Enterprise.Filter
 		#endregion
 
 		#region Event Handlers
-		private void SenderFilterAdmin_Load(object sender, EventArgs e)
+		private void CommunityFilterAdmin_Load(object sender, EventArgs e)
 		{
 			// On the first load the radio button is chosen from the stored value; any value that
 			// is not a preset selects Custom.
