@@ -71,17 +71,17 @@ namespace PellaLor.Enterprise.Filter
 					TxtCustom.Text = "80";
 				}
 
-				int treshold;
+				int threshold;
 				try
 				{
 					// Out-of-range input is clamped to 0..99 and unparsable input falls back to
 					// 50, so the conversion below always succeeds.
-					treshold = Convert.ToInt32(TxtCustom.Text);
-					if (treshold < 0)
+					threshold = Convert.ToInt32(TxtCustom.Text);
+					if (threshold < 0)
 					{
 						TxtCustom.Text = "0";
 					}
-					else if (treshold > 99)
+					else if (threshold > 99)
 					{
 						TxtCustom.Text = "99";
 					}
@@ -336,12 +336,12 @@ namespace PellaLor.Enterprise.Filter
 
 				try
 				{
-					int treshold = Convert.ToInt32(TxtCustom.Text);
-					if (treshold < 0)
+					int threshold = Convert.ToInt32(TxtCustom.Text);
+					if (threshold < 0)
 					{
 						TxtCustom.Text = "0";
 					}
-					else if (treshold > 99)
+					else if (threshold > 99)
 					{
 						TxtCustom.Text = "99";
 					}
