@@ -187,15 +187,13 @@ namespace PellaLor.Enterprise.Filter
 			{
 				System.Type						mailRaterType;
 				object								mailRaterObject;
-				object								retVal;
 				long								msgRating;
 
 				// A new rating object is created for each message, unlike ProcessClientMessages
 				// which caches one.
 				mailRaterType	= System.Type.GetTypeFromProgID("PellaLor.Filter");
 				mailRaterObject = System.Activator.CreateInstance(mailRaterType);
-				retVal          = mailRaterType.InvokeMember("Score", BindingFlags.InvokeMethod, null, mailRaterObject, new object[] {message.OrginalMessage, true });
-				msgRating		= Convert.ToInt64(retVal);
+				msgRating		= Convert.ToInt64(mailRaterType.InvokeMember("Score", BindingFlags.InvokeMethod, null, mailRaterObject, new object[] {message.OrginalMessage, true }));
 				// The comparison is inclusive: with threshold 50, a score of 50 blocks. A
 				// threshold of 0 (the Disable preset) blocks nothing.
 				if (_filterThreshold>0 && msgRating>=_filterThreshold)
