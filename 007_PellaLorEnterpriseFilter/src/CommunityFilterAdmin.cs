@@ -45,7 +45,7 @@ namespace PellaLor.Enterprise.Filter
 			{
 				// The preset buttons map to 0, 20, 40, 50, 60 and 80; Custom leaves the typed
 				// value in the text box. This mapping must match the switch in
-				// SenderFilterAdmin_Load.
+				// CommunityFilterAdmin_Load.
 				if (RdoDisable.Checked)
 				{
 					TxtCustom.Text = "0";
@@ -71,17 +71,17 @@ namespace PellaLor.Enterprise.Filter
 					TxtCustom.Text = "80";
 				}
 
-				int treshold;
+				int threshold;
 				try
 				{
 					// Out-of-range input is clamped to 0..99 and unparsable input falls back to
 					// 50, so the conversion below always succeeds.
-					treshold = Convert.ToInt32(TxtCustom.Text);
-					if (treshold < 0)
+					threshold = Convert.ToInt32(TxtCustom.Text);
+					if (threshold < 0)
 					{
 						TxtCustom.Text = "0";
 					}
-					else if (treshold > 99)
+					else if (threshold > 99)
 					{
 						TxtCustom.Text = "99";
 					}
@@ -148,7 +148,7 @@ namespace PellaLor.Enterprise.Filter
 		
 		private void InitializeComponent()
 		{
-			this.Load += new EventHandler(SenderFilterAdmin_Load);
+			this.Load += new EventHandler(CommunityFilterAdmin_Load);
 
 			this.TblMain = new Table();
 			
@@ -260,7 +260,7 @@ namespace PellaLor.Enterprise.Filter
 		#endregion
 
 		#region Event Handlers
-		private void SenderFilterAdmin_Load(object sender, EventArgs e)
+		private void CommunityFilterAdmin_Load(object sender, EventArgs e)
 		{
 			// On the first load the radio button is chosen from the stored value; any value that
 			// is not a preset selects Custom.
@@ -336,12 +336,12 @@ namespace PellaLor.Enterprise.Filter
 
 				try
 				{
-					int treshold = Convert.ToInt32(TxtCustom.Text);
-					if (treshold < 0)
+					int threshold = Convert.ToInt32(TxtCustom.Text);
+					if (threshold < 0)
 					{
 						TxtCustom.Text = "0";
 					}
-					else if (treshold > 99)
+					else if (threshold > 99)
 					{
 						TxtCustom.Text = "99";
 					}
