@@ -19,10 +19,8 @@ namespace PellaLor.Enterprise
 		public ISPAMfilter CreateInstance(string assemblyFilename, string assemblyTypeName, object[] arguments = null)
 		{
 			// The type name match ignores case.
-			object obj = Activator.CreateInstanceFrom(assemblyFilename, assemblyTypeName, true, 
+			return (ISPAMfilter) Activator.CreateInstanceFrom(assemblyFilename, assemblyTypeName, true, 
 				_BindingFlags, null, arguments, null, null, null).Unwrap();
-
-			return (ISPAMfilter) obj;
 		}
 
 		public string[] ValidTypeNames(string assemblyFilename)
