@@ -62,21 +62,19 @@ namespace PellaLor.Enterprise {
             {
 
                 {
-                    string[]                sctKeys             = Configuration.FilterOrder;
+                    string[]                filterOrder         = Configuration.FilterOrder;
 
-                    for (int i = 0; i < sctKeys.Length; i++) {
+                    for (int i = 0; i < filterOrder.Length; i++) {
                         // Configuration keys may carry braces. They are stripped so the key
                         // matches the "D" format used above.
-                        string  guid    = sctKeys[i].Replace("{", "").Replace("}", "");
+                        string  guid    = filterOrder[i].Replace("{", "").Replace("}", "");
 
                         if (FilterAssemblyInfo.ContainsKey(guid)) {
-                            int order   = i;
-
                             // Configuration.FilterOrder is already in position order, so a position
                             // past the current end (a configured filter that is not loaded came
                             // before) is appended.
-                            if (order < FilterProcessingOrder.Count)
-                                FilterProcessingOrder.Insert(order, guid);
+                            if (i < FilterProcessingOrder.Count)
+                                FilterProcessingOrder.Insert(i, guid);
                             else
                                 FilterProcessingOrder.Add(guid);
                         }
