@@ -112,9 +112,9 @@ namespace PellaLor.Enterprise {
                         if (SingleFilterInstances.ContainsKey(filterGUID))
                             return SingleFilterInstances[filterGUID] as PellaLor.Enterprise.Interface.ISPAMfilter;
                         FilterFactory filterfact    = new FilterFactory();
-                        PellaLor.Enterprise.Interface.ISPAMfilter t              = filterfact.CreateInstance(info.Filename, info.ISPAMfilterType);
-                        SingleFilterInstances.Add(filterGUID, t);
-                        return t;
+                        PellaLor.Enterprise.Interface.ISPAMfilter instance       = filterfact.CreateInstance(info.Filename, info.ISPAMfilterType);
+                        SingleFilterInstances.Add(filterGUID, instance);
+                        return instance;
                     }
                 }
             }
@@ -131,11 +131,9 @@ namespace PellaLor.Enterprise {
         public static PellaLor.Enterprise.Interface.ISPAMfilter[] GetLoadedFilters() {
             ArrayList                               retArr      = new ArrayList();
             FilterFactory                           filterfact  = new FilterFactory();
-            PellaLor.Enterprise.Interface.ISPAMfilter     tmp;
 
             foreach (DictionaryEntry de in FilterAssemblyInfo) {
-                tmp     = filterfact.CreateInstance(((ISPAMfilterAssemblyInfo)de.Value).Filename, ((ISPAMfilterAssemblyInfo)de.Value).ISPAMfilterType);
-                retArr.Add(tmp);
+                retArr.Add(filterfact.CreateInstance(((ISPAMfilterAssemblyInfo)de.Value).Filename, ((ISPAMfilterAssemblyInfo)de.Value).ISPAMfilterType));
             }
 
             return retArr.ToArray(typeof(PellaLor.Enterprise.Interface.ISPAMfilter)) as PellaLor.Enterprise.Interface.ISPAMfilter[];
@@ -148,8 +146,7 @@ namespace PellaLor.Enterprise {
             FilterFactory   filterfact  = new FilterFactory();
 
             if (FilterAssemblyInfo.ContainsKey(filterGUID)) {
-                PellaLor.Enterprise.Interface.ISPAMfilter   filter      = filterfact.CreateInstance(((ISPAMfilterAssemblyInfo)FilterAssemblyInfo[filterGUID]).Filename, ((ISPAMfilterAssemblyInfo)FilterAssemblyInfo[filterGUID]).ISPAMfilterType);
-                return filter;
+                return filterfact.CreateInstance(((ISPAMfilterAssemblyInfo)FilterAssemblyInfo[filterGUID]).Filename, ((ISPAMfilterAssemblyInfo)FilterAssemblyInfo[filterGUID]).ISPAMfilterType);
             }
 
             return null;
@@ -178,11 +175,11 @@ namespace PellaLor.Enterprise {
             // A filter that fails to instantiate (GetFilterByGUID gives null) is left out of this
             // worker's chain.
             for (int i = 0; i < FilterProcessingOrder.Count; i++) {
-                string s = FilterProcessingOrder[i].ToString();
+                string guid = FilterProcessingOrder[i].ToString();
 
-                if (FilterAssemblyInfo.ContainsKey(s)) {
+                if (FilterAssemblyInfo.ContainsKey(guid)) {
                     try {
-                        PellaLor.Enterprise.Interface.ISPAMfilter filter = GetFilterByGUID(s);
+                        PellaLor.Enterprise.Interface.ISPAMfilter filter = GetFilterByGUID(guid);
                         if (filter != null)
                             filters.Add(filter);
                     }
