@@ -199,7 +199,7 @@ namespace PellaLor.Enterprise {
 					if (mailMsg == null)
 						continue;
                 
-					PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE frep         = 0;
+					PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE frep         = PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.adUnspecified;
 
                     // The first filter that returns a non-zero response ends the chain and is
                     // recorded as the message's blocker.
@@ -220,7 +220,7 @@ namespace PellaLor.Enterprise {
                         // Processing is counted for each filter that ran, not once per message.
                         Statistics.Collect.UpdateProcessed(mailMsg.Owner.Username, mailMsg.SenderEmail, filter.ModuleGUID.ToString("D"));
 
-                        if (frep != 0) {
+                        if (frep != PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.adUnspecified) {
                             mailMsg.BlockedByFilterGUID = filter.ModuleGUID.ToString("D");
                             mailMsg.SetHeader("X-SEM-FILTER-STATUS", filter.ModuleShortName + "::" + Enum.GetName(typeof(PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE), frep) + "::" + filter.ModuleGUID.ToString("D"));
                             break;
