@@ -26,7 +26,7 @@ namespace PellaLor.Enterprise
         private static bool        initialized  = false;
         private static Hashtable   counters     = new Hashtable(4);
 
-        private static System.Threading.Thread t;
+        private static System.Threading.Thread setupThread;
 
         /// <summary>
         /// Runs only when Perfmon is enabled in the configuration. Setup happens on a background
@@ -36,10 +36,10 @@ namespace PellaLor.Enterprise
         public static void InitializePerfMon() {
 			//Enable performance monitor
 			if (Configuration.Perfmon) {
-				t = new System.Threading.Thread(new System.Threading.ThreadStart(EnginePerfMon.InternalInitializePerfMon));
-				t.Priority = System.Threading.ThreadPriority.BelowNormal;
-				t.IsBackground = true;
-				t.Start();
+				setupThread = new System.Threading.Thread(new System.Threading.ThreadStart(EnginePerfMon.InternalInitializePerfMon));
+				setupThread.Priority = System.Threading.ThreadPriority.BelowNormal;
+				setupThread.IsBackground = true;
+				setupThread.Start();
 			}
 		}
 
