@@ -62,21 +62,19 @@ namespace PellaLor.Enterprise {
             {
 
                 {
-                    string[]                sctKeys             = Configuration.FilterOrder;
+                    string[]                filterOrder         = Configuration.FilterOrder;
 
-                    for (int i = 0; i < sctKeys.Length; i++) {
+                    for (int i = 0; i < filterOrder.Length; i++) {
                         // Configuration keys may carry braces. They are stripped so the key
                         // matches the "D" format used above.
-                        string  guid    = sctKeys[i].Replace("{", "").Replace("}", "");
+                        string  guid    = filterOrder[i].Replace("{", "").Replace("}", "");
 
                         if (FilterAssemblyInfo.ContainsKey(guid)) {
-                            int order   = i;
-
                             // Configuration.FilterOrder is already in position order, so a position
                             // past the current end (a configured filter that is not loaded came
                             // before) is appended.
-                            if (order < FilterProcessingOrder.Count)
-                                FilterProcessingOrder.Insert(order, guid);
+                            if (i < FilterProcessingOrder.Count)
+                                FilterProcessingOrder.Insert(i, guid);
                             else
                                 FilterProcessingOrder.Add(guid);
                         }
@@ -114,9 +112,9 @@ namespace PellaLor.Enterprise {
                         if (SingleFilterInstances.ContainsKey(filterGUID))
                             return SingleFilterInstances[filterGUID] as PellaLor.Enterprise.Interface.ISPAMfilter;
                         FilterFactory filterfact    = new FilterFactory();
-                        PellaLor.Enterprise.Interface.ISPAMfilter t              = filterfact.CreateInstance(info.Filename, info.ISPAMfilterType);
-                        SingleFilterInstances.Add(filterGUID, t);
-                        return t;
+                        PellaLor.Enterprise.Interface.ISPAMfilter instance       = filterfact.CreateInstance(info.Filename, info.ISPAMfilterType);
+                        SingleFilterInstances.Add(filterGUID, instance);
+                        return instance;
                     }
                 }
             }
@@ -133,11 +131,9 @@ namespace PellaLor.Enterprise {
         public static PellaLor.Enterprise.Interface.ISPAMfilter[] GetLoadedFilters() {
             ArrayList                               retArr      = new ArrayList();
             FilterFactory                           filterfact  = new FilterFactory();
-            PellaLor.Enterprise.Interface.ISPAMfilter     tmp;
 
             foreach (DictionaryEntry de in FilterAssemblyInfo) {
-                tmp     = filterfact.CreateInstance(((ISPAMfilterAssemblyInfo)de.Value).Filename, ((ISPAMfilterAssemblyInfo)de.Value).ISPAMfilterType);
-                retArr.Add(tmp);
+                retArr.Add(filterfact.CreateInstance(((ISPAMfilterAssemblyInfo)de.Value).Filename, ((ISPAMfilterAssemblyInfo)de.Value).ISPAMfilterType));
             }
 
             return retArr.ToArray(typeof(PellaLor.Enterprise.Interface.ISPAMfilter)) as PellaLor.Enterprise.Interface.ISPAMfilter[];
@@ -150,8 +146,7 @@ namespace PellaLor.Enterprise {
             FilterFactory   filterfact  = new FilterFactory();
 
             if (FilterAssemblyInfo.ContainsKey(filterGUID)) {
-                PellaLor.Enterprise.Interface.ISPAMfilter   filter      = filterfact.CreateInstance(((ISPAMfilterAssemblyInfo)FilterAssemblyInfo[filterGUID]).Filename, ((ISPAMfilterAssemblyInfo)FilterAssemblyInfo[filterGUID]).ISPAMfilterType);
-                return filter;
+                return filterfact.CreateInstance(((ISPAMfilterAssemblyInfo)FilterAssemblyInfo[filterGUID]).Filename, ((ISPAMfilterAssemblyInfo)FilterAssemblyInfo[filterGUID]).ISPAMfilterType);
             }
 
             return null;
@@ -180,11 +175,11 @@ namespace PellaLor.Enterprise {
             // A filter that fails to instantiate (GetFilterByGUID gives null) is left out of this
             // worker's chain.
             for (int i = 0; i < FilterProcessingOrder.Count; i++) {
-                string s = FilterProcessingOrder[i].ToString();
+                string guid = FilterProcessingOrder[i].ToString();
 
-                if (FilterAssemblyInfo.ContainsKey(s)) {
+                if (FilterAssemblyInfo.ContainsKey(guid)) {
                     try {
-                        PellaLor.Enterprise.Interface.ISPAMfilter filter = GetFilterByGUID(s);
+                        PellaLor.Enterprise.Interface.ISPAMfilter filter = GetFilterByGUID(guid);
                         if (filter != null)
                             filters.Add(filter);
                     }
@@ -204,7 +199,7 @@ namespace PellaLor.Enterprise {
 					if (mailMsg == null)
 						continue;
                 
-					PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE frep         = 0;
+					PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE frep         = PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.adUnspecified;
 
                     // The first filter that returns a non-zero response ends the chain and is
                     // recorded as the message's blocker.
@@ -225,7 +220,7 @@ namespace PellaLor.Enterprise {
                         // Processing is counted for each filter that ran, not once per message.
                         Statistics.Collect.UpdateProcessed(mailMsg.Owner.Username, mailMsg.SenderEmail, filter.ModuleGUID.ToString("D"));
 
-                        if (frep != 0) {
+                        if (frep != PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE.adUnspecified) {
                             mailMsg.BlockedByFilterGUID = filter.ModuleGUID.ToString("D");
                             mailMsg.SetHeader("X-SEM-FILTER-STATUS", filter.ModuleShortName + "::" + Enum.GetName(typeof(PellaLor.Enterprise.Interface.FILTER_MESSAGE_RESPONSE), frep) + "::" + filter.ModuleGUID.ToString("D"));
                             break;
