@@ -26,7 +26,7 @@ namespace PellaLor.Enterprise.Administration.Web
 		{
 			if (_pageTypeTable==null)
 			{
-				_pageTypeTable = new Hashtable(22, (float)0.5);
+				_pageTypeTable = new Hashtable(22, 0.5f);
 				_pageTypeTable.Add("default", 0);
 				_pageTypeTable.Add("mailboxes", 1);
 				_pageTypeTable.Add("toolbar", 2);
@@ -169,8 +169,7 @@ namespace PellaLor.Enterprise.Administration.Web
 
 		private Control GetResourceControl(string control, Controls.BasePage page)
 		{
-			Control	c=  page.LoadControl("~/"+control);
-			return c;
+			return page.LoadControl("~/"+control);
 		}
 	}
 
