@@ -97,15 +97,14 @@ namespace PellaLor.Enterprise.Administration.Web
 			this.pnlEdit.Visible = false;
 			try
 			{
-				string[] line = currentEditModule.Split(',');
+				string[] typeAndAssembly = currentEditModule.Split(',');
 				string binPath = Path.GetFullPath(Server.MapPath("bin/")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-				string assemblyPath = Path.GetFullPath(Server.MapPath("bin/"+line[1].Trim()+".dll"));
+				string assemblyPath = Path.GetFullPath(Server.MapPath("bin/"+typeAndAssembly[1].Trim()+".dll"));
 				if (!assemblyPath.StartsWith(binPath, StringComparison.OrdinalIgnoreCase) || assemblyPath.IndexOf(Path.DirectorySeparatorChar, binPath.Length) >= 0)
-					throw new ArgumentException("Invalid filter module: " + line[1].Trim());
+					throw new ArgumentException("Invalid filter module: " + typeAndAssembly[1].Trim());
 				Assembly assembly = Assembly.LoadFrom(assemblyPath);
 
-				Object obj = assembly.CreateInstance(line[0].Trim(), true, System.Reflection.BindingFlags.CreateInstance, null, new object[] {EngineClient.Current.GetFilterSettings(currentEdit)}, System.Threading.Thread.CurrentThread.CurrentCulture, null);
-				this.currentEditControl = obj as System.Web.UI.Control;
+				this.currentEditControl = assembly.CreateInstance(typeAndAssembly[0].Trim(), true, System.Reflection.BindingFlags.CreateInstance, null, new object[] {EngineClient.Current.GetFilterSettings(currentEdit)}, System.Threading.Thread.CurrentThread.CurrentCulture, null) as System.Web.UI.Control;
 				if (this.currentEditControl != null)
 				{
 					pnlEdit.Controls.Add(this.currentEditControl);
@@ -152,10 +151,10 @@ namespace PellaLor.Enterprise.Administration.Web
 		{
 			if (this.currentEditControl != null)
 			{
-				BaseSPAMfilterWebAdmin obj = this.currentEditControl as BaseSPAMfilterWebAdmin;
-				if (obj!=null)
+				BaseSPAMfilterWebAdmin filterAdmin = this.currentEditControl as BaseSPAMfilterWebAdmin;
+				if (filterAdmin!=null)
 				{
-					EngineClient.Current.SetFilterSettings(currentEdit, obj.FilterSettings);
+					EngineClient.Current.SetFilterSettings(currentEdit, filterAdmin.FilterSettings);
 				}
 			}
 		}
