@@ -102,25 +102,25 @@ namespace PellaLor.Enterprise.Administration.Web
 		private void btnUpdate_Click(object sender, System.EventArgs e)
 		{
 			// Save settings
-			string tmp = Request.Form["chkFilter"];
-			if (tmp==null) tmp = "";
-			tmp = "," + tmp + ",";
-			tmp = tmp.ToLower();
+			string filterUsers = Request.Form["chkFilter"];
+			if (filterUsers==null) filterUsers = "";
+			filterUsers = "," + filterUsers + ",";
+			filterUsers = filterUsers.ToLower();
 
-			string tool = Request.Form["chkToolbar"];
-			if (tool==null) tool = "";
-			tool = "," + tool + ",";
-			tool = tool.ToLower();
+			string toolbarUsers = Request.Form["chkToolbar"];
+			if (toolbarUsers==null) toolbarUsers = "";
+			toolbarUsers = "," + toolbarUsers + ",";
+			toolbarUsers = toolbarUsers.ToLower();
 
 			DataSet users = GetUsers();
 			DataRow[] rows = users.Tables[0].Select("", "Username ASC");
-			for (int i = dgUsers.CurrentPageIndex*20; i < dgUsers.CurrentPageIndex*20+20 && i<rows.Length;i++)
+			for (int i = dgUsers.CurrentPageIndex*dgUsers.PageSize; i < dgUsers.CurrentPageIndex*dgUsers.PageSize+dgUsers.PageSize && i<rows.Length;i++)
 			{
 				DataRow dr = rows[i];
 				bool isFilterEnabled = Convert.ToBoolean(dr["FilterEnabled"]);
 				bool isToolbarEnabled = Convert.ToBoolean(dr["ToolbarEnabled"]);
 
-				int idx = tmp.IndexOf(","+dr["Username"].ToString().ToLower()+",");
+				int idx = filterUsers.IndexOf(","+dr["Username"].ToString().ToLower()+",");
 				if (idx>-1)
 				{
 					if (isFilterEnabled==false)
@@ -132,7 +132,7 @@ namespace PellaLor.Enterprise.Administration.Web
 						dr["FilterEnabled"] = false.ToString();
 				}
 
-				idx = tool.IndexOf(","+dr["Username"].ToString().ToLower()+",");
+				idx = toolbarUsers.IndexOf(","+dr["Username"].ToString().ToLower()+",");
 				if (idx>-1)
 				{
 					if (isToolbarEnabled==false)
