@@ -120,9 +120,7 @@ namespace PellaLor.Enterprise.Administration.Web
 			dr["ToolbarIMG"] = fileToolbarImage.Value;
 
 			// image check!
-			string ct = fileToolbarImage.PostedFile.ContentType;
-			int l = fileToolbarImage.PostedFile.ContentLength;
-			if (l > 0)
+			if (fileToolbarImage.PostedFile.ContentLength > 0)
 			{
 				System.Drawing.Image _imageIn = System.Drawing.Image.FromStream(fileToolbarImage.PostedFile.InputStream, true);
 				// image resize
@@ -132,10 +130,10 @@ namespace PellaLor.Enterprise.Administration.Web
 				_image.Save(m, ImageFormat.Bmp);
 				// ToArray gives the written data only (GetBuffer would give the whole, longer buffer).
 				byte[] binData = m.ToArray();
-				string myVal = Convert.ToBase64String(binData);
+				string imageData = Convert.ToBase64String(binData);
 				m.Close();
 				
-				dr["ToolbarIMGData"] = myVal;
+				dr["ToolbarIMGData"] = imageData;
 
 				_image.Dispose();
 				_imageIn.Dispose();
