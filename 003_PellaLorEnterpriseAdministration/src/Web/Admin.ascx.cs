@@ -57,24 +57,24 @@ namespace PellaLor.Enterprise.Administration.Web
 			// The validators also check on the server, for a form posted without client script.
 			if (!Page.IsValid)
 				return;
-			System.String ret = "";
+			System.String error = "";
 			try
 			{
 				EngineClient.Current.SetAdminPassword(cPW.Text, nPW.Text);
 			}
 			catch(Exception ex)
 			{
-				ret = "Failed to change password<br /><i>Error: "+ex.Message+"</i>";
+				error = "Failed to change password<br /><i>Error: "+ex.Message+"</i>";
 			}
 
-			if (ret=="")
+			if (error=="")
 			{
 				litMessage.Text = "Password has been changed.";
 				Cache.Remove("LOGGEDON");
 				Session.Remove("ISAuthenticated");
 			}
 			else
-				litMessage.Text = ret;
+				litMessage.Text = error;
 			preC.Visible = false;
 			postC.Visible = true;
 		}
