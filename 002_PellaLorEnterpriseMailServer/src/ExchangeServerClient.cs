@@ -148,14 +148,14 @@ namespace PellaLor.Enterprise.MailServer
             try
             {
                 this.HookServer();
-                ProcessClientMessageDelegate procTimerDelClient = new ProcessClientMessageDelegate(_serverHandle.ProcessClientMessage);
-                System.IAsyncResult asyncprocTimerDelClient = procTimerDelClient.BeginInvoke(messageUri, flags, null, null);
+                ProcessClientMessageDelegate procClientMsgDel = new ProcessClientMessageDelegate(_serverHandle.ProcessClientMessage);
+                System.IAsyncResult asyncProcClientMsgDel = procClientMsgDel.BeginInvoke(messageUri, flags, null, null);
 
-                WaitHandle wh = asyncprocTimerDelClient.AsyncWaitHandle;
+                WaitHandle wh = asyncProcClientMsgDel.AsyncWaitHandle;
 
                 WaitHandle[] whArray = new WaitHandle[] { wh };
                 WaitHandle.WaitAll(whArray);
-                procTimerDelClient.EndInvoke(asyncprocTimerDelClient);
+                procClientMsgDel.EndInvoke(asyncProcClientMsgDel);
                 
 
             }
