@@ -97,10 +97,7 @@ namespace PellaLor.Enterprise.MailServer
                 // the service is done.
                 System.IAsyncResult asyncProcessMsgDel = processMsgDel.BeginInvoke(messageUri, null, null);
                 
-                WaitHandle wh = asyncProcessMsgDel.AsyncWaitHandle;
-
-                WaitHandle[] whArray = new WaitHandle[]{wh};
-                WaitHandle.WaitAll(whArray);
+                WaitHandle.WaitAll(new WaitHandle[] { asyncProcessMsgDel.AsyncWaitHandle });
                 // EndInvoke rethrows any exception from the remote call here; only SocketException
                 // is caught below, and anything else reaches the caller.
                 processMsgDel.EndInvoke(asyncProcessMsgDel);
@@ -126,10 +123,7 @@ namespace PellaLor.Enterprise.MailServer
                 ProcessTimerDelegate procTimerDel = new ProcessTimerDelegate(_serverHandle.ProcessTimer);
                 System.IAsyncResult asyncProcessTimerDel = procTimerDel.BeginInvoke(timerUri, null, null);
 
-                WaitHandle wh = asyncProcessTimerDel.AsyncWaitHandle;
-
-                WaitHandle[] whArray = new WaitHandle[] { wh };
-                WaitHandle.WaitAll(whArray);
+                WaitHandle.WaitAll(new WaitHandle[] { asyncProcessTimerDel.AsyncWaitHandle });
                 procTimerDel.EndInvoke(asyncProcessTimerDel);
 
             }
@@ -151,10 +145,7 @@ namespace PellaLor.Enterprise.MailServer
                 ProcessClientMessageDelegate procClientMsgDel = new ProcessClientMessageDelegate(_serverHandle.ProcessClientMessage);
                 System.IAsyncResult asyncProcClientMsgDel = procClientMsgDel.BeginInvoke(messageUri, flags, null, null);
 
-                WaitHandle wh = asyncProcClientMsgDel.AsyncWaitHandle;
-
-                WaitHandle[] whArray = new WaitHandle[] { wh };
-                WaitHandle.WaitAll(whArray);
+                WaitHandle.WaitAll(new WaitHandle[] { asyncProcClientMsgDel.AsyncWaitHandle });
                 procClientMsgDel.EndInvoke(asyncProcClientMsgDel);
                 
 
