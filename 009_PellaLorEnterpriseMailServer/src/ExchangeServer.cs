@@ -112,7 +112,7 @@ namespace PellaLor.Enterprise.MailServer
 						}
 						catch (Exception exCleanUP)
 						{
-							ExceptionManager.Publish(exCleanUP,ExceptionLogLevel.Verbose,ServerConfiguration.GetExceptionDetails);
+							ExceptionManager.Publish(exCleanUP,ExceptionLogLevel.Verbose,ServerConfiguration.ExceptionDetails);
 						}
 
 						adoConnection.BeginTrans();
@@ -133,7 +133,7 @@ namespace PellaLor.Enterprise.MailServer
 					} 
 					catch (Exception ex1)
 					{
-						ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+						ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 					}
 
 					finally
@@ -174,7 +174,7 @@ namespace PellaLor.Enterprise.MailServer
 					} 
 					catch (Exception ex1)
 					{
-						ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+						ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 					}
 
 					finally
@@ -186,7 +186,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception exTop)
 			{
-				ExceptionManager.Publish(exTop, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(exTop, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -318,7 +318,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				NameValueCollection nvc = ServerConfiguration.GetExceptionDetails;
+				NameValueCollection nvc = ServerConfiguration.ExceptionDetails;
 				nvc.Add("MethodName", "CreateDefaultUserConfig");
 				nvc.Add("MessagePath", messagePath);
 				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, nvc);
@@ -389,7 +389,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex) 
 				{
-					ExceptionManager.Publish(ex, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex, ServerConfiguration.ExceptionDetails);
 					return;
 				}
 
@@ -428,14 +428,14 @@ namespace PellaLor.Enterprise.MailServer
 					catch (Exception ex1)
 					{
 						adoConnection.RollbackTrans();
-						ExceptionManager.Publish(ex1,ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+						ExceptionManager.Publish(ex1,ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 					}
 					if (Mail_Record.State != ADODB.ObjectStateEnum.adStateClosed)
 						Mail_Record.Close();
 				}
 				catch (Exception ex1)
 				{
-					ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.ExceptionDetails);
 				}
 				finally
 				{
@@ -446,7 +446,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -469,7 +469,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex) 
 				{	
-					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium,ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium,ServerConfiguration.ExceptionDetails);
 					return;
 				}
 
@@ -498,7 +498,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex)
 				{
-					NameValueCollection nvc = ServerConfiguration.GetExceptionDetails;
+					NameValueCollection nvc = ServerConfiguration.ExceptionDetails;
 					nvc.Add("MethodName", "SetUserMessageProperties");
 					nvc.Add("MailboxUsername", mailboxUsername);
 					nvc.Add("MailboxDomain", mailboxDomainName);
@@ -512,7 +512,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -536,7 +536,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex) 
 				{
-					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium, ServerConfiguration.ExceptionDetails);
 					return sd;
 				}
 
@@ -563,7 +563,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex)
 				{
-					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium,ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium,ServerConfiguration.ExceptionDetails);
 				}
 				finally
 				{
@@ -573,7 +573,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -658,7 +658,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex1)
 				{
-					ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 				}
 				finally
 				{
@@ -668,7 +668,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -734,7 +734,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				NameValueCollection nvc = ServerConfiguration.GetExceptionDetails;
+				NameValueCollection nvc = ServerConfiguration.ExceptionDetails;
 				nvc.Add("MethodName", "ProcessMessage");
 				nvc.Add("messageUri", messageUri);
 				nvc.Add("methodPosition", i.ToString());
@@ -805,7 +805,7 @@ namespace PellaLor.Enterprise.MailServer
 					}
 					catch (Exception ex)
 					{
-						ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+						ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 					}
 
 					if (mailRecord.State != ADODB.ObjectStateEnum.adStateClosed)
@@ -816,7 +816,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex1)
 				{
-					ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.ExceptionDetails);
 				}
 				finally
 				{
@@ -826,7 +826,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -852,7 +852,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception exTimer)
 			{
-				ExceptionManager.Publish(exTimer, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(exTimer, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 		}
 
@@ -872,7 +872,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception exTimerThread)
 			{
-				ExceptionManager.Publish(exTimerThread, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(exTimerThread, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -930,7 +930,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception exTimer)
 				{
-					ExceptionManager.Publish(exTimer, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(exTimer, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 				}
 				finally
 				{
@@ -940,7 +940,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -1025,7 +1025,7 @@ namespace PellaLor.Enterprise.MailServer
 				catch (Exception execution)
 				{
 					error = true;
-					ExceptionManager.Publish(execution, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(execution, ServerConfiguration.ExceptionDetails);
 				}
 				finally
 				{
@@ -1036,7 +1036,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -1054,7 +1054,7 @@ namespace PellaLor.Enterprise.MailServer
                     }
                     catch (Exception ex1)
                     {
-                        ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.GetExceptionDetails);
+                        ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.ExceptionDetails);
                     }
 				}
 			}

@@ -40,7 +40,7 @@ namespace PellaLor.Enterprise.MailServer
 		/// <summary>
 		/// A fresh collection for each report, so callers can add their own entries.
 		/// </summary>
-		internal static NameValueCollection GetExceptionDetails
+		internal static NameValueCollection ExceptionDetails
 		{
 			get
 			{
