@@ -39,7 +39,7 @@ namespace PellaLor.Enterprise.MailServer
 		private PellaLor.Enterprise.Interface.IEngine _engineReference = null;
 		private string _onSyncSaveProgId = "PellaLor.SinkProcessor";
 		private string _onTimerProgId = "PellaLor.SinkProcessor";
-		private int _onTimerInteval = 60;
+		private int _onTimerInterval = 60;
 		private string _spamFoldername = "PellaLor";
 		
 		private string _default_naming_context = "";
@@ -166,7 +166,7 @@ namespace PellaLor.Enterprise.MailServer
 						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/MatchScope"].Value = "ANY";
 						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/Priority"].Value = "1";
 						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/TimerStartTime"].Value = DateTime.Now.AddDays(-1);
-						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/TimerInterval"].Value = this._onTimerInteval.ToString();
+						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/TimerInterval"].Value = this._onTimerInterval.ToString();
 						adoRecord.Fields.Update();
 						
 						adoConnection.CommitTrans();
@@ -201,7 +201,7 @@ namespace PellaLor.Enterprise.MailServer
 			{
 				this._onSyncSaveProgId = Convert.ToString(configurationKey.GetValue("SP",this._onSyncSaveProgId));
 				this._onTimerProgId = Convert.ToString(configurationKey.GetValue("TP",this._onTimerProgId));
-				this._onTimerInteval = Convert.ToInt32(configurationKey.GetValue("TI",this._onTimerInteval));
+				this._onTimerInterval = Convert.ToInt32(configurationKey.GetValue("TI",this._onTimerInterval));
 				this._spamFoldername = Convert.ToString(configurationKey.GetValue("SFN",this._spamFoldername));
 				this._tcpPort = Convert.ToInt32(configurationKey.GetValue("Remoting",this._tcpPort));
 				configurationKey.Close();
