@@ -251,8 +251,7 @@ namespace PellaLor.Enterprise.MailServer
 			{	
 				if (this._default_naming_context == "")
 				{
-					string ADLocation =  string.Format("LDAP://rootDSE");
-					DirectoryEntry de = new DirectoryEntry(ADLocation);
+					DirectoryEntry de = new DirectoryEntry("LDAP://rootDSE");
 					this._default_naming_context = de.Properties["defaultNamingContext"].Value.ToString().Trim();	
 					de.Close();	
 				}
