@@ -216,9 +216,9 @@ namespace PellaLor.Enterprise.MailServer
 			return string.Format(ServerConfiguration.Version == 60 ? EXCHANGE_ITEMPATH_EX60 : EXCHANGE_ITEMPATH_EX65 ,mailboxDomainName,  mailboxUsername, mailboxRelativeItem);
 		}
 
-		string ToUnicode(string asciiString)
+		string ToAscii(string text)
 		{
-			byte[] asciiBytes = Encoding.ASCII.GetBytes(asciiString);
+			byte[] asciiBytes = Encoding.ASCII.GetBytes(text);
 			return Encoding.ASCII.GetString(asciiBytes);
 		}
 		#region Remoting
@@ -996,8 +996,8 @@ namespace PellaLor.Enterprise.MailServer
 
 					string mailName = oADORecord.Fields["DAV:displayname"].Value.ToString();
 					mailName = mailName.Substring(0,mailName.Length - 4);
-					string UnicodeName = this.ToUnicode(mailName);
-					string dest = FormatItemPath(mail.Owner.MailboxUsername, mail.Owner.MailboxDomainName, this._spamFoldername + "/" + UnicodeName +  ".EML");
+					string asciiName = this.ToAscii(mailName);
+					string dest = FormatItemPath(mail.Owner.MailboxUsername, mail.Owner.MailboxDomainName, this._spamFoldername + "/" + asciiName +  ".EML");
 					while (true)
 					{
 						try
