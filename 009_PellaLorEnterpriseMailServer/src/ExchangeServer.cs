@@ -104,7 +104,7 @@ namespace PellaLor.Enterprise.MailServer
 								ADODB.Record record = new ADODB.RecordClass();
 								unchecked
 								{
-									record.Open((object)duplicateList[curElem].ToString(), (object)adoConnection, ConnectModeEnum.adModeReadWrite, RecordCreateOptionsEnum.adFailIfNotExists, RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
+									record.Open(duplicateList[curElem].ToString(), adoConnection, ConnectModeEnum.adModeReadWrite, RecordCreateOptionsEnum.adFailIfNotExists, RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
 								}
 								record.DeleteRecord(duplicateList[curElem].ToString(), false);
 								record.Close();
@@ -119,7 +119,7 @@ namespace PellaLor.Enterprise.MailServer
 						
 						ADODB.Record adoRecord = new ADODB.RecordClass();
 
-						adoRecord.Open(messagePath,(object)adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adOpenIfExists,RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+						adoRecord.Open(messagePath,adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adOpenIfExists,RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 						adoRecord.Fields["dav:contentclass"].Value = "urn:content-class:storeeventreg";
 						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/EventMethod"].Value = "OnSyncSave";
                         adoRecord.Fields["http://schemas.microsoft.com/exchange/events/SinkClass"].Value = this._onSyncSaveProgId;
@@ -158,7 +158,7 @@ namespace PellaLor.Enterprise.MailServer
 						
 						ADODB.Record adoRecord = new ADODB.RecordClass();
 
-						adoRecord.Open(messagePath,(object)adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adOpenIfExists,RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+						adoRecord.Open(messagePath,adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adOpenIfExists,RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 						adoRecord.Fields["dav:contentclass"].Value = "urn:content-class:storeeventreg";
 						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/EventMethod"].Value = "OnTimer";
 						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/SinkClass"].Value = this._onTimerProgId;
@@ -307,7 +307,7 @@ namespace PellaLor.Enterprise.MailServer
 			ADODB.Record adoRecord = new ADODB.RecordClass();
 			try 
 			{
-				adoRecord.Open(messagePath,(object)adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adCreateOverwrite,RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+				adoRecord.Open(messagePath,adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adCreateOverwrite,RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 				adoRecord.Fields["DAV:contentclass"].Value = "urn:content-classes:message";
 				adoRecord.Fields["DAV:ishidden"].Value = true;
 				adoRecord.Fields["http://schemas.microsoft.com/mapi/proptag/x67aa000b"].Value = true;
@@ -342,7 +342,7 @@ namespace PellaLor.Enterprise.MailServer
 			ADODB.Record mailRecord = new ADODB.Record();
 			unchecked
 			{
-				mailRecord.Open(userPath, (object)adoConnection, ADODB.ConnectModeEnum.adModeRead,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+				mailRecord.Open(userPath, adoConnection, ADODB.ConnectModeEnum.adModeRead,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 			}
 
 			string inboxPath = mailRecord.Fields["urn:schemas:httpmail:inbox"].Value.ToString();
@@ -355,7 +355,7 @@ namespace PellaLor.Enterprise.MailServer
 			{
 				unchecked
 				{
-					mailRecord.Open(configMessagePath,(object)adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+					mailRecord.Open(configMessagePath,adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 				}
 				if (delete)
 				{
@@ -412,7 +412,7 @@ namespace PellaLor.Enterprise.MailServer
 
 						CDO.Message msg = new CDO.MessageClass();
 
-						msg.DataSource.OpenObject((object)Mail_Record, "_Record");
+						msg.DataSource.OpenObject(Mail_Record, "_Record");
 
 						msg.Attachments.DeleteAll();
 
@@ -604,7 +604,7 @@ namespace PellaLor.Enterprise.MailServer
 					{
 						unchecked
 						{
-							spamFolderRecord.Open(folderPath,(object)adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+							spamFolderRecord.Open(folderPath,adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 						}
 						
 						byte[] MIDs = (byte[])spamFolderRecord.Fields["http://schemas.microsoft.com/mapi/proptag/0x0FFF0102"].Value;
@@ -627,7 +627,7 @@ namespace PellaLor.Enterprise.MailServer
 					{
 						adoConnection.BeginTrans();
 						spamFolderRecord = new ADODB.RecordClass();
-						spamFolderRecord.Open(folderPath,(object)adoConnection, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adCreateOverwrite | ADODB.RecordCreateOptionsEnum.adCreateCollection,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+						spamFolderRecord.Open(folderPath,adoConnection, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adCreateOverwrite | ADODB.RecordCreateOptionsEnum.adCreateCollection,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 					
 						spamFolderRecord.Fields["DAV:contentclass"].Value = "urn:content-classes:folder";
 						spamFolderRecord.Fields["http://schemas.microsoft.com/exchange/outlookfolderclass"].Value = "IPF.Note";
@@ -640,7 +640,7 @@ namespace PellaLor.Enterprise.MailServer
 						spamFolderRecord  = new ADODB.RecordClass();
 						unchecked
 						{
-							spamFolderRecord.Open(folderPath,(object)adoConnection, ADODB.ConnectModeEnum.adModeRead,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+							spamFolderRecord.Open(folderPath,adoConnection, ADODB.ConnectModeEnum.adModeRead,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 						}
 						
 						byte[] MIDs = (byte[])spamFolderRecord.Fields["http://schemas.microsoft.com/mapi/proptag/0x0FFF0102"].Value;
@@ -899,7 +899,7 @@ namespace PellaLor.Enterprise.MailServer
 					ADODB.Record mailRecord = new ADODB.RecordClass();
 					unchecked
 					{
-						mailRecord.Open(queryFolder, (object)adoConnection, ADODB.ConnectModeEnum.adModeRead,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+						mailRecord.Open(queryFolder, adoConnection, ADODB.ConnectModeEnum.adModeRead,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 					}
 
 					string strFolder = mailRecord.Fields["urn:schemas:httpmail:inbox"].Value.ToString();
@@ -991,7 +991,7 @@ namespace PellaLor.Enterprise.MailServer
 					ADODB.Record oADORecord = new ADODB.RecordClass();
 					unchecked
 					{
-						oADORecord.Open(src, (object)adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+						oADORecord.Open(src, adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 					}
 
 					string mailName = oADORecord.Fields["DAV:displayname"].Value.ToString();
