@@ -679,23 +679,23 @@ namespace PellaLor.Enterprise.MailServer
 
 		public void ProcessMessage(string messageUri)
 		{
-			int i = 0;
+			int position = 0;
 			try
 			{
 				#region Parse url*
 
 				string[] arrParts = messageUri.Split("/".ToCharArray());
-				i = 1;
+				position = 1;
 				string mailboxName = arrParts[ServerConfiguration.Version == 60 ? 6 : 6];
 
-				i = 2;
+				position = 2;
 				string mailboxDomain = arrParts[4];
-				i = 3;
+				position = 3;
 				IUser user = this._engineReference.UserDirectory[mailboxName,mailboxDomain];
 
 				#endregion 
 
-				i = 4;
+				position = 4;
 				if (user == null)
 					throw new ArgumentException("User with mailbox username " + mailboxName + " was not found in the UserDirectory");
 
@@ -705,7 +705,7 @@ namespace PellaLor.Enterprise.MailServer
 					return;
 				}
 					
-				i = 5;
+				position = 5;
 				ExchangeMailMessage mail = null;
 
 				_adoConnections.Request();
@@ -714,7 +714,7 @@ namespace PellaLor.Enterprise.MailServer
 				try
 				{
 					mail = new ExchangeMailMessage(user,messageUri);
-					i = 6;
+					position = 6;
 				}
 				catch (Exception ex)
 				{
@@ -725,10 +725,10 @@ namespace PellaLor.Enterprise.MailServer
 					_adoConnections.Release();
 				}
 				
-				i = 7;
+				position = 7;
 
 				this._engineReference.FilterMessage(mail);
-				i = 8;
+				position = 8;
 
 			}
 			catch (Exception ex)
@@ -736,7 +736,7 @@ namespace PellaLor.Enterprise.MailServer
 				NameValueCollection nvc = ServerConfiguration.ExceptionDetails;
 				nvc.Add("MethodName", "ProcessMessage");
 				nvc.Add("messageUri", messageUri);
-				nvc.Add("methodPosition", i.ToString());
+				nvc.Add("methodPosition", position.ToString());
 				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, nvc);
 			}
 			
