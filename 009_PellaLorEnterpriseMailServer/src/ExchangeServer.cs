@@ -541,8 +541,7 @@ namespace PellaLor.Enterprise.MailServer
 
 				try
 				{
-					ADODB.Record mailRecord = new ADODB.RecordClass();
-					mailRecord = this.GetUserConfigurationRecord(ref adoConnection, ref mailboxUsername, ref mailboxDomainName);
+					ADODB.Record mailRecord = this.GetUserConfigurationRecord(ref adoConnection, ref mailboxUsername, ref mailboxDomainName);
 
 					for(int i = 0; i < mailRecord.Fields.Count; i ++)
 					{
