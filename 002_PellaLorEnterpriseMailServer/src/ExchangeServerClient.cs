@@ -97,10 +97,7 @@ namespace PellaLor.Enterprise.MailServer
                 // the service is done.
                 System.IAsyncResult asyncProcessMsgDel = processMsgDel.BeginInvoke(messageUri, null, null);
                 
-                WaitHandle wh = asyncProcessMsgDel.AsyncWaitHandle;
-
-                WaitHandle[] whArray = new WaitHandle[]{wh};
-                WaitHandle.WaitAll(whArray);
+                WaitHandle.WaitAll(new WaitHandle[] { asyncProcessMsgDel.AsyncWaitHandle });
                 // EndInvoke rethrows any exception from the remote call here; only SocketException
                 // is caught below, and anything else reaches the caller.
                 processMsgDel.EndInvoke(asyncProcessMsgDel);
@@ -126,10 +123,7 @@ namespace PellaLor.Enterprise.MailServer
                 ProcessTimerDelegate procTimerDel = new ProcessTimerDelegate(_serverHandle.ProcessTimer);
                 System.IAsyncResult asyncProcessTimerDel = procTimerDel.BeginInvoke(timerUri, null, null);
 
-                WaitHandle wh = asyncProcessTimerDel.AsyncWaitHandle;
-
-                WaitHandle[] whArray = new WaitHandle[] { wh };
-                WaitHandle.WaitAll(whArray);
+                WaitHandle.WaitAll(new WaitHandle[] { asyncProcessTimerDel.AsyncWaitHandle });
                 procTimerDel.EndInvoke(asyncProcessTimerDel);
 
             }
@@ -148,14 +142,11 @@ namespace PellaLor.Enterprise.MailServer
             try
             {
                 this.HookServer();
-                ProcessClientMessageDelegate procTimerDelClient = new ProcessClientMessageDelegate(_serverHandle.ProcessClientMessage);
-                System.IAsyncResult asyncprocTimerDelClient = procTimerDelClient.BeginInvoke(messageUri, flags, null, null);
+                ProcessClientMessageDelegate procClientMsgDel = new ProcessClientMessageDelegate(_serverHandle.ProcessClientMessage);
+                System.IAsyncResult asyncProcClientMsgDel = procClientMsgDel.BeginInvoke(messageUri, flags, null, null);
 
-                WaitHandle wh = asyncprocTimerDelClient.AsyncWaitHandle;
-
-                WaitHandle[] whArray = new WaitHandle[] { wh };
-                WaitHandle.WaitAll(whArray);
-                procTimerDelClient.EndInvoke(asyncprocTimerDelClient);
+                WaitHandle.WaitAll(new WaitHandle[] { asyncProcClientMsgDel.AsyncWaitHandle });
+                procClientMsgDel.EndInvoke(asyncProcClientMsgDel);
                 
 
             }

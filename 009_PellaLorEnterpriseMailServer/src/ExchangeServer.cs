@@ -39,7 +39,7 @@ namespace PellaLor.Enterprise.MailServer
 		private PellaLor.Enterprise.Interface.IEngine _engineReference = null;
 		private string _onSyncSaveProgId = "PellaLor.SinkProcessor";
 		private string _onTimerProgId = "PellaLor.SinkProcessor";
-		private int _onTimerInteval = 60;
+		private int _onTimerInterval = 60;
 		private string _spamFoldername = "PellaLor";
 		
 		private string _default_naming_context = "";
@@ -104,7 +104,7 @@ namespace PellaLor.Enterprise.MailServer
 								ADODB.Record record = new ADODB.RecordClass();
 								unchecked
 								{
-									record.Open((object)duplicateList[curElem].ToString(), (object)adoConnection, ConnectModeEnum.adModeReadWrite, RecordCreateOptionsEnum.adFailIfNotExists, RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
+									record.Open(duplicateList[curElem].ToString(), adoConnection, ConnectModeEnum.adModeReadWrite, RecordCreateOptionsEnum.adFailIfNotExists, RecordOpenOptionsEnum.adOpenRecordUnspecified, "", "");
 								}
 								record.DeleteRecord(duplicateList[curElem].ToString(), false);
 								record.Close();
@@ -112,14 +112,14 @@ namespace PellaLor.Enterprise.MailServer
 						}
 						catch (Exception exCleanUP)
 						{
-							ExceptionManager.Publish(exCleanUP,ExceptionLogLevel.Verbose,ServerConfiguration.GetExceptionDetails);
+							ExceptionManager.Publish(exCleanUP,ExceptionLogLevel.Verbose,ServerConfiguration.ExceptionDetails);
 						}
 
 						adoConnection.BeginTrans();
 						
 						ADODB.Record adoRecord = new ADODB.RecordClass();
 
-						adoRecord.Open(messagePath,(object)adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adOpenIfExists,RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+						adoRecord.Open(messagePath,adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adOpenIfExists,RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 						adoRecord.Fields["dav:contentclass"].Value = "urn:content-class:storeeventreg";
 						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/EventMethod"].Value = "OnSyncSave";
                         adoRecord.Fields["http://schemas.microsoft.com/exchange/events/SinkClass"].Value = this._onSyncSaveProgId;
@@ -133,7 +133,7 @@ namespace PellaLor.Enterprise.MailServer
 					} 
 					catch (Exception ex1)
 					{
-						ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+						ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 					}
 
 					finally
@@ -158,7 +158,7 @@ namespace PellaLor.Enterprise.MailServer
 						
 						ADODB.Record adoRecord = new ADODB.RecordClass();
 
-						adoRecord.Open(messagePath,(object)adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adOpenIfExists,RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+						adoRecord.Open(messagePath,adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adOpenIfExists,RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 						adoRecord.Fields["dav:contentclass"].Value = "urn:content-class:storeeventreg";
 						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/EventMethod"].Value = "OnTimer";
 						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/SinkClass"].Value = this._onTimerProgId;
@@ -166,7 +166,7 @@ namespace PellaLor.Enterprise.MailServer
 						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/MatchScope"].Value = "ANY";
 						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/Priority"].Value = "1";
 						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/TimerStartTime"].Value = DateTime.Now.AddDays(-1);
-						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/TimerInterval"].Value = this._onTimerInteval.ToString();
+						adoRecord.Fields["http://schemas.microsoft.com/exchange/events/TimerInterval"].Value = this._onTimerInterval.ToString();
 						adoRecord.Fields.Update();
 						
 						adoConnection.CommitTrans();
@@ -174,7 +174,7 @@ namespace PellaLor.Enterprise.MailServer
 					} 
 					catch (Exception ex1)
 					{
-						ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+						ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 					}
 
 					finally
@@ -186,7 +186,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception exTop)
 			{
-				ExceptionManager.Publish(exTop, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(exTop, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -201,7 +201,7 @@ namespace PellaLor.Enterprise.MailServer
 			{
 				this._onSyncSaveProgId = Convert.ToString(configurationKey.GetValue("SP",this._onSyncSaveProgId));
 				this._onTimerProgId = Convert.ToString(configurationKey.GetValue("TP",this._onTimerProgId));
-				this._onTimerInteval = Convert.ToInt32(configurationKey.GetValue("TI",this._onTimerInteval));
+				this._onTimerInterval = Convert.ToInt32(configurationKey.GetValue("TI",this._onTimerInterval));
 				this._spamFoldername = Convert.ToString(configurationKey.GetValue("SFN",this._spamFoldername));
 				this._tcpPort = Convert.ToInt32(configurationKey.GetValue("Remoting",this._tcpPort));
 				configurationKey.Close();
@@ -216,9 +216,9 @@ namespace PellaLor.Enterprise.MailServer
 			return string.Format(ServerConfiguration.Version == 60 ? EXCHANGE_ITEMPATH_EX60 : EXCHANGE_ITEMPATH_EX65 ,mailboxDomainName,  mailboxUsername, mailboxRelativeItem);
 		}
 
-		string ToUnicode(string asciiString)
+		string ToAscii(string text)
 		{
-			byte[] asciiBytes = Encoding.ASCII.GetBytes(asciiString);
+			byte[] asciiBytes = Encoding.ASCII.GetBytes(text);
 			return Encoding.ASCII.GetString(asciiBytes);
 		}
 		#region Remoting
@@ -251,8 +251,7 @@ namespace PellaLor.Enterprise.MailServer
 			{	
 				if (this._default_naming_context == "")
 				{
-					string ADLocation =  string.Format("LDAP://rootDSE");
-					DirectoryEntry de = new DirectoryEntry(ADLocation);
+					DirectoryEntry de = new DirectoryEntry("LDAP://rootDSE");
 					this._default_naming_context = de.Properties["defaultNamingContext"].Value.ToString().Trim();	
 					de.Close();	
 				}
@@ -308,7 +307,7 @@ namespace PellaLor.Enterprise.MailServer
 			ADODB.Record adoRecord = new ADODB.RecordClass();
 			try 
 			{
-				adoRecord.Open(messagePath,(object)adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adCreateOverwrite,RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+				adoRecord.Open(messagePath,adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adCreateOverwrite,RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 				adoRecord.Fields["DAV:contentclass"].Value = "urn:content-classes:message";
 				adoRecord.Fields["DAV:ishidden"].Value = true;
 				adoRecord.Fields["http://schemas.microsoft.com/mapi/proptag/x67aa000b"].Value = true;
@@ -318,7 +317,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				NameValueCollection nvc = ServerConfiguration.GetExceptionDetails;
+				NameValueCollection nvc = ServerConfiguration.ExceptionDetails;
 				nvc.Add("MethodName", "CreateDefaultUserConfig");
 				nvc.Add("MessagePath", messagePath);
 				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, nvc);
@@ -343,7 +342,7 @@ namespace PellaLor.Enterprise.MailServer
 			ADODB.Record mailRecord = new ADODB.Record();
 			unchecked
 			{
-				mailRecord.Open(userPath, (object)adoConnection, ADODB.ConnectModeEnum.adModeRead,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+				mailRecord.Open(userPath, adoConnection, ADODB.ConnectModeEnum.adModeRead,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 			}
 
 			string inboxPath = mailRecord.Fields["urn:schemas:httpmail:inbox"].Value.ToString();
@@ -356,7 +355,7 @@ namespace PellaLor.Enterprise.MailServer
 			{
 				unchecked
 				{
-					mailRecord.Open(configMessagePath,(object)adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+					mailRecord.Open(configMessagePath,adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 				}
 				if (delete)
 				{
@@ -389,7 +388,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex) 
 				{
-					ExceptionManager.Publish(ex, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex, ServerConfiguration.ExceptionDetails);
 					return;
 				}
 
@@ -413,7 +412,7 @@ namespace PellaLor.Enterprise.MailServer
 
 						CDO.Message msg = new CDO.MessageClass();
 
-						msg.DataSource.OpenObject((object)Mail_Record, "_Record");
+						msg.DataSource.OpenObject(Mail_Record, "_Record");
 
 						msg.Attachments.DeleteAll();
 
@@ -428,14 +427,14 @@ namespace PellaLor.Enterprise.MailServer
 					catch (Exception ex1)
 					{
 						adoConnection.RollbackTrans();
-						ExceptionManager.Publish(ex1,ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+						ExceptionManager.Publish(ex1,ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 					}
 					if (Mail_Record.State != ADODB.ObjectStateEnum.adStateClosed)
 						Mail_Record.Close();
 				}
 				catch (Exception ex1)
 				{
-					ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.ExceptionDetails);
 				}
 				finally
 				{
@@ -446,7 +445,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -469,7 +468,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex) 
 				{	
-					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium,ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium,ServerConfiguration.ExceptionDetails);
 					return;
 				}
 
@@ -498,7 +497,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex)
 				{
-					NameValueCollection nvc = ServerConfiguration.GetExceptionDetails;
+					NameValueCollection nvc = ServerConfiguration.ExceptionDetails;
 					nvc.Add("MethodName", "SetUserMessageProperties");
 					nvc.Add("MailboxUsername", mailboxUsername);
 					nvc.Add("MailboxDomain", mailboxDomainName);
@@ -512,7 +511,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -536,14 +535,13 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex) 
 				{
-					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium, ServerConfiguration.ExceptionDetails);
 					return sd;
 				}
 
 				try
 				{
-					ADODB.Record mailRecord = new ADODB.RecordClass();
-					mailRecord = this.GetUserConfigurationRecord(ref adoConnection, ref mailboxUsername, ref mailboxDomainName);
+					ADODB.Record mailRecord = this.GetUserConfigurationRecord(ref adoConnection, ref mailboxUsername, ref mailboxDomainName);
 
 					for(int i = 0; i < mailRecord.Fields.Count; i ++)
 					{
@@ -563,7 +561,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex)
 				{
-					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium,ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex, ExceptionLogLevel.Medium,ServerConfiguration.ExceptionDetails);
 				}
 				finally
 				{
@@ -573,7 +571,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -605,7 +603,7 @@ namespace PellaLor.Enterprise.MailServer
 					{
 						unchecked
 						{
-							spamFolderRecord.Open(folderPath,(object)adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+							spamFolderRecord.Open(folderPath,adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 						}
 						
 						byte[] MIDs = (byte[])spamFolderRecord.Fields["http://schemas.microsoft.com/mapi/proptag/0x0FFF0102"].Value;
@@ -628,7 +626,7 @@ namespace PellaLor.Enterprise.MailServer
 					{
 						adoConnection.BeginTrans();
 						spamFolderRecord = new ADODB.RecordClass();
-						spamFolderRecord.Open(folderPath,(object)adoConnection, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adCreateOverwrite | ADODB.RecordCreateOptionsEnum.adCreateCollection,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+						spamFolderRecord.Open(folderPath,adoConnection, ADODB.ConnectModeEnum.adModeReadWrite, ADODB.RecordCreateOptionsEnum.adCreateOverwrite | ADODB.RecordCreateOptionsEnum.adCreateCollection,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 					
 						spamFolderRecord.Fields["DAV:contentclass"].Value = "urn:content-classes:folder";
 						spamFolderRecord.Fields["http://schemas.microsoft.com/exchange/outlookfolderclass"].Value = "IPF.Note";
@@ -641,7 +639,7 @@ namespace PellaLor.Enterprise.MailServer
 						spamFolderRecord  = new ADODB.RecordClass();
 						unchecked
 						{
-							spamFolderRecord.Open(folderPath,(object)adoConnection, ADODB.ConnectModeEnum.adModeRead,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+							spamFolderRecord.Open(folderPath,adoConnection, ADODB.ConnectModeEnum.adModeRead,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 						}
 						
 						byte[] MIDs = (byte[])spamFolderRecord.Fields["http://schemas.microsoft.com/mapi/proptag/0x0FFF0102"].Value;
@@ -658,7 +656,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex1)
 				{
-					ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex1, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 				}
 				finally
 				{
@@ -668,7 +666,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -680,23 +678,23 @@ namespace PellaLor.Enterprise.MailServer
 
 		public void ProcessMessage(string messageUri)
 		{
-			int i = 0;
+			int position = 0;
 			try
 			{
 				#region Parse url*
 
 				string[] arrParts = messageUri.Split("/".ToCharArray());
-				i = 1;
+				position = 1;
 				string mailboxName = arrParts[ServerConfiguration.Version == 60 ? 6 : 6];
 
-				i = 2;
+				position = 2;
 				string mailboxDomain = arrParts[4];
-				i = 3;
+				position = 3;
 				IUser user = this._engineReference.UserDirectory[mailboxName,mailboxDomain];
 
 				#endregion 
 
-				i = 4;
+				position = 4;
 				if (user == null)
 					throw new ArgumentException("User with mailbox username " + mailboxName + " was not found in the UserDirectory");
 
@@ -706,7 +704,7 @@ namespace PellaLor.Enterprise.MailServer
 					return;
 				}
 					
-				i = 5;
+				position = 5;
 				ExchangeMailMessage mail = null;
 
 				_adoConnections.Request();
@@ -715,7 +713,7 @@ namespace PellaLor.Enterprise.MailServer
 				try
 				{
 					mail = new ExchangeMailMessage(user,messageUri);
-					i = 6;
+					position = 6;
 				}
 				catch (Exception ex)
 				{
@@ -726,18 +724,18 @@ namespace PellaLor.Enterprise.MailServer
 					_adoConnections.Release();
 				}
 				
-				i = 7;
+				position = 7;
 
 				this._engineReference.FilterMessage(mail);
-				i = 8;
+				position = 8;
 
 			}
 			catch (Exception ex)
 			{
-				NameValueCollection nvc = ServerConfiguration.GetExceptionDetails;
+				NameValueCollection nvc = ServerConfiguration.ExceptionDetails;
 				nvc.Add("MethodName", "ProcessMessage");
 				nvc.Add("messageUri", messageUri);
-				nvc.Add("methodPosition", i.ToString());
+				nvc.Add("methodPosition", position.ToString());
 				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, nvc);
 			}
 			
@@ -805,7 +803,7 @@ namespace PellaLor.Enterprise.MailServer
 					}
 					catch (Exception ex)
 					{
-						ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+						ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 					}
 
 					if (mailRecord.State != ADODB.ObjectStateEnum.adStateClosed)
@@ -816,7 +814,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception ex1)
 				{
-					ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.ExceptionDetails);
 				}
 				finally
 				{
@@ -826,7 +824,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -852,7 +850,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception exTimer)
 			{
-				ExceptionManager.Publish(exTimer, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(exTimer, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 		}
 
@@ -872,7 +870,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception exTimerThread)
 			{
-				ExceptionManager.Publish(exTimerThread, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(exTimerThread, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -900,7 +898,7 @@ namespace PellaLor.Enterprise.MailServer
 					ADODB.Record mailRecord = new ADODB.RecordClass();
 					unchecked
 					{
-						mailRecord.Open(queryFolder, (object)adoConnection, ADODB.ConnectModeEnum.adModeRead,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+						mailRecord.Open(queryFolder, adoConnection, ADODB.ConnectModeEnum.adModeRead,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 					}
 
 					string strFolder = mailRecord.Fields["urn:schemas:httpmail:inbox"].Value.ToString();
@@ -930,7 +928,7 @@ namespace PellaLor.Enterprise.MailServer
 				}
 				catch (Exception exTimer)
 				{
-					ExceptionManager.Publish(exTimer, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(exTimer, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 				}
 				finally
 				{
@@ -940,7 +938,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -992,13 +990,13 @@ namespace PellaLor.Enterprise.MailServer
 					ADODB.Record oADORecord = new ADODB.RecordClass();
 					unchecked
 					{
-						oADORecord.Open(src, (object)adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
+						oADORecord.Open(src, adoConnection, ADODB.ConnectModeEnum.adModeReadWrite,ADODB.RecordCreateOptionsEnum.adFailIfNotExists,ADODB.RecordOpenOptionsEnum.adOpenRecordUnspecified,"","");
 					}
 
 					string mailName = oADORecord.Fields["DAV:displayname"].Value.ToString();
 					mailName = mailName.Substring(0,mailName.Length - 4);
-					string UnicodeName = this.ToUnicode(mailName);
-					string dest = FormatItemPath(mail.Owner.MailboxUsername, mail.Owner.MailboxDomainName, this._spamFoldername + "/" + UnicodeName +  ".EML");
+					string asciiName = this.ToAscii(mailName);
+					string dest = FormatItemPath(mail.Owner.MailboxUsername, mail.Owner.MailboxDomainName, this._spamFoldername + "/" + asciiName +  ".EML");
 					while (true)
 					{
 						try
@@ -1025,7 +1023,7 @@ namespace PellaLor.Enterprise.MailServer
 				catch (Exception execution)
 				{
 					error = true;
-					ExceptionManager.Publish(execution, ServerConfiguration.GetExceptionDetails);
+					ExceptionManager.Publish(execution, ServerConfiguration.ExceptionDetails);
 				}
 				finally
 				{
@@ -1036,7 +1034,7 @@ namespace PellaLor.Enterprise.MailServer
 			}
 			catch (Exception ex)
 			{
-				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.GetExceptionDetails);
+				ExceptionManager.Publish(ex, ExceptionLogLevel.Important, ServerConfiguration.ExceptionDetails);
 			}
 			finally
 			{
@@ -1054,7 +1052,7 @@ namespace PellaLor.Enterprise.MailServer
                     }
                     catch (Exception ex1)
                     {
-                        ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.GetExceptionDetails);
+                        ExceptionManager.Publish(ex1, ExceptionLogLevel.Medium, ServerConfiguration.ExceptionDetails);
                     }
 				}
 			}
