@@ -16,7 +16,7 @@ namespace PellaLor.Tests
 		internal const string CommunityFilterGuid = "4e3e5411-9a5d-4280-84da-4a6a0cd3ba92";
 
 		/// <summary>
-		/// The site's own EngineClient (internal to 003), which connects to the engine's address.
+		/// The site's own EngineClient (internal to the site's assembly), which connects to the engine's address.
 		/// </summary>
 		internal static IEngine Engine
 		{
