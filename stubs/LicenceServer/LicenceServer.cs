@@ -1,6 +1,6 @@
 // Stands in for the vendor's licence server (the SOAP service that SFConnect's
 // PellaLorEnterpriseConnection calls) and for its error-report service (the SOAP service that
-// 006's ErrHandler posts to). Both are served on 127.0.0.1.
+// PellaLor.Enterprise's ErrHandler posts to). Both are served on 127.0.0.1.
 // The licence service always refuses: every call gets ReturnCode 403 with a message and the
 // verification the client checks, Framework.Hasish(Verificaition + Identity); no product key
 // is ever returned. Each error report is kept as a file in the reports folder.
