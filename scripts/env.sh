@@ -6,4 +6,4 @@ mkdir -p "$PELLALOR_RUN/registry" "$PELLALOR_RUN/eventlog" "$PELLALOR_RUN/exstor
 export MONO_REGISTRY_PATH="$PELLALOR_RUN/registry" MONO_EVENTLOG_TYPE="local:$PELLALOR_RUN/eventlog"
 export EXCHANGE_STORE="$PELLALOR_RUN/exstore"
 export LD_PRELOAD=libnss_wrapper.so NSS_WRAPPER_HOSTS="$ROOT/stubs/ActiveDirectory/hosts.nsswrap"
-ENGINE_DIR="$ROOT/008_PellaLorEnterprise/bin/Debug/net48"
+ENGINE_DIR="$ROOT/PellaLor.Enterprise.Engine/bin/Debug/net48"
